@@ -1,0 +1,11 @@
+namespace myCollections.Utils.Enums;
+
+/// <summary>
+/// The values follow declaration order from 0.
+/// </summary>
+public enum GameImport
+{
+    Csv,
+    XML,
+    Collectorz
+}

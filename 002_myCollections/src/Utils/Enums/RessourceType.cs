@@ -1,0 +1,12 @@
+namespace myCollections.Utils.Enums;
+
+/// <summary>
+/// The values follow declaration order from 0.
+/// </summary>
+public enum RessourceType
+{
+    Background,
+    Cdart,
+    Image,
+    Trailer
+}
