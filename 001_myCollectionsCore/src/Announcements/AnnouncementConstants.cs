@@ -46,12 +46,3 @@ public static class AnnouncementBodyFormats
 {
     public const string MarkdownV1 = "markdown-v1";
 }
-
-/// <summary>
-/// Only list kind that is a real enum; its members have no explicit values.
-/// </summary>
-public enum AnnouncementMarkdownListKind
-{
-    Unordered,
-    Ordered,
-}

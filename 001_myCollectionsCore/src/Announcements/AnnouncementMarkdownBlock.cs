@@ -4,17 +4,30 @@ namespace myCollections.Core.Announcements;
 /// A top-level Markdown content block of an announcement.
 /// </summary>
 public abstract record AnnouncementMarkdownBlock(
-    IReadOnlyList<AnnouncementMarkdownInline> Content);
+    IReadOnlyList<AnnouncementMarkdownInline> Inlines);
+
+/// <summary>
+/// A parsed announcement: its blocks in order.
+/// </summary>
+public sealed record AnnouncementMarkdownDocument(
+    IReadOnlyList<AnnouncementMarkdownBlock> Blocks);
+
+/// <summary>
+/// A paragraph of inline content.
+/// </summary>
+public sealed record AnnouncementMarkdownParagraph(
+    IReadOnlyList<AnnouncementMarkdownInline> Inlines)
+    : AnnouncementMarkdownBlock(Inlines);
 
 /// <summary>
 /// An announcement Markdown heading.
 /// </summary>
 /// <param name="Level">The heading level, from 1 through 6.</param>
-/// <param name="Content">The non-excluded inline content.</param>
+/// <param name="Inlines">The non-excluded inline content.</param>
 public sealed record AnnouncementMarkdownHeading(
     int Level,
-    IReadOnlyList<AnnouncementMarkdownInline> Content)
-    : AnnouncementMarkdownBlock(Content);
+    IReadOnlyList<AnnouncementMarkdownInline> Inlines)
+    : AnnouncementMarkdownBlock(Inlines);
 
 /// <summary>
 /// The kind of source list marker that started a list item.
@@ -37,9 +50,9 @@ public enum AnnouncementMarkdownListKind
 /// </summary>
 /// <param name="Kind">Whether the list marker was unordered or ordered.</param>
 /// <param name="IndentationLevel">The source indentation depth.</param>
-/// <param name="Content">The non-excluded inline content.</param>
+/// <param name="Inlines">The non-excluded inline content.</param>
 public sealed record AnnouncementMarkdownListItem(
     AnnouncementMarkdownListKind Kind,
     int IndentationLevel,
-    IReadOnlyList<AnnouncementMarkdownInline> Content)
-    : AnnouncementMarkdownBlock(Content);
+    IReadOnlyList<AnnouncementMarkdownInline> Inlines)
+    : AnnouncementMarkdownBlock(Inlines);

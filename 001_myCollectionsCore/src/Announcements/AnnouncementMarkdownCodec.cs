@@ -142,9 +142,9 @@ public static class AnnouncementMarkdownCodec
             switch (block)
             {
                 case AnnouncementMarkdownParagraph paragraph:
-                    // Paragraph text that begins a line with "#", "- " or "1. " gets a leading
-                    // backslash so it parses back as a paragraph rather than a heading or list
-                    // item.
+                    // Paragraph text that begins a line with "#" or "- " gets a leading backslash,
+                    // and "1. " one before its dot ("1\. "), so it parses back as a paragraph
+                    // rather than a heading or list item.
                     output.Append(EscapeBlockPrefixes(SerializeInlines(paragraph.Inlines, allowLineBreaks: true)));
                     break;
                 case AnnouncementMarkdownHeading heading:
@@ -290,7 +290,15 @@ public static class AnnouncementMarkdownCodec
 
             if (LooksLikeBlockPrefix(line, start))
             {
-                lines[index] = line.Insert(start, @"\");
+                // A backslash before a digit is no escape and would stay in the text, so an
+                // ordered marker is escaped at its dot.
+                var at = start;
+                while (at < line.Length && char.IsAsciiDigit(line[at]))
+                {
+                    at++;
+                }
+
+                lines[index] = line.Insert(at, @"\");
             }
         }
 

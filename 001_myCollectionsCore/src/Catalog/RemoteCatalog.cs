@@ -167,3 +167,16 @@ public sealed class DatabaseIdentity
 
     public string? TelemetryIp { get; init; }
 }
+
+public sealed class CatalogTokenRequest
+{
+    public required string Email { get; init; }
+
+    public required string Key { get; init; }
+
+    public string? DeviceId { get; init; }
+
+    public required string ClientType { get; init; }
+
+    public required string ProductCode { get; init; }
+}

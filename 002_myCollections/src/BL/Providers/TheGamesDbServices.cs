@@ -25,7 +25,14 @@ namespace myCollections.BL.Providers
     /// </summary>
     internal class TheGamesDbServices
     {
-        private const string Url = @"https://api.thegamesdb.net/v1";
+        private const string DefaultUrl = @"https://api.thegamesdb.net/v1";
+        private const string DefaultCdnUrl = @"https://cdn.thegamesdb.net";
+
+        // Environment first, then app.config, then the built-in address (as SyncConfiguration reads Sync:ApiBase).
+        private static string Url => (Environment.GetEnvironmentVariable("MYCOLLECTIONS_THEGAMESDB_API_BASE")
+            ?? System.Configuration.ConfigurationManager.AppSettings["TheGamesDb:ApiBase"] ?? DefaultUrl).TrimEnd('/');
+        private static string CdnUrl => (Environment.GetEnvironmentVariable("MYCOLLECTIONS_THEGAMESDB_CDN_BASE")
+            ?? System.Configuration.ConfigurationManager.AppSettings["TheGamesDb:CdnBase"] ?? DefaultCdnUrl).TrimEnd('/');
         private const string ApiKey = @"YOUR_THEGAMESDB_API_KEY";
 
         /// <summary>
@@ -153,24 +160,24 @@ namespace myCollections.BL.Providers
                 // Each image check is a separate request to the image host, so one Parse call can
                 // make up to three probes on top of the API call. The Background key is added only
                 // when the first screenshot exists.
-                if (Util.UrlExists(@"https://cdn.thegamesdb.net/images/large/screenshots/" + id + "-1.jpg", 5000))
+                if (Util.UrlExists(CdnUrl + @"/images/large/screenshots/" + id + "-1.jpg", 5000))
                 {
-                    objResults.Add(RessourceType.Background.ToString(),@"https://cdn.thegamesdb.net/images/large/screenshots/" + id + "-1.jpg");
+                    objResults.Add(RessourceType.Background.ToString(),CdnUrl + @"/images/large/screenshots/" + id + "-1.jpg");
                 }
 
                 // The large front box art is preferred, and the original size is tried only when
                 // it is missing. Because of the else-if, at most one Image entry is ever added, so
                 // Hashtable.Add cannot throw on a duplicate key. If neither file exists, the Image
                 // key is absent.
-                if (Util.UrlExists(@"https://cdn.thegamesdb.net/images/large/boxart/front/" + id + "-1.jpg", 5000))
+                if (Util.UrlExists(CdnUrl + @"/images/large/boxart/front/" + id + "-1.jpg", 5000))
                 {
                     objResults.Add(RessourceType.Image.ToString(),
-                        @"https://cdn.thegamesdb.net/images/large/boxart/front/" + id + "-1.jpg");
+                        CdnUrl + @"/images/large/boxart/front/" + id + "-1.jpg");
                 }
-                else if (Util.UrlExists(@"https://cdn.thegamesdb.net/images/original/boxart/front/" + id + "-1.jpg", 5000))
+                else if (Util.UrlExists(CdnUrl + @"/images/original/boxart/front/" + id + "-1.jpg", 5000))
                 {
                     objResults.Add(RessourceType.Image.ToString(),
-                        @"https://cdn.thegamesdb.net/images/original/boxart/front/" + id + "-1.jpg");
+                        CdnUrl + @"/images/original/boxart/front/" + id + "-1.jpg");
                 }
 
                 if (!string.IsNullOrWhiteSpace(game.Overview))

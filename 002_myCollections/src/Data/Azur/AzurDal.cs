@@ -27,7 +27,9 @@ namespace myCollections.Data.Azur
         private readonly string _ip;
         private readonly string _version;
 
-        public static Uri ApiBaseUri => new(_apiHost);
+        // Environment first, then app.config, then the built-in host (as SyncConfiguration reads Sync:ApiBase).
+        public static Uri ApiBaseUri => Uri.TryCreate(Environment.GetEnvironmentVariable("MYCOLLECTIONS_TELEMETRY_API_BASE")
+            ?? System.Configuration.ConfigurationManager.AppSettings["Telemetry:ApiBase"], UriKind.Absolute, out var apiBase) ? apiBase : new(_apiHost);
 
         public AzurDal()
         {

@@ -1,4 +1,3 @@
-using myCollections.Data.Containers;
 using myCollections.Data.SqlLite;
 using myCollections.Utils;
 using myCollections.Utils.Enums;

@@ -1039,14 +1039,13 @@ namespace myCollections.Data.Dals
 
         /// <summary>
         /// Removes only the resources, the links and the movie row. Subtitle, audio, genre and
-        /// artist link rows for the Id are left in place. The Dal calls are not awaited inside this
-        /// method.
+        /// artist link rows for the Id are left in place.
         /// </summary>
         public async Task Purge(string id)
         {
-            Dal.DeleteById("Movie_Ressources", "Movie_Id", id);
-            Dal.DeleteById("Movie_Links", "Movie_Id", id);
-            Dal.DeleteById("Movie", "Id", id);
+            await Dal.DeleteById("Movie_Ressources", "Movie_Id", id).ConfigureAwait(false);
+            await Dal.DeleteById("Movie_Links", "Movie_Id", id).ConfigureAwait(false);
+            await Dal.DeleteById("Movie", "Id", id).ConfigureAwait(false);
         }
 
         /// <summary>

@@ -1,5 +1,4 @@
 using myCollections.Utils.Enums;
-using myCollections.Utils.Models;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using myCollections.Data.SqlLite;
 using myCollections.Utils;
-using myCollections.Models;
 using myCollections.Utils.Enums;
 
 namespace myCollections.Data.Dals;

@@ -376,7 +376,7 @@ namespace myCollections.UserControls.Common
             var listKind = firstItem.Kind;
             var list = new List
             {
-                MarkerStyle = listKind == AnnouncementMarkdownListKind.Numbered
+                MarkerStyle = listKind == AnnouncementMarkdownListKind.Ordered
                     ? TextMarkerStyle.Decimal
                     : TextMarkerStyle.Disc,
                 StartIndex = 1,

@@ -16,5 +16,7 @@ public enum EntityType
     Music,
     Nds,
     Series,
-    XXX
+    XXX,
+    // Last, so the values already stored keep their numbers.
+    Unknown
 }

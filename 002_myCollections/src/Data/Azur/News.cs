@@ -1,0 +1,7 @@
+namespace myCollections.Data.Azur
+{
+    /// <summary>A news entry of the news service.</summary>
+    public class News
+    {
+    }
+}
