@@ -59,7 +59,7 @@ public partial class ArtistDetail
         UserControlArtistDetailcArtistDetail.EntityType = _entityType;
         if (UserControlArtistDetailcArtistDetail.Artist == null)
             return;
-        await UserControlArtistDetailcArtistDetail.Refresh().ConfigureAwait(false);
+        await UserControlArtistDetailcArtistDetail.Refresh(_entityType).ConfigureAwait(false);
     }
 
     #region Update via Web (CONTROLES)
@@ -274,7 +274,7 @@ public partial class ArtistDetail
             // The filled artist is pushed back into the control before Refresh so the view shows
             // the fetched data.
             UserControlArtistDetailcArtistDetail.Artist = _artist;
-            await UserControlArtistDetailcArtistDetail.Refresh().ConfigureAwait(false);
+            await UserControlArtistDetailcArtistDetail.Refresh(_entityType).ConfigureAwait(false);
             Cursor = null;
             BusyIndicator.IsBusy = false;
             IsEnabledControls(true);
@@ -303,7 +303,7 @@ public partial class ArtistDetail
         UserControlArtistDetailcArtistDetail.EntityType = _entityType;
         if (UserControlArtistDetailcArtistDetail.Artist == null)
             return;
-        await UserControlArtistDetailcArtistDetail.Refresh().ConfigureAwait(false);
+        await UserControlArtistDetailcArtistDetail.Refresh(_entityType).ConfigureAwait(false);
     }
 
     #endregion

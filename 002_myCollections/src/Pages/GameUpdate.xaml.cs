@@ -117,8 +117,8 @@ namespace myCollections.Pages
             var metadata = _metadata.ToArray();
             var fastSearch = GlobalSettings.FastSearch;
             await SaveHelper.ExecuteAsync(
-                entityInfo: "Game : " + entity.Title,
-                work: () => CommonServices.UpdateAsync(
+                title: "Game : " + entity.Title,
+                updateFunc: () => CommonServices.UpdateAsync(
                     entity,
                     language,
                     mediaName,
@@ -130,8 +130,8 @@ namespace myCollections.Pages
                     null,
                     metadata,
                     fastSearch),
-                disposableEntities: entity,
-                owner: this);
+                entity: entity,
+                window: this);
         }
 
         /// <summary>

@@ -23,6 +23,8 @@ using MySettings = myCollections.Utils.GlobalSettings;
 
 namespace myCollections.UserControls.Common
 {
+    using Books = Data.SqlLite.Books;
+    using Gamez = Data.SqlLite.Gamez;
     /// <summary>
     /// Interaction logic for UcGridView.xaml
     /// </summary>
@@ -81,7 +83,8 @@ namespace myCollections.UserControls.Common
             if (dg.ItemContainerGenerator.ContainerFromItem(dg.SelectedItem) is not DataGridRow row) return;
             if (row.Item is not ThumbItem thumbItem) return;
 
-            UpdateItem(thumbItem);
+            if (Data.SqlLite.MySettings.ItemDbClick == "Launch") mniOpenSelected_Click(sender, e);
+            else UpdateItem(thumbItem);
         }
 
         /// <summary>

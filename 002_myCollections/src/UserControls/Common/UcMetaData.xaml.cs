@@ -54,7 +54,7 @@ namespace myCollections.UserControls.Common
 
             // CurrentEntity must be set before the first Refresh, because it is dereferenced here.
             var metaDatas = await MetaDataServices.Get(CurrentEntity.ObjectType);
-            foreach (var item in metaDatas)
+            foreach (string item in metaDatas)
             {
                 // Blank or whitespace-only tag names get no checkbox.
                 if (!string.IsNullOrWhiteSpace(item))

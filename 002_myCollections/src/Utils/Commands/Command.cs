@@ -9,10 +9,10 @@ namespace myCollections.Utils.Commands
     /// </summary>
     class Command
     {
-        public static readonly RoutedCommand EditItem = new RoutedCommand("EditItem", typeof(UcFastBrowse));
-        public static readonly RoutedCommand PlayItem = new RoutedCommand("PlayItem", typeof(UcFastBrowse));
-        public static readonly RoutedCommand DeleteItem = new RoutedCommand("DeleteItem", typeof(UcFastBrowse));
-        public static readonly RoutedCommand TrailerItem = new RoutedCommand("TrailerItem", typeof(UcFastBrowse));
+        public static readonly RoutedCommand EditItem = new RoutedCommand("EditItem", typeof(UcGridView));
+        public static readonly RoutedCommand PlayItem = new RoutedCommand("PlayItem", typeof(UcGridView));
+        public static readonly RoutedCommand DeleteItem = new RoutedCommand("DeleteItem", typeof(UcGridView));
+        public static readonly RoutedCommand TrailerItem = new RoutedCommand("TrailerItem", typeof(UcGridView));
 
         /// <summary>
         /// These two commands name MovieUpdate as their owner type instead of UcFastBrowse.
