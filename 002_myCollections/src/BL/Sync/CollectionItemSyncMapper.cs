@@ -219,7 +219,7 @@ public sealed class CollectionItemSyncMapper
                 entityType = EntityType.Games;
                 return true;
 
-            case CollectionEntityKind.Movie:
+            case CollectionEntityKind.Movies:
                 entityType = EntityType.Movie;
                 return true;
 
@@ -235,7 +235,7 @@ public sealed class CollectionItemSyncMapper
                 entityType = EntityType.Series;
                 return true;
 
-            case CollectionEntityKind.XXX:
+            case CollectionEntityKind.Xxx:
                 entityType = EntityType.XXX;
                 return true;
 
@@ -255,11 +255,11 @@ public sealed class CollectionItemSyncMapper
             EntityType.Apps => CollectionEntityKind.Apps,
             EntityType.Books => CollectionEntityKind.Books,
             EntityType.Games => CollectionEntityKind.Games,
-            EntityType.Movie => CollectionEntityKind.Movie,
+            EntityType.Movie => CollectionEntityKind.Movies,
             EntityType.Music => CollectionEntityKind.Music,
             EntityType.Nds => CollectionEntityKind.Nds,
             EntityType.Series => CollectionEntityKind.Series,
-            EntityType.XXX => CollectionEntityKind.XXX,
+            EntityType.XXX => CollectionEntityKind.Xxx,
             _ => CollectionEntityKind.Unknown
         };
     }

@@ -23,10 +23,10 @@ namespace myCollections.BL.Sync
         private static readonly JsonSerializerOptions PayloadOptions = new(JsonSerializerDefaults.Web);
         private static readonly (string Table, CollectionEntityKind Kind)[] TrackedTables =
         {
-            ("Apps", CollectionEntityKind.App),
-            ("Books", CollectionEntityKind.Book),
-            ("Gamez", CollectionEntityKind.Game),
-            ("Movie", CollectionEntityKind.Movie),
+            ("Apps", CollectionEntityKind.Apps),
+            ("Books", CollectionEntityKind.Books),
+            ("Gamez", CollectionEntityKind.Games),
+            ("Movie", CollectionEntityKind.Movies),
             ("Music", CollectionEntityKind.Music),
             ("Nds", CollectionEntityKind.Nds),
             ("Series_Season", CollectionEntityKind.Series),
@@ -1365,10 +1365,10 @@ namespace myCollections.BL.Sync
         {
             return entityKind switch
             {
-                CollectionEntityKind.App => MySettings.SyncAppsToMobile,
-                CollectionEntityKind.Book => MySettings.SyncBooksToMobile,
-                CollectionEntityKind.Game => MySettings.SyncGamesToMobile,
-                CollectionEntityKind.Movie => MySettings.SyncMoviesToMobile,
+                CollectionEntityKind.Apps => MySettings.SyncAppsToMobile,
+                CollectionEntityKind.Books => MySettings.SyncBooksToMobile,
+                CollectionEntityKind.Games => MySettings.SyncGamesToMobile,
+                CollectionEntityKind.Movies => MySettings.SyncMoviesToMobile,
                 CollectionEntityKind.Music => MySettings.SyncMusicToMobile,
                 CollectionEntityKind.Nds => MySettings.SyncNdsToMobile,
                 CollectionEntityKind.Series => MySettings.SyncSeriesToMobile,
@@ -1408,10 +1408,10 @@ namespace myCollections.BL.Sync
 
         private static bool IsCatalogKindSupported(CollectionEntityKind kind)
         {
-            return kind is CollectionEntityKind.App or
-                CollectionEntityKind.Book or
-                CollectionEntityKind.Game or
-                CollectionEntityKind.Movie or
+            return kind is CollectionEntityKind.Apps or
+                CollectionEntityKind.Books or
+                CollectionEntityKind.Games or
+                CollectionEntityKind.Movies or
                 CollectionEntityKind.Music or
                 CollectionEntityKind.Nds or
                 CollectionEntityKind.Series or
