@@ -27,7 +27,7 @@ internal class PublisherServices
     /// Returns null for a blank name. The name is trimmed, and an unknown name yields a new
     /// Publisher that is stored only when save is true.
     /// </summary>
-    public static async Task<Publisher> GetPublisher(string publisher, string tableName, bool save)
+    public static async Task<Publisher> GetPublisher(string publisher, string tableName, bool save = false)
     {
         if (!string.IsNullOrWhiteSpace(publisher))
         {

@@ -316,6 +316,200 @@ namespace myCollections.Data.Dals
 
         #endregion
 
+        #region Service lookups and writes
+
+        /// <summary>The Ids of every item of a type.</summary>
+        public static async Task<List<string>> GetIds(EntityType entityType)
+        {
+            var items = new List<string>();
+            using var connection = new SQLiteConnection(ConnectionString);
+            await connection.OpenAsync().ConfigureAwait(false);
+            using var command = new SQLiteCommand($"SELECT Id FROM {GetItemTable(entityType)}", connection);
+            using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
+            while (await reader.ReadAsync().ConfigureAwait(false))
+                items.Add(reader.GetString(0));
+            return items;
+        }
+
+        public static async Task<int> GetItemsNumber(EntityType entityType)
+        {
+            var table = GetItemTable(entityType);
+            if (table == null)
+                return 0;
+            using var connection = new SQLiteConnection(ConnectionString);
+            await connection.OpenAsync().ConfigureAwait(false);
+            using var command = new SQLiteCommand($"SELECT COUNT(*) FROM {table}", connection);
+            return Convert.ToInt32(await command.ExecuteScalarAsync().ConfigureAwait(false));
+        }
+
+        /// <summary>The genre names of a type, sorted.</summary>
+        public static async Task<IList> GetTypesName(EntityType entityType)
+        {
+            var items = new List<string>();
+            using var connection = new SQLiteConnection(ConnectionString);
+            await connection.OpenAsync().ConfigureAwait(false);
+            using var command = new SQLiteCommand($"SELECT DISTINCT DisplayName FROM {GetGenreTables(entityType).Genre} ORDER BY DisplayName", connection);
+            using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
+            while (await reader.ReadAsync().ConfigureAwait(false))
+                items.Add(reader.GetString(0));
+            return items;
+        }
+
+        /// <summary>How many items of a type carry the genre of that display name.</summary>
+        public static async Task<int> GetCountByType(EntityType entityType, string genre)
+        {
+            var (genreTable, linkTable, itemColumn, genreColumn) = GetGenreTables(entityType);
+            using var connection = new SQLiteConnection(ConnectionString);
+            await connection.OpenAsync().ConfigureAwait(false);
+            using var command = new SQLiteCommand($@"SELECT COUNT(DISTINCT {linkTable}.{itemColumn})
+                                                     FROM {linkTable}
+                                                     INNER JOIN {genreTable} ON ({linkTable}.{genreColumn} = {genreTable}.Id)
+                                                     WHERE {genreTable}.DisplayName=@param1", connection);
+            _ = command.Parameters.AddWithValue("@param1", genre);
+            return Convert.ToInt32(await command.ExecuteScalarAsync().ConfigureAwait(false));
+        }
+
+        /// <summary>The type's genre whose display or real name is name (any case), or null.</summary>
+        public static async Task<Genre> GetGenre(EntityType entityType, string name)
+        {
+            var genreTable = GetGenreTables(entityType).Genre;
+            using var connection = new SQLiteConnection(ConnectionString);
+            await connection.OpenAsync().ConfigureAwait(false);
+            using var command = new SQLiteCommand($@"SELECT Id, DisplayName, RealName FROM {genreTable}
+                                                     WHERE DisplayName=@param1 COLLATE NOCASE OR RealName=@param1 COLLATE NOCASE LIMIT 1", connection);
+            _ = command.Parameters.AddWithValue("@param1", name);
+            using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
+            if (!await reader.ReadAsync().ConfigureAwait(false))
+                return null;
+            return new Genre { Id = reader.GetString(0), DisplayName = reader.GetString(1), RealName = reader.IsDBNull(2) ? reader.GetString(1) : reader.GetString(2) };
+        }
+
+        /// <summary>Links a genre to an item once; a genre without an Id is stored first.</summary>
+        public static async Task LinkGenre(EntityType entityType, string itemId, Genre genre)
+        {
+            var (genreTable, linkTable, itemColumn, genreColumn) = GetGenreTables(entityType);
+            using var connection = new SQLiteConnection(ConnectionString);
+            await connection.OpenAsync().ConfigureAwait(false);
+            if (string.IsNullOrWhiteSpace(genre.Id))
+            {
+                genre.Id = Guid.NewGuid().ToString();
+                using var insert = new SQLiteCommand($"INSERT INTO {genreTable} (Id, DisplayName, RealName) VALUES(@param1,@param2,@param3)", connection);
+                _ = insert.Parameters.AddWithValue("@param1", genre.Id);
+                _ = insert.Parameters.AddWithValue("@param2", genre.DisplayName ?? genre.RealName);
+                _ = insert.Parameters.AddWithValue("@param3", genre.RealName ?? genre.DisplayName);
+                _ = await insert.ExecuteNonQueryAsync().ConfigureAwait(false);
+            }
+
+            using var command = new SQLiteCommand($@"INSERT INTO {linkTable} ({itemColumn}, {genreColumn})
+                                                     SELECT @param1, @param2
+                                                     WHERE NOT EXISTS (SELECT 1 FROM {linkTable} WHERE {itemColumn}=@param1 AND {genreColumn}=@param2)", connection);
+            _ = command.Parameters.AddWithValue("@param1", itemId);
+            _ = command.Parameters.AddWithValue("@param2", genre.Id);
+            _ = await command.ExecuteNonQueryAsync().ConfigureAwait(false);
+        }
+
+        public static Task DeleteGenreLinks(EntityType entityType, string itemId)
+        {
+            var tables = GetGenreTables(entityType);
+            return DeleteById(tables.Link, tables.ItemColumn, itemId);
+        }
+
+        /// <summary>Adds a link row to an item unless it has that path already.</summary>
+        public static async Task AddLink(EntityType entityType, string itemId, Links link)
+        {
+            var (table, column) = GetLinksTable(entityType);
+            link.Id ??= Guid.NewGuid().ToString();
+            using var connection = new SQLiteConnection(ConnectionString);
+            await connection.OpenAsync().ConfigureAwait(false);
+            using var command = new SQLiteCommand($@"INSERT INTO {table} (Id, {column}, Path)
+                                                     SELECT @param1, @param2, @param3
+                                                     WHERE NOT EXISTS (SELECT 1 FROM {table} WHERE {column}=@param2 AND Path=@param3)", connection);
+            _ = command.Parameters.AddWithValue("@param1", link.Id);
+            _ = command.Parameters.AddWithValue("@param2", itemId);
+            _ = command.Parameters.AddWithValue("@param3", link.Path);
+            _ = await command.ExecuteNonQueryAsync().ConfigureAwait(false);
+        }
+
+        public static Task DeleteLinks(EntityType entityType, string itemId)
+        {
+            var (table, column) = GetLinksTable(entityType);
+            return DeleteById(table, column, itemId);
+        }
+
+        /// <summary>Sets one column (a flag, the title) of one item row.</summary>
+        public static async Task SetValue(EntityType entityType, string column, string id, object value)
+        {
+            using var connection = new SQLiteConnection(ConnectionString);
+            await connection.OpenAsync().ConfigureAwait(false);
+            using var command = new SQLiteCommand($"UPDATE {GetItemTable(entityType)} SET {column}=@param2 WHERE Id=@param1", connection);
+            _ = command.Parameters.AddWithValue("@param1", id);
+            _ = command.Parameters.AddWithValue("@param2", value);
+            _ = await command.ExecuteNonQueryAsync().ConfigureAwait(false);
+        }
+
+        /// <summary>An item's small cover, or with big its default picture; null when there is none.</summary>
+        public static async Task<byte[]> GetCover(EntityType entityType, string id, bool big)
+        {
+            var commandString = big
+                ? $"SELECT Ressource FROM {DalRessources.GetTable(entityType).Table} WHERE {DalRessources.GetTable(entityType).Field}=@param1 AND IsDefault=1 LIMIT 1"
+                : $"SELECT smallCover FROM {GetItemTable(entityType)} WHERE Id=@param1";
+            using var connection = new SQLiteConnection(ConnectionString);
+            await connection.OpenAsync().ConfigureAwait(false);
+            using var command = new SQLiteCommand(commandString, connection);
+            _ = command.Parameters.AddWithValue("@param1", id);
+            return await command.ExecuteScalarAsync().ConfigureAwait(false) as byte[];
+        }
+
+        /// <summary>The resource type of that name (Image, Background, Cdart, Trailer), or null.</summary>
+        public static ResourcesType GetRessourceType(string name)
+        {
+            using var connection = new SQLiteConnection(ConnectionString);
+            connection.Open();
+            using var command = new SQLiteCommand("SELECT Id, Name FROM ResourcesType WHERE Name=@param1", connection);
+            _ = command.Parameters.AddWithValue("@param1", name);
+            using var reader = command.ExecuteReader();
+            return reader.Read() ? new ResourcesType { Id = reader.GetString(0), Name = reader.GetString(1) } : null;
+        }
+
+        /// <summary>The Id, Name, Image row of table (FileFormat, BookFormat, AspectRatio, AudioType) with that name, or null.</summary>
+        public static async Task<FileFormat> GetNamedImage(string table, string name)
+        {
+            using var connection = new SQLiteConnection(ConnectionString);
+            await connection.OpenAsync().ConfigureAwait(false);
+            using var command = new SQLiteCommand($"SELECT Id, Name, Image FROM {table} WHERE Name=@param1 COLLATE NOCASE LIMIT 1", connection);
+            _ = command.Parameters.AddWithValue("@param1", name);
+            using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
+            return await reader.ReadAsync().ConfigureAwait(false) ? ResultsToFileFormat(reader) : null;
+        }
+
+        /// <summary>The language whose display, short or long name is name (any case), or null.</summary>
+        public static async Task<Language> GetLanguageByName(string name)
+        {
+            using var connection = new SQLiteConnection(ConnectionString);
+            await connection.OpenAsync().ConfigureAwait(false);
+            using var command = new SQLiteCommand(@"SELECT Id, ShortName, LongName, DisplayName, Image FROM Language
+                                                    WHERE DisplayName=@param1 COLLATE NOCASE OR ShortName=@param1 COLLATE NOCASE OR LongName=@param1 COLLATE NOCASE
+                                                    LIMIT 1", connection);
+            _ = command.Parameters.AddWithValue("@param1", name);
+            using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
+            return await reader.ReadAsync().ConfigureAwait(false) ? ToLanguage(reader, 0) : null;
+        }
+
+        /// <summary>The publisher (editor, studio) table of each type.</summary>
+        public static string GetPublisherTable(EntityType entityType)
+        {
+            switch (entityType)
+            {
+                case EntityType.Movie:
+                case EntityType.Series: return "Movie_Studio";
+                case EntityType.Music: return "Music_Studio";
+                case EntityType.XXX: return "XXX_Studio";
+                default: return "App_Editor";
+            }
+        }
+
+        #endregion
+
         #region Instance members
 
         public async Task<List<MetaData>> GetMetaDatas(string itemId)
@@ -351,18 +545,15 @@ namespace myCollections.Data.Dals
             return items;
         }
 
-        /// <summary>Gives a new tag an Id and inserts it, or updates a stored one; the name is trimmed.</summary>
+        /// <summary>Inserts a tag (giving it an Id when it has none) or updates the stored one; the name is trimmed.</summary>
         public async Task AddMetaData(MetaData item)
         {
             item.Name = item.Name?.Trim();
-            string commandString;
             if (string.IsNullOrWhiteSpace(item.Id))
-            {
                 item.Id = Guid.NewGuid().ToString();
-                commandString = "INSERT INTO MetaData (Id, Name, Category) VALUES(@param1,@param2,@param3)";
-            }
-            else
-                commandString = "UPDATE MetaData SET Name=@param2, Category=@param3 WHERE Id=@param1";
+            // MetaDataServices gives a new tag its Id before saving it, so an unknown Id is inserted.
+            const string commandString = @"INSERT INTO MetaData (Id, Name, Category) VALUES(@param1,@param2,@param3)
+                                           ON CONFLICT(Id) DO UPDATE SET Name=@param2, Category=@param3";
 
             using var connection = new SQLiteConnection(ConnectionString);
             await connection.OpenAsync().ConfigureAwait(false);
@@ -503,11 +694,44 @@ namespace myCollections.Data.Dals
             _ = insert.ExecuteNonQuery();
         }
 
+        /// <summary>Inserts a media (no Id yet) or updates its name and path.</summary>
+        public async Task AddMedia(Media item)
+        {
+            string commandString;
+            if (string.IsNullOrWhiteSpace(item.Id))
+            {
+                item.Id = Guid.NewGuid().ToString();
+                commandString = "INSERT INTO Media (Id, Name, Path) VALUES(@param1,@param2,@param3)";
+            }
+            else
+                commandString = "UPDATE Media SET Name=@param2, Path=@param3 WHERE Id=@param1";
+
+            using var connection = new SQLiteConnection(ConnectionString);
+            await connection.OpenAsync().ConfigureAwait(false);
+            using var command = new SQLiteCommand(commandString, connection);
+            _ = command.Parameters.AddWithValue("@param1", item.Id);
+            _ = command.Parameters.AddWithValue("@param2", item.Name);
+            _ = command.Parameters.AddWithValue("@param3", item.Path);
+            _ = await command.ExecuteNonQueryAsync().ConfigureAwait(false);
+        }
+
+        public async Task<List<string>> GetMediaTypes()
+        {
+            var items = new List<string>();
+            using var connection = new SQLiteConnection(ConnectionString);
+            await connection.OpenAsync().ConfigureAwait(false);
+            using var command = new SQLiteCommand("SELECT Name FROM MediaType WHERE Name IS NOT NULL ORDER BY Name", connection);
+            using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
+            while (await reader.ReadAsync().ConfigureAwait(false))
+                items.Add(reader.GetString(0));
+            return items;
+        }
+
         #endregion
 
         #region Helpers
 
-        private static void AddLanguage(Language item)
+        internal static void AddLanguage(Language item)
         {
             if (item == null || !string.IsNullOrWhiteSpace(item.Id))
                 return;
@@ -567,6 +791,39 @@ namespace myCollections.Data.Dals
                 Name = reader.GetString(1),
                 Category = reader.IsDBNull(2) ? null : reader.GetString(2)
             };
+        }
+
+        /// <summary>The genre table of each type and the table linking it to the items.</summary>
+        private static (string Genre, string Link, string ItemColumn, string GenreColumn) GetGenreTables(EntityType entityType)
+        {
+            switch (entityType)
+            {
+                case EntityType.Apps: return ("AppType", "Apps_AppType", "Apps_Id", "AppType_Id");
+                case EntityType.Books: return ("BookType", "Books_BookType", "Books_Id", "BookType_Id");
+                case EntityType.Games: return ("GamezType", "Gamez_GamezType", "Gamez_Id", "GamezType_Id");
+                case EntityType.Movie: return ("Movie_Genre", "Movie_MovieGenre", "Movie_Id", "MovieGenre");
+                case EntityType.Music: return ("Music_Genre", "Music_MusicGenre", "Music_Id", "MusicGenre_Id");
+                case EntityType.Nds: return ("GamezType", "Nds_GamezType", "Nds_Id", "GamezType_Id");
+                case EntityType.Series: return ("Movie_Genre", "Series_MovieGenre", "Series_Id", "Genre_Id");
+                case EntityType.XXX: return ("XXX_Genre", "XXX_XXXGenre", "XXX_Id", "Genre_Id");
+                default: throw new ArgumentOutOfRangeException(nameof(entityType));
+            }
+        }
+
+        private static (string Table, string Column) GetLinksTable(EntityType entityType)
+        {
+            switch (entityType)
+            {
+                case EntityType.Apps: return ("App_Links", "Apps_Id");
+                case EntityType.Books: return ("Book_Links", "Books_Id");
+                case EntityType.Games: return ("Gamez_Links", "Gamez_Id");
+                case EntityType.Movie: return ("Movie_Links", "Movie_Id");
+                case EntityType.Music: return ("Music_Links", "Music_Id");
+                case EntityType.Nds: return ("Nds_Links", "Nds_Id");
+                case EntityType.Series: return ("Series_Links", "Series_Id");
+                case EntityType.XXX: return ("XXX_Links", "XXX_Id");
+                default: throw new ArgumentOutOfRangeException(nameof(entityType));
+            }
         }
 
         /// <summary>The item table of each collection type.</summary>

@@ -138,6 +138,28 @@ namespace myCollections.Data.Dals
             item.MetaDatas = await Dal.GetInstance.GetMetaDatas(item.Id).ConfigureAwait(false);
         }
 
+        public static async Task<Platform> GetPlatformByName(string name)
+        {
+            using var connection = new SQLiteConnection(Dal.ConnectionString);
+            await connection.OpenAsync().ConfigureAwait(false);
+            using var command = new SQLiteCommand("SELECT Id, Name FROM Platform WHERE Name=@param1 COLLATE NOCASE LIMIT 1", connection);
+            _ = command.Parameters.AddWithValue("@param1", name);
+            using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
+            return await reader.ReadAsync().ConfigureAwait(false) ? new Platform { Id = reader.GetString(0), Name = reader.GetString(1) } : null;
+        }
+
+        /// <summary>Stores a new platform under a new Id.</summary>
+        public static async Task AddPlatform(Platform item)
+        {
+            item.Id = Guid.NewGuid().ToString();
+            using var connection = new SQLiteConnection(Dal.ConnectionString);
+            await connection.OpenAsync().ConfigureAwait(false);
+            using var command = new SQLiteCommand("INSERT INTO Platform (Id, Name) VALUES(@param1,@param2)", connection);
+            _ = command.Parameters.AddWithValue("@param1", item.Id);
+            _ = command.Parameters.AddWithValue("@param2", item.Name);
+            _ = await command.ExecuteNonQueryAsync().ConfigureAwait(false);
+        }
+
         private static async Task<Platform> GetPlatformById(string id)
         {
             using var connection = new SQLiteConnection(Dal.ConnectionString);

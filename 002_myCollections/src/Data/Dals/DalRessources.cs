@@ -164,7 +164,7 @@ namespace myCollections.Data.Dals
         /// <summary>
         /// Maps each entity type to its resource table and the column holding the owning item's id.
         /// </summary>
-        private static (string Table, string Field) GetTable(EntityType entityType)
+        internal static (string Table, string Field) GetTable(EntityType entityType)
         {
             switch (entityType)
             {

@@ -1,5 +1,6 @@
 using myCollections.Data.SqlLite;
 using myCollections.Utils.Enums;
+using System;
 using System.Data.Common;
 using System.Data.SQLite;
 using System.Threading.Tasks;
@@ -43,6 +44,62 @@ namespace myCollections.Data.Dals
             }
 
             return item;
+        }
+
+        /// <summary>
+        /// Stores the season and its series: a season without SerieId joins the series of the same
+        /// title, or a new one. Both rows are inserted or updated.
+        /// </summary>
+        public static async Task<string> AddAsync(SeriesSeason entity)
+        {
+            using var connection = new SQLiteConnection(Dal.ConnectionString);
+            await connection.OpenAsync().ConfigureAwait(false);
+            if (string.IsNullOrWhiteSpace(entity.SerieId))
+            {
+                using var find = new SQLiteCommand("SELECT Id FROM Series WHERE Title=@param1 LIMIT 1", connection);
+                _ = find.Parameters.AddWithValue("@param1", entity.Title);
+                entity.SerieId = await find.ExecuteScalarAsync().ConfigureAwait(false) as string ?? Guid.NewGuid().ToString();
+            }
+
+            if (string.IsNullOrWhiteSpace(entity.Id))
+                entity.Id = Guid.NewGuid().ToString();
+
+            using var series = new SQLiteCommand(@"INSERT INTO Series (Id, Title, Description, Country, OfficialWebSite, IsInProduction, Runtime, Rated, Studio_Id)
+                                                   VALUES(@param1,@param2,@param3,@param4,@param5,@param6,@param7,@param8,@param9)
+                                                   ON CONFLICT(Id) DO UPDATE SET Title=@param2, Description=@param3, Country=@param4, OfficialWebSite=@param5,
+                                                       IsInProduction=@param6, Runtime=@param7, Rated=@param8, Studio_Id=@param9", connection);
+            _ = series.Parameters.AddWithValue("@param1", entity.SerieId);
+            _ = series.Parameters.AddWithValue("@param2", entity.Title);
+            _ = series.Parameters.AddWithValue("@param3", entity.Description);
+            _ = series.Parameters.AddWithValue("@param4", entity.Country);
+            _ = series.Parameters.AddWithValue("@param5", entity.OfficialWebSite);
+            _ = series.Parameters.AddWithValue("@param6", entity.IsInProduction);
+            _ = series.Parameters.AddWithValue("@param7", entity.Runtime);
+            _ = series.Parameters.AddWithValue("@param8", entity.Rated);
+            _ = series.Parameters.AddWithValue("@param9", (object)entity.Publisher?.Id ?? DBNull.Value);
+            _ = await series.ExecuteNonQueryAsync().ConfigureAwait(false);
+
+            using var season = new SQLiteCommand(@"INSERT INTO Series_Season (Id, Series_Id, Season, BarCode, Media_Id, Description, Comments, FileName, FilePath,
+                                                       AddedDate, ReleaseDate, Rating, PublicRating, NumID, AvailableEpisodes, MissingEpisodes, TotalEpisodes,
+                                                       IsDeleted, IsWhish, IsComplete, Watched, ToBeDeleted, ToWatch, smallCover)
+                                                   VALUES(@param1,@param2,@param3,@param4,@param5,@param6,@param7,@param8,@param9,@param10,@param11,@param12,
+                                                       @param13,@param14,@param15,@param16,@param17,@param18,@param19,@param20,@param21,@param22,@param23,@param24)
+                                                   ON CONFLICT(Id) DO UPDATE SET Series_Id=@param2, Season=@param3, BarCode=@param4, Media_Id=@param5,
+                                                       Description=@param6, Comments=@param7, FileName=@param8, FilePath=@param9, AddedDate=@param10,
+                                                       ReleaseDate=@param11, Rating=@param12, PublicRating=@param13, NumID=@param14, AvailableEpisodes=@param15,
+                                                       MissingEpisodes=@param16, TotalEpisodes=@param17, IsDeleted=@param18, IsWhish=@param19,
+                                                       IsComplete=@param20, Watched=@param21, ToBeDeleted=@param22, ToWatch=@param23, smallCover=@param24", connection);
+            object[] values =
+            [
+                entity.Id, entity.SerieId, entity.Season, entity.BarCode, entity.Media.Id, entity.Description, entity.Comments, entity.FileName,
+                entity.FilePath, entity.AddedDate ?? DateTime.Now, entity.ReleaseDate, entity.MyRating, entity.PublicRating, entity.NumId,
+                entity.AvailableEpisodes, entity.MissingEpisodes, entity.TotalEpisodes, entity.IsDeleted, entity.IsWhish, entity.IsComplete,
+                entity.Watched, entity.ToBeDeleted, entity.ToWatch, entity.Cover
+            ];
+            for (var i = 0; i < values.Length; i++)
+                _ = season.Parameters.AddWithValue("@param" + (i + 1), values[i] ?? DBNull.Value);
+            _ = await season.ExecuteNonQueryAsync().ConfigureAwait(false);
+            return entity.Id;
         }
 
         private static SeriesSeason ToObject(DbDataReader reader)
