@@ -8,6 +8,11 @@ public sealed class Announcement
     public long Id { get; set; }
     public string Title { get; set; } = string.Empty;
     public string Body { get; set; } = string.Empty;
+    // What the popup shows besides title and body ("markdown-v1" bodies are rendered, others shown as text).
+    public string? BodyFormat { get; set; }
+    public string? CtaText { get; set; }
+    public string? CtaUrl { get; set; }
+    public string? ImageUrl { get; set; }
     public string? Status { get; set; }
     public string? DisplayMode { get; set; }
     public string Kind { get; set; } = string.Empty;

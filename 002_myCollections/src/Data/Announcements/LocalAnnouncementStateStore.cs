@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.IO;
 using System.Text;
 using System.Text.Json;
 using myCollections.Core.Announcements;
@@ -69,6 +70,9 @@ public sealed class LocalAnnouncementStateStore : IAnnouncementStateStore
 	public async Task MergePageAsync(AnnouncementPage page, DateTimeOffset receivedAtUtc, CancellationToken cancellationToken)
 	{
 		ArgumentNullException.ThrowIfNull(page);
+		// No mode and no items is the client's "nothing new" page (204, 304, empty body): the pending list stays.
+		if (page.Mode == null && page.Items == null)
+			return;
 		// Each page is a full snapshot. It replaces the pending list instead of adding to it.
 		if (!string.Equals(page.Mode, "snapshot", StringComparison.OrdinalIgnoreCase))
 			throw new InvalidDataException("Only full announcement snapshots are supported.");

@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using myCollections.Core.Announcements;
+using myCollections.UserControls.NaM;
 
 namespace myCollections.UserControls.Common
 {
