@@ -47,9 +47,10 @@ namespace myCollections
             GridView.MainStack.SelectionChanged += MainStack_SelectionChanged;
         }
 
-        private void Window_Loaded(object sender, RoutedEventArgs e)
+        private async void Window_Loaded(object sender, RoutedEventArgs e)
         {
             ApplySettings();
+            await ShowNextAnnouncementAsync();
         }
 
         /// <summary>Shows the kinds the Hide settings leave, the toolbar, the details pane and the font size, and reloads.</summary>
