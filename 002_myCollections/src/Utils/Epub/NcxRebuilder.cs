@@ -39,11 +39,12 @@ namespace myCollections.Utils.Epub
 
                 var doc = XDocument.Load(opf);
                 var ns = doc.Root.GetDefaultNamespace();
+                XNamespace dc = "http://purl.org/dc/elements/1.1/";
 
-                // Extract metadata
-                var title = doc.Descendants(ns + "title").FirstOrDefault()?.Value ?? "Untitled";
+                // Extract metadata (Dublin Core elements)
+                var title = doc.Descendants(dc + "title").FirstOrDefault()?.Value ?? "Untitled";
                 // A missing title or creator falls back to fixed text.
-                var author = doc.Descendants(ns + "creator").FirstOrDefault()?.Value ?? "Unknown";
+                var author = doc.Descendants(dc + "creator").FirstOrDefault()?.Value ?? "Unknown";
 
                 // Extract spine and manifest
                 var manifest = doc.Descendants(ns + "manifest")
