@@ -135,7 +135,7 @@ namespace myCollections.BL.Imports
                         Language = await LanguageServices.GetLanguage(collectorzGame.Language.Displayname).ConfigureAwait(false),
 
                         PublicRating = collectorzGame.PublicRating,
-                        Media = await MediaServices.Get("None").ConfigureAwait(false),
+                        Media = await MediaServices.Get("None", true).ConfigureAwait(false),
                         Ressources = [],
                         MyRating = collectorzGame.MyRating,
                         NumId = collectorzGame.Id
@@ -149,10 +149,10 @@ namespace myCollections.BL.Imports
                             _ = await Data.Dals.Dal.AddPublisher("App_Editor", games.Publisher).ConfigureAwait(false);
                     }
 
-                    if (DateTime.TryParse(collectorzGame.ReleaseDate.Date, out DateTime dateValue))
+                    if (DateTime.TryParse(collectorzGame.ReleaseDate?.Date, out DateTime dateValue))
                         games.ReleaseDate = dateValue;
 
-                    if (DateTime.TryParse(collectorzGame.AddedDate.Date, out dateValue))
+                    if (DateTime.TryParse(collectorzGame.AddedDate?.Date, out dateValue))
                         games.AddedDate = dateValue;
 
                     // The game is saved before genres, images and links are added, because those
@@ -177,6 +177,9 @@ namespace myCollections.BL.Imports
                     if (collectorzGame.Links.Link != null)
                         foreach (Data.Rest.Collectorz.Game.CollectorzLink link in collectorzGame.Links.Link)
                             _ = await LinksServices.AddLinksAsync(link.Url, games).ConfigureAwait(false);
+
+                    // Saves the platform and language looked up above, as the other imports do.
+                    await CommonServices.Update(games).ConfigureAwait(false);
 
                     _intAddedItem++;
                     Current++;

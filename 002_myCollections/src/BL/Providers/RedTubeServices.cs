@@ -124,12 +124,12 @@ namespace myCollections.BL.Providers
 				string primaryImage = thumbs?.Count > 0 ? NormalizeAssetUrl(thumbs[0].Src) : NormalizeAssetUrl(video.Thumb);
 
 				if (!string.IsNullOrWhiteSpace(primaryImage))
-					results[Enums.RessourceType.Image.ToString()] = primaryImage;
+					results[Utils.Enums.RessourceType.Image.ToString()] = primaryImage;
 
 				string background = thumbs?.Count > 1 ? NormalizeAssetUrl(thumbs[1].Src) : primaryImage;
 
 				if (!string.IsNullOrWhiteSpace(background))
-					results[Enums.RessourceType.Background.ToString()] = background;
+					results[Utils.Enums.RessourceType.Background.ToString()] = background;
 
 				if (double.TryParse(video.Rating, NumberStyles.Any, CultureInfo.InvariantCulture, out double ratingValue))
 					results["Rating"] = ratingValue / 5d;

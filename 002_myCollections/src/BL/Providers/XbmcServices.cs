@@ -8,7 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using static myCollections.Utils.Enums;
+using myCollections.Utils.Enums;
 
 namespace myCollections.BL.Providers
 {

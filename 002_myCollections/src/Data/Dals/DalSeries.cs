@@ -64,10 +64,10 @@ namespace myCollections.Data.Dals
             if (string.IsNullOrWhiteSpace(entity.Id))
                 entity.Id = Guid.NewGuid().ToString();
 
-            using var series = new SQLiteCommand(@"INSERT INTO Series (Id, Title, Description, Country, OfficialWebSite, IsInProduction, Runtime, Rated, Studio_Id)
-                                                   VALUES(@param1,@param2,@param3,@param4,@param5,@param6,@param7,@param8,@param9)
+            using var series = new SQLiteCommand(@"INSERT INTO Series (Id, Title, Description, Country, OfficialWebSite, IsInProduction, Runtime, Rated)
+                                                   VALUES(@param1,@param2,@param3,@param4,@param5,@param6,@param7,@param8)
                                                    ON CONFLICT(Id) DO UPDATE SET Title=@param2, Description=@param3, Country=@param4, OfficialWebSite=@param5,
-                                                       IsInProduction=@param6, Runtime=@param7, Rated=@param8, Studio_Id=@param9", connection);
+                                                       IsInProduction=@param6, Runtime=@param7, Rated=@param8", connection);
             _ = series.Parameters.AddWithValue("@param1", entity.SerieId);
             _ = series.Parameters.AddWithValue("@param2", entity.Title);
             _ = series.Parameters.AddWithValue("@param3", entity.Description);
@@ -76,7 +76,6 @@ namespace myCollections.Data.Dals
             _ = series.Parameters.AddWithValue("@param6", entity.IsInProduction);
             _ = series.Parameters.AddWithValue("@param7", entity.Runtime);
             _ = series.Parameters.AddWithValue("@param8", entity.Rated);
-            _ = series.Parameters.AddWithValue("@param9", (object)entity.Publisher?.Id ?? DBNull.Value);
             _ = await series.ExecuteNonQueryAsync().ConfigureAwait(false);
 
             using var season = new SQLiteCommand(@"INSERT INTO Series_Season (Id, Series_Id, Season, BarCode, Media_Id, Description, Comments, FileName, FilePath,
