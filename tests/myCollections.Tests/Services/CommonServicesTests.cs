@@ -32,6 +32,19 @@ public class CommonServicesTests
     }
 
     [Fact]
+    public async Task Tags_of_a_collection_stay_behind_when_another_is_opened()
+    {
+        using (var first = await TestDatabase.CreateAsync())
+        {
+            await CommonServices.UpdateAsync(new Gamez { Title = "Halo" }, null, "Shelf", null, [], [], null, null, null, ["OnlyInFirst"], true);
+            Assert.Contains("OnlyInFirst", (await MetaDataServices.Get(EntityType.Games)).Cast<string>());
+        }
+
+        using var second = await TestDatabase.CreateAsync();
+        Assert.DoesNotContain("OnlyInFirst", (await MetaDataServices.Get(EntityType.Games)).Cast<string>());
+    }
+
+    [Fact]
     public async Task Saving_again_replaces_genres_and_links_and_reuses_lookups()
     {
         using var db = await TestDatabase.CreateAsync();

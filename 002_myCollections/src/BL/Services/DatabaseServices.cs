@@ -25,6 +25,7 @@ namespace myCollections.BL.Services
             DalBooks.ConnectionString = selection.ConnectionString;
             DalMovie.ConnectionString = selection.ConnectionString;
             DalXxx.ConnectionString = selection.ConnectionString;
+            MetaDataServices.ClearCache();
             return selection;
         }
     }

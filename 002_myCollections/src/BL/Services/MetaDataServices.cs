@@ -185,10 +185,13 @@ namespace myCollections.BL.Services
             await Dal.DeleteById("MetaData", "Id", item.Id).ConfigureAwait(false);
         }
 
+        /// <summary>Forgets the tags of the collection in use; the next call reads those of the new one.</summary>
+        internal static void ClearCache() => _metadataCache = null;
+
         private static async Task EnsureCacheLoaded()
         {
-            // Unlocked fast path: once the cache is set it is never nulled again, so skipping the
-            // lock after the first load only costs a second check below.
+            // Unlocked fast path: once the cache is set it is nulled only when the collection
+            // changes, so skipping the lock after a load only costs a second check below.
             if (_metadataCache != null) return;
 
             await CacheLock.WaitAsync().ConfigureAwait(false);
