@@ -29,6 +29,7 @@ namespace myCollections
                 var last = Settings.Default.SavedConnections?.Split(';').FirstOrDefault(path => !string.IsNullOrWhiteSpace(path));
                 var selection = await DatabaseServices.ChangeConnectionAsync(last ?? await Dal.GetConfig()).ConfigureAwait(true);
                 await DatabaseOpened(selection.DatabasePath).ConfigureAwait(true);
+                StartCatalogPublishing();
                 _ = new AzurDal().NotifyStart();
             }
             catch (Exception ex)

@@ -277,6 +277,7 @@ namespace myCollections
         {
             var preferences = new ManagePreferences { Owner = this };
             preferences.ConnectionStringChanged += Preferences_ConnectionStringChanged;
+            preferences.ConnectionStringChanged += ((App)Application.Current).OnConnectionStringChanged;
             preferences.ShowDialog();
             ApplySettings();
         }
