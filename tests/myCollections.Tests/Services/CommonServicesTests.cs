@@ -32,6 +32,27 @@ public class CommonServicesTests
     }
 
     [Fact]
+    public async Task UpdateAsync_saves_apps_music_and_nds_items_and_saves_again_in_place()
+    {
+        using var db = await TestDatabase.CreateAsync();
+        var app = new Apps { Title = "Editor", Version = "2.1" };
+        var album = new Music { Title = "Album", Album = "Live", Runtime = 42 };
+        var nds = new Nds { Title = "Kart", Rated = 3 };
+        foreach (var item in new MyCollectionsData[] { app, album, nds })
+            await CommonServices.UpdateAsync(item, "English", "Shelf", "Studio", ["Genre"], ["https://example.org"], null, null, null, [], true);
+        app.Title = "Editor Pro";
+        await CommonServices.Update(app);
+
+        var readApp = (Apps)await new AppServices().GetItem(app.Id, true);
+        var readMusic = (Music)await new MusicServices().GetItem(album.Id, true);
+        var readNds = (Nds)await new NdsServices().GetItem(nds.Id, true);
+        Assert.Equal(("Editor Pro", "2.1", "Studio", "Shelf"), (readApp.Title, readApp.Version, readApp.Publisher.Name, readApp.Media.Name));
+        Assert.Equal(("Live", 42, "Studio", "Genre"), (readMusic.Album, readMusic.Runtime, readMusic.Publisher.Name, Assert.Single(readMusic.Genres).DisplayName));
+        Assert.Equal((3, "English", "https://example.org"), (readNds.Rated, readNds.Language.DisplayName, Assert.Single(readNds.Links).Path));
+        Assert.Equal(1, db.Count("SELECT COUNT(*) FROM Apps"));
+    }
+
+    [Fact]
     public async Task Tags_of_a_collection_stay_behind_when_another_is_opened()
     {
         using (var first = await TestDatabase.CreateAsync())

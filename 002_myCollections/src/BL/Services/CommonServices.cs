@@ -113,9 +113,12 @@ internal static partial class CommonServices
 
         switch (entity)
         {
+            case Apps apps: await DalApps.AddAsync(apps).ConfigureAwait(false); break;
             case Books books: await DalBooks.Add(books).ConfigureAwait(false); break;
             case Gamez games: await DalGames.AddAsync(games).ConfigureAwait(false); break;
             case Movie movie: await DalMovie.GetInstance.Add(movie).ConfigureAwait(false); break;
+            case Music music: await DalMusic.AddAsync(music).ConfigureAwait(false); break;
+            case Nds nds: await DalNds.AddAsync(nds).ConfigureAwait(false); break;
             case SeriesSeason season: await DalSeries.AddAsync(season).ConfigureAwait(false); break;
             case XXX xxx: await DalXxx.AddAsync(xxx).ConfigureAwait(false); break;
             default: throw new NotSupportedException(entity.ObjectType + " items are not saved by this version.");

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Data.SQLite;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 
 namespace myCollections.Data.Dals
@@ -841,6 +842,37 @@ namespace myCollections.Data.Dals
                 case EntityType.XXX: return "XXX";
                 default: return null;
             }
+        }
+
+        /// <summary>
+        /// Inserts the item's row into table, or updates it when its Id is stored: the columns
+        /// every item table has, then the kind's own. Returns the Id (a new one for a new item).
+        /// </summary>
+        internal static async Task<string> SaveItemRow(string table, MyCollectionsData entity, params (string Column, object Value)[] kindColumns)
+        {
+            if (string.IsNullOrWhiteSpace(entity.Id))
+                entity.Id = Guid.NewGuid().ToString();
+            var columns = new (string Column, object Value)[]
+            {
+                ("Id", entity.Id), ("Title", entity.Title), ("BarCode", entity.BarCode), ("Media_Id", entity.Media.Id),
+                ("Description", entity.Description), ("Comments", entity.Comments), ("FileName", entity.FileName),
+                ("FilePath", entity.FilePath), ("AddedDate", entity.AddedDate ?? DateTime.Now), ("ReleaseDate", entity.ReleaseDate),
+                ("Rating", entity.MyRating), ("PublicRating", entity.PublicRating), ("NumID", entity.NumId), ("IsDeleted", entity.IsDeleted),
+                ("IsWhish", entity.IsWhish), ("IsComplete", entity.IsComplete), ("Watched", entity.Watched),
+                ("ToBeDeleted", entity.ToBeDeleted), ("ToWatch", entity.ToWatch), ("smallCover", entity.Cover)
+            }.Concat(kindColumns).ToArray();
+
+            using var connection = new SQLiteConnection(ConnectionString);
+            await connection.OpenAsync().ConfigureAwait(false);
+            using var command = new SQLiteCommand(
+                $"INSERT INTO {table} ({string.Join(", ", columns.Select(column => column.Column))}) " +
+                $"VALUES ({string.Join(", ", columns.Select((_, index) => "@param" + index))}) " +
+                $"ON CONFLICT(Id) DO UPDATE SET {string.Join(", ", columns.Skip(1).Select(column => column.Column + "=excluded." + column.Column))}",
+                connection);
+            for (var index = 0; index < columns.Length; index++)
+                _ = command.Parameters.AddWithValue("@param" + index, columns[index].Value ?? DBNull.Value);
+            _ = await command.ExecuteNonQueryAsync().ConfigureAwait(false);
+            return entity.Id;
         }
 
         #endregion

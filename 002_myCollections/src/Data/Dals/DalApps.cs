@@ -7,6 +7,9 @@ namespace myCollections.Data.Dals
 {
     internal static class DalApps
     {
+        public static Task<string> AddAsync(Apps entity) =>
+            Dal.SaveItemRow("Apps", entity, ("Editor_Id", entity.Publisher?.Id), ("Language_Id", entity.Language?.Id), ("Version", entity.Version));
+
         public static async Task<Apps> Get(string id, bool getChild)
         {
             Apps item = null;

@@ -9,6 +9,9 @@ namespace myCollections.Data.Dals
 {
     internal static class DalMusic
     {
+        public static Task<string> AddAsync(Music entity) =>
+            Dal.SaveItemRow("Music", entity, ("Studio_Id", entity.Publisher?.Id), ("Album", entity.Album), ("BitRate", entity.BitRate), ("Runtime", entity.Runtime));
+
         public static async Task<Music> Get(string id, bool getChild)
         {
             Music item = null;

@@ -7,6 +7,9 @@ namespace myCollections.Data.Dals
 {
     internal static class DalNds
     {
+        public static Task<string> AddAsync(Nds entity) =>
+            Dal.SaveItemRow("Nds", entity, ("Editor_Id", entity.Publisher?.Id), ("Language_Id", entity.Language?.Id), ("Rated", entity.Rated));
+
         public static async Task<Nds> Get(string id, bool getChild)
         {
             Nds item = null;
