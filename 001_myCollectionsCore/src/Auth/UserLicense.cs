@@ -40,13 +40,9 @@ public sealed class UserLicense
 /// </summary>
 public sealed class LicenseValidationResult
 {
-    public bool IsValid { get; init; }
-
     public LicenseStatus Status { get; init; }
 
-    public DateTimeOffset? ExpiresAt { get; init; }
-
-    public static LicenseValidationResult Invalid() => new() { IsValid = false, Status = LicenseStatus.Invalid };
+    public static LicenseValidationResult Invalid() => new() { Status = LicenseStatus.Invalid };
 }
 
 /// <summary>

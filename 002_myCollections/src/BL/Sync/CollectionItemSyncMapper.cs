@@ -90,7 +90,7 @@ public sealed class CollectionItemSyncMapper
             ["FilePath"] = data.FilePath,
             ["FileName"] = data.FileName,
             ["MetaData"] = data.MetaDatas?
-                .Select(m => (Name: m.Name, Category: m.Category))
+                .Select(m => new { m.Name, m.Category })
                 .ToArray()
         };
 
