@@ -110,6 +110,7 @@ namespace myCollections.Pages
             var language = _language;
             var mediaName = _mediaName;
             var publisher = _publisher;
+            var platform = _platform;
             string fileFormat = null;
             string aspectRatio = null;
             var genres = _genres.ToArray();
@@ -127,7 +128,7 @@ namespace myCollections.Pages
                     links,
                     fileFormat,
                     aspectRatio,
-                    null,
+                    platform,
                     metadata,
                     fastSearch),
                 entity: entity,
