@@ -2,7 +2,7 @@ using System.Configuration;
 
 namespace myCollections.Properties
 {
-    /// <summary>Per-user program settings (the saved database list and the promotions flag), stored by the configuration system.</summary>
+    /// <summary>Per-user program settings (the saved database list, the promotions flag, FastSearch, the font size and the grid's column order), stored by the configuration system.</summary>
     internal sealed class Settings : ApplicationSettingsBase
     {
         public static Settings Default { get; } = (Settings)Synchronized(new Settings());
@@ -22,6 +22,31 @@ namespace myCollections.Properties
         {
             get => (bool)this[nameof(ShowPromotions)];
             set => this[nameof(ShowPromotions)] = value;
+        }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("False")]
+        public bool FastSearch
+        {
+            get => (bool)this[nameof(FastSearch)];
+            set => this[nameof(FastSearch)] = value;
+        }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("12")]
+        public double FontSize
+        {
+            get => (double)this[nameof(FontSize)];
+            set => this[nameof(FontSize)] = value;
+        }
+
+        /// <summary>GlobalSettings.AllColumnOrders joined with ';'.</summary>
+        [UserScopedSetting]
+        [DefaultSettingValue("")]
+        public string ColumnOrders
+        {
+            get => (string)this[nameof(ColumnOrders)];
+            set => this[nameof(ColumnOrders)] = value;
         }
     }
 }
