@@ -84,7 +84,7 @@ namespace myCollections.Pages
         {
             AddCast();
             _episodes.MouseDoubleClick += (_, _) => Edit(_episodes.SelectedItem as Episode);
-            _episodes.ContextMenu = Menu(("Add episode", (_, _) => Edit(new Episode())), ("Edit episode", (_, _) => Edit(_episodes.SelectedItem as Episode)));
+            _episodes.ContextMenu = Menu(("Add episode", (_, _) => Edit(new Episode { Id = System.Guid.NewGuid().ToString() })), ("Edit episode", (_, _) => Edit(_episodes.SelectedItem as Episode)));
             AddTab("Episodes", _episodes);
         }
 

@@ -153,12 +153,25 @@ namespace myCollections.Data.SqlLite
         public string Title { get; set; }
     }
 
-    public class Episode
+    /// <summary>A season's episode; StillPath tells EditEpisode's picture when it changes.</summary>
+    public class Episode : System.ComponentModel.INotifyPropertyChanged
     {
+        private string _stillPath;
+
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+
         public string Id { get; set; }
         public string Title { get; set; }
         public int? Rating { get; set; }
-        public string StillPath { get; set; }
+        public string StillPath
+        {
+            get => _stillPath;
+            set
+            {
+                _stillPath = value;
+                PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(StillPath)));
+            }
+        }
     }
 
     public class XXX : MyCollectionsData
