@@ -203,9 +203,9 @@ namespace myCollections
                 {
                     if (MySettings.PhysicalDelete && _entities.TryGetValue(item.Id, out var entity))
                     {
+                        // Only the item's own file: a folder may hold other items.
                         var path = GetPath(entity);
                         if (File.Exists(path)) File.Delete(path);
-                        else if (Directory.Exists(path)) Directory.Delete(path, true);
                     }
 
                     var (ressources, field) = DalRessources.GetTable(item.EType);
