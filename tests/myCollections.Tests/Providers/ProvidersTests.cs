@@ -1,7 +1,10 @@
+using System.Collections;
+using System.Collections.Concurrent;
 using myCollections.BL.Providers;
 using myCollections.BL.Services;
 using myCollections.Data.SqlLite;
 using myCollections.Tests.Data;
+using myCollections.Tests.Imports;
 using myCollections.Utils.Enums;
 
 namespace myCollections.Tests.Providers;
@@ -29,6 +32,41 @@ public class ProvidersTests
     }
 
     [Fact]
+    public async Task Updating_selected_games_from_the_grid_fills_them()
+    {
+        // The grid starts it on the UI thread, whose context runs one thing at a time.
+        using var db = await TestDatabase.CreateAsync();
+        var game = new Gamez { Title = "Halo 3" };
+        await CommonServices.UpdateAsync(game, null, "Shelf", null, [], [], null, null, null, [], true);
+        using var ui = new UiContext();
+        var done = new TaskCompletionSource();
+        ui.Post(async _ =>
+        {
+            await CommonServices.UpdateFromWeb([ExportTests.Thumb("Halo 3", game.Id)], false);
+            done.SetResult();
+        }, null);
+        await done.Task.WaitAsync(TimeSpan.FromSeconds(30));
+
+        var filled = (Gamez)await new GameServices().GetItem(game.Id);
+        Assert.Equal(("Microsoft Xbox 360", "The third chapter of the ring-world shooter."), (filled.Platform.Name, filled.Description));
+    }
+
+    private sealed class UiContext : SynchronizationContext, IDisposable
+    {
+        private readonly BlockingCollection<(SendOrPostCallback, object?)> _queue = new();
+
+        public UiContext() => new Thread(() =>
+        {
+            SetSynchronizationContext(this);
+            foreach (var (callback, state) in _queue.GetConsumingEnumerable()) callback(state);
+        }) { IsBackground = true }.Start();
+
+        public override void Post(SendOrPostCallback d, object? state) => _queue.Add((d, state));
+
+        public void Dispose() => _queue.CompleteAdding();
+    }
+
+    [Fact]
     public async Task Amazon_finds_a_game_by_barcode_and_fills_a_game()
     {
         using var db = await TestDatabase.CreateAsync();
@@ -47,11 +85,18 @@ public class ProvidersTests
     [Fact]
     public async Task Each_portrait_lookup_fills_an_artist()
     {
-        var artists = new Dictionary<SitesProvider, Artist>();
-        foreach (var provider in new[] { SitesProvider.Tmdb, SitesProvider.Iafd, SitesProvider.AduldtDvdEmpire })
+        // As the artist window chains them: the match's Link goes to the parser, its table to ArtistServices.Fill.
+        const string name = "Jane Example";
+        var found = new Dictionary<SitesProvider, Hashtable>
         {
-            artists[provider] = new Artist { FulleName = "Jane Example" };
-            await ArtistServices.GetInfoFromWebByProvider(artists[provider], false, provider, false);
+            [SitesProvider.Tmdb] = await TheMovieDbServices.ParsePortrait(Assert.Single(TheMovieDbServices.SearchPortrait(name)).Link),
+            [SitesProvider.Iafd] = await IafdServices.ParsePortait(Assert.Single(IafdServices.SearchPortrait(name)).Link),
+            [SitesProvider.AduldtDvdEmpire] = await AdultdvdempireServices.ParsePortrait(Assert.Single(AdultdvdempireServices.SearchPortrait(name, true)).Link)
+        };
+        var artists = new Dictionary<SitesProvider, Artist>();
+        foreach (var (provider, values) in found)
+        {
+            artists[provider] = await ArtistServices.Fill(values, new Artist { FulleName = name }, name);
             Assert.NotEmpty(artists[provider].Picture);
         }
 
@@ -65,7 +110,7 @@ public class ProvidersTests
     }
 
     [Fact]
-    public async Task A_title_or_name_the_sites_do_not_hold_gives_no_result()
+    public void A_title_or_name_the_sites_do_not_hold_gives_no_result()
     {
         const string none = "Nothing Like It";
         Assert.Empty(TheGamesDbServices.Search(none, GamesPlateform.All));
@@ -73,9 +118,5 @@ public class ProvidersTests
         Assert.Empty(TheMovieDbServices.SearchPortrait(none));
         Assert.Empty(IafdServices.SearchPortrait(none));
         Assert.Empty(AdultdvdempireServices.SearchPortrait(none, true));
-
-        var artist = new Artist { FulleName = none };
-        await ArtistServices.GetInfoFromWebByProvider(artist, false, SitesProvider.Tmdb, false);
-        Assert.Null(artist.Bio ?? artist.PlaceBirth ?? (object?)artist.Picture);
     }
 }

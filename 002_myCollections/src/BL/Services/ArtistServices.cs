@@ -16,8 +16,8 @@ internal static partial class ArtistServices
 
     /// <summary>
     /// The stored artist of that full name, or a new unsaved one with first and last name split
-    /// at the first space. A blank name gives null. The look-ups call GetInfoFromWebByProvider
-    /// themselves, so getInfoFromWeb and provider only keep their form.
+    /// at the first space. A blank name gives null. Nothing is looked up here: getInfoFromWeb and
+    /// provider only keep the callers' form.
     /// </summary>
     public static async Task<Artist> Get(string fullName, bool getInfoFromWeb = false, SitesProvider? provider = null)
     {

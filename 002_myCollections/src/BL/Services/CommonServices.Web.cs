@@ -24,7 +24,8 @@ internal static partial class CommonServices
             try
             {
                 if (await new GameServices().GetItem(item.Id).ConfigureAwait(false) is not Gamez game || GameServices.IsComplete(game)) continue;
-                var match = TheGamesDbServices.Search(game.Title, GamesPlateform.All)?.FirstOrDefault();
+                // Search waits on an await that needs a free context, so not on the grid's UI thread.
+                var match = (await Task.Run(() => TheGamesDbServices.Search(game.Title, GamesPlateform.All)).ConfigureAwait(false))?.FirstOrDefault();
                 if (match == null) continue;
                 await GameServices.Fill(await TheGamesDbServices.Parse(match.Link).ConfigureAwait(false), game).ConfigureAwait(false);
                 await Update(game, fastSearch).ConfigureAwait(false);
