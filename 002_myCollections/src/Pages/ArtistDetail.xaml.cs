@@ -191,22 +191,22 @@ public partial class ArtistDetail
         }
     }
 
-    private async void _backgroundParse_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
+    private void _backgroundParse_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
     {
         // The provider set for the search also picks the parser, and the id passed is the link
         // chosen from the search results.
         switch (_searchInfo.Provider)
         {
             case SitesProvider.AduldtDvdEmpire:
-                _itemResults = await AdultdvdempireServices.ParsePortrait(_searchInfo.Id).ConfigureAwait(false);
+                _itemResults = AdultdvdempireServices.ParsePortrait(_searchInfo.Id).ConfigureAwait(false).GetAwaiter().GetResult();
                 break;
 
             case SitesProvider.Tmdb:
-                _itemResults = await TheMovieDbServices.ParsePortrait(_searchInfo.Id).ConfigureAwait(false);
+                _itemResults = TheMovieDbServices.ParsePortrait(_searchInfo.Id).ConfigureAwait(false).GetAwaiter().GetResult();
                 break;
 
             case SitesProvider.Iafd:
-                _itemResults = await IafdServices.ParsePortait(_searchInfo.Id).ConfigureAwait(false);
+                _itemResults = IafdServices.ParsePortait(_searchInfo.Id).ConfigureAwait(false).GetAwaiter().GetResult();
                 break;
         }
     }
@@ -257,11 +257,11 @@ public partial class ArtistDetail
         }
     }
 
-    private async void _backgroundFilling_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
+    private void _backgroundFilling_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
     {
         // A table that holds an "Artist" key is not merged into the artist.
         if (_itemResults != null && !_itemResults.ContainsKey("Artist"))
-            _artist = await ArtistServices.Fill(_itemResults, _artist, _artist.FulleName).ConfigureAwait(false);
+            _artist = ArtistServices.Fill(_itemResults, _artist, _artist.FulleName).ConfigureAwait(false).GetAwaiter().GetResult();
     }
 
     private async void _backgroundFilling_RunWorkerCompleted(object sender,

@@ -142,15 +142,15 @@ namespace myCollections.UserControls.Common
                 }
             }
         }
-        private async void _backgroundParse_DoWork(object sender, DoWorkEventArgs e)
+        private void _backgroundParse_DoWork(object sender, DoWorkEventArgs e)
         {
             switch (_searchInfo.Provider)
             {
                 case SitesProvider.AduldtDvdEmpire:
-                    _itemResults = await AdultdvdempireServices.ParsePortrait(_searchInfo.Id).ConfigureAwait(false);
+                    _itemResults = AdultdvdempireServices.ParsePortrait(_searchInfo.Id).ConfigureAwait(false).GetAwaiter().GetResult();
                     break;
                 case SitesProvider.Tmdb:
-                    _itemResults = await TheMovieDbServices.ParsePortrait(_searchInfo.Id).ConfigureAwait(false);
+                    _itemResults = TheMovieDbServices.ParsePortrait(_searchInfo.Id).ConfigureAwait(false).GetAwaiter().GetResult();
                     break;
             }
         }
@@ -171,11 +171,11 @@ namespace myCollections.UserControls.Common
                     NextProvider();
             }
         }
-        private async void _backgroundFilling_DoWork(object sender, DoWorkEventArgs e)
+        private void _backgroundFilling_DoWork(object sender, DoWorkEventArgs e)
         {
             // Results holding an "Artist" key are not merged into the current artist.
             if (_itemResults != null && !_itemResults.ContainsKey("Artist"))
-                _artist = await ArtistServices.Fill(_itemResults, _artist, _artist.FulleName).ConfigureAwait(false);
+                _artist = ArtistServices.Fill(_itemResults, _artist, _artist.FulleName).ConfigureAwait(false).GetAwaiter().GetResult();
         }
         private async void _backgroundFilling_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
