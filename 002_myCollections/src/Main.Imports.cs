@@ -9,6 +9,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Windows;
+using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 
@@ -60,11 +61,24 @@ namespace myCollections
                 var dialog = new VistaFolderBrowserDialog { Description = Application.Current.Resources["SelectFolder"].ToString(), UseDescriptionForTitle = true };
                 if (dialog.ShowDialog() != true) return;
                 RunImport(new ImportMoviesKodiSerie(Directory.GetFiles(dialog.SelectedPath, "*.nfo", SearchOption.AllDirectories)
-                    .Select(XElement.Load).Where(node => node.Name.LocalName == "tvshow").ToArray()), EntityType.Series);
+                    .Select(LoadNfo).Where(node => node?.Name.LocalName == "tvshow").ToArray()), EntityType.Series);
             }
             catch (Exception ex)
             {
                 CatchException(ex);
+            }
+        }
+
+        /// <summary>The file's XML; null for the nfo files Kodi writes that aren't (a bare address, several episodes).</summary>
+        private static XElement LoadNfo(string path)
+        {
+            try
+            {
+                return XElement.Load(path);
+            }
+            catch (XmlException)
+            {
+                return null;
             }
         }
 
