@@ -7,6 +7,8 @@ using myCollections.Utils;
 using myCollections.Utils.Enums;
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Windows;
 
@@ -44,13 +46,31 @@ namespace myCollections
             MainWindow.Show();
         }
 
-        /// <summary>Puts the collection first in the saved list, so the next start opens it, and checks its licence.</summary>
+        /// <summary>
+        /// Puts the collection first in the saved list, so the next start opens it, gives it the client
+        /// IP the telemetry sends (MySettings.Ip) when it has none, and checks its licence.
+        /// </summary>
         internal static async Task DatabaseOpened(string path)
         {
             Settings.Default.SavedConnections = string.Join(";", new[] { path }.Concat(
                 (Settings.Default.SavedConnections ?? string.Empty).Split(';').Where(saved => !string.IsNullOrWhiteSpace(saved) && saved != path)));
             Settings.Default.Save();
+            await ClientIpStore.GetOrCreateAsync(Dal.ConnectionString, GetLocalIpAsync).ConfigureAwait(true);
             MySettings.IsProVersion = await ProVersionServices.IsProVersionBool().ConfigureAwait(true);
+        }
+
+        /// <summary>This machine's first IPv4 network address; null (nothing stored) when it has none.</summary>
+        private static async Task<string> GetLocalIpAsync()
+        {
+            try
+            {
+                return (await Dns.GetHostAddressesAsync(Dns.GetHostName()).ConfigureAwait(false))
+                    .FirstOrDefault(address => address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(address))?.ToString();
+            }
+            catch (SocketException)
+            {
+                return null;
+            }
         }
     }
 }

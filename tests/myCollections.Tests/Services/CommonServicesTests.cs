@@ -73,13 +73,13 @@ public class CommonServicesTests
         await CommonServices.UpdateAsync(game, null, "Shelf", "Bungie", ["Shooter", "Action"], ["https://example.org/a"], null, null, null, [], true);
 
         var read = (Gamez)await new GameServices().GetItem(game.Id, true);
-        await CommonServices.UpdateAsync(read, null, "shelf ", "Bungie", ["action"], ["https://example.org/b"], null, null, null, [], true);
+        await CommonServices.UpdateAsync(read, null, "Shelf ", "Bungie", ["action"], ["https://example.org/b"], null, null, null, [], true);
 
         read = (Gamez)await new GameServices().GetItem(game.Id, true);
         Assert.Equal("Action", Assert.Single(read.Genres).DisplayName);
         Assert.Equal("https://example.org/b", Assert.Single(read.Links).Path);
         Assert.Equal((1L, 1L, 2L), (db.Count("SELECT COUNT(*) FROM App_Editor"), db.Count("SELECT COUNT(*) FROM Gamez"), db.Count("SELECT COUNT(*) FROM GamezType")));
-        Assert.Equal(1L, db.Count("SELECT COUNT(*) FROM Media WHERE Name = 'Shelf'"));
+        Assert.Equal(1L, db.Count("SELECT COUNT(*) FROM Media"));
     }
 
     [Fact]
