@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Reflection;
 using System.Windows;
 using myCollections.BL.Providers;
-using myCollections.BL.Services;
+using myCollections.Data.SqlLite;
 using myCollections.Core.Announcements;
 using myCollections.Data.Announcements;
 using myCollections.UserControls.NaM;
@@ -35,7 +35,7 @@ namespace myCollections
                     Channel = AnnouncementChannel,
                     // The invariant culture has no name; the client needs one.
                     Locale = string.IsNullOrEmpty(CultureInfo.CurrentUICulture.Name) ? "en" : CultureInfo.CurrentUICulture.Name,
-                    Edition = await ProVersionServices.IsProVersionBool() ? AnnouncementAudiences.Pro : AnnouncementAudiences.Free,
+                    Edition = MySettings.IsProVersion ? AnnouncementAudiences.Pro : AnnouncementAudiences.Free,
                     AppVersion = Assembly.GetExecutingAssembly().GetName().Version,
                     PromotionalAnnouncementsEnabled = Properties.Settings.Default.ShowPromotions
                 };
