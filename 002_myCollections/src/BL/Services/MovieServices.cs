@@ -11,7 +11,7 @@ internal class MovieServices : ItemServices
     protected override EntityType EntityType => EntityType.Movie;
 
     public override async Task<IMyCollectionsData> GetItem(string id, bool getChild = true) =>
-        await DalMovie.Get(id, getChild, getChild, getChild, getChild, getChild, getChild).ConfigureAwait(false);
+        await DalMovie.Get(id, getChild, getChild, getChild, getChild, false, getChild).ConfigureAwait(false);
 
     public override Task<IList> GetAll() => DalMovie.GetInstance.Gets();
 
