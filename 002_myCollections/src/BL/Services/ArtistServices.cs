@@ -60,8 +60,12 @@ internal static partial class ArtistServices
         if ((artist.Picture == null || artist.Picture.Length == 0) && !string.IsNullOrWhiteSpace(Text(FillObject.Image)))
             artist.Picture = await CommonServices.LoadImage(Text(FillObject.Image)).ConfigureAwait(false);
         if (values[FillObject.Credits] is IEnumerable<ArtistCredits> credits)
+        {
+            // Credits not loaded yet are read first, so the save adds to the stored ones.
+            artist.ArtistCredits ??= await DalArtist.GetArtistCreditbyId(artist.Id).ConfigureAwait(false);
             foreach (var credit in credits.Where(credit => artist.ArtistCredits.All(item => item.Title != credit.Title)))
                 artist.ArtistCredits.Add(credit);
+        }
         return artist;
     }
 

@@ -116,7 +116,7 @@ namespace myCollections.Data.Dals
             return items;
         }
 
-        /// <summary>Inserts the artist (no Id yet) or updates it, and writes its credits in place of the stored ones.</summary>
+        /// <summary>Inserts the artist (no Id yet) or updates it, and writes its credits, when it holds them, in place of the stored ones.</summary>
         public static async Task AddArtist(Artist item)
         {
             var isNew = string.IsNullOrWhiteSpace(item.Id);

@@ -142,7 +142,8 @@ namespace myCollections.Data.SqlLite
         public bool DontUseDefaultPicture { get; set; }
         public bool IsOld { get; set; }
         public Job Job { get; set; }
-        public IList<ArtistCredits> ArtistCredits { get; set; } = new List<ArtistCredits>();
+        /// <summary>Null while not loaded: a save then keeps the stored credits.</summary>
+        public IList<ArtistCredits> ArtistCredits { get; set; }
     }
 
     /// <summary>One work an artist is credited on.</summary>
