@@ -152,6 +152,9 @@ namespace myCollections.UserControls.Common
                 case SitesProvider.Tmdb:
                     _itemResults = TheMovieDbServices.ParsePortrait(_searchInfo.Id).ConfigureAwait(false).GetAwaiter().GetResult();
                     break;
+                case SitesProvider.Iafd:
+                    _itemResults = IafdServices.ParsePortait(_searchInfo.Id).ConfigureAwait(false).GetAwaiter().GetResult();
+                    break;
             }
         }
         private void _backgroundParse_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
