@@ -338,8 +338,10 @@ public partial class ArtistDetail
 
     private void SaveButton_Click(object sender, RoutedEventArgs e)
     {
-        // Bio is copied from the LblBio text onto the artist before it is written.
-        UserControlArtistDetailcArtistDetail.Artist.Bio = UserControlArtistDetailcArtistDetail.LblBio.Text;
+        // Bio is copied from the LblBio text onto the artist before it is written, unless it shows
+        // the placeholder of an empty bio (a look-up may have filled the bio behind it).
+        if (UserControlArtistDetailcArtistDetail.LblBio.Text != "No Bio !")
+            UserControlArtistDetailcArtistDetail.Artist.Bio = UserControlArtistDetailcArtistDetail.LblBio.Text;
         ArtistServices.Update(UserControlArtistDetailcArtistDetail.Artist, GlobalSettings.FastSearch);
         // DialogResult true tells the caller that a save happened.
         DialogResult = true;
