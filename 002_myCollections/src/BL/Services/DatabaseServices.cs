@@ -15,8 +15,8 @@ namespace myCollections.BL.Services
         }
 
         /// <summary>
-        /// Opens the database at path, or a fresh empty copy when it is missing or damaged, and
-        /// points every Dal at it.
+        /// Opens the database at path, or a fresh empty copy when it is missing or damaged, points
+        /// every Dal at it and adds the columns it lacks.
         /// </summary>
         public static async Task<DatabaseSelectionResult> ChangeConnectionAsync(string path)
         {
@@ -25,6 +25,7 @@ namespace myCollections.BL.Services
             DalBooks.ConnectionString = selection.ConnectionString;
             DalMovie.ConnectionString = selection.ConnectionString;
             DalXxx.ConnectionString = selection.ConnectionString;
+            await Dal.AddMissingColumns().ConfigureAwait(false);
             MetaDataServices.ClearCache();
             return selection;
         }

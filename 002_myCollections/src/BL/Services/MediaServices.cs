@@ -22,9 +22,9 @@ internal static class MediaServices
     }
 
     /// <summary>
-    /// Adds a media source from the new-media window: its name and folder are stored when save is
-    /// true. The media type, item type, pattern and options have no column in the Media table, so
-    /// they are not kept.
+    /// Adds a media source from the new-media window: its name, folder and media type (a new type
+    /// joins the MediaType table, which GetTypes lists) are stored when save is true. The item
+    /// type, pattern and options have no column in the Media table, so they are not kept.
     /// </summary>
     public static async Task Get(string name, string mediaType, string path, bool save, EntityType entityType, PatternType patternType,
         params bool[] options)
@@ -32,6 +32,13 @@ internal static class MediaServices
         var media = await Get(name, false).ConfigureAwait(false);
         if (media == null) return;
         media.Path = path;
+        if (save && !string.IsNullOrWhiteSpace(mediaType))
+        {
+            var type = await Dal.GetNamedImage("MediaType", mediaType.Trim()).ConfigureAwait(false);
+            if (type == null)
+                await Dal.AddMediaTypeAsync(type = new FileFormat { Name = mediaType.Trim() }).ConfigureAwait(false);
+            media.MediaTypeId = type.Id;
+        }
         if (save)
             await Update(media).ConfigureAwait(false);
     }

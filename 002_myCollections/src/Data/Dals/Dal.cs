@@ -61,6 +61,26 @@ namespace myCollections.Data.Dals
             return Task.FromResult(NormalizeConnectionString(Path.Combine(folder, "myCollections.db")));
         }
 
+        /// <summary>
+        /// Adds to a collection made before them the columns the code now reads: the series'
+        /// studio and the media's type.
+        /// </summary>
+        public static async Task AddMissingColumns()
+        {
+            using var connection = new SQLiteConnection(ConnectionString);
+            await connection.OpenAsync().ConfigureAwait(false);
+            foreach (var (table, column) in new[] { ("Series", "Studio_Id"), ("Media", "MediaType_Id") })
+            {
+                using var find = new SQLiteCommand("SELECT COUNT(*) FROM pragma_table_info(@param1) WHERE name=@param2", connection);
+                _ = find.Parameters.AddWithValue("@param1", table);
+                _ = find.Parameters.AddWithValue("@param2", column);
+                if (Convert.ToInt64(await find.ExecuteScalarAsync().ConfigureAwait(false)) > 0)
+                    continue;
+                using var add = new SQLiteCommand($"ALTER TABLE {table} ADD COLUMN {column} TEXT", connection);
+                _ = await add.ExecuteNonQueryAsync().ConfigureAwait(false);
+            }
+        }
+
         #region Static lookups
 
         public static async Task<List<Links>> GetLinks(string table, string itemColumn, string itemId)
@@ -292,6 +312,8 @@ namespace myCollections.Data.Dals
         public static Task AddFileFormatAsync(FileFormat item) => AddNamedImageAsync("FileFormat", item.Id, item.Name, item.Image, id => item.Id = id);
 
         public static Task AddAspectRatioAsync(AspectRatio item) => AddNamedImageAsync("AspectRatio", item.Id, item.Name, item.Image, id => item.Id = id);
+
+        public static Task AddMediaTypeAsync(FileFormat item) => AddNamedImageAsync("MediaType", item.Id, item.Name, item.Image, id => item.Id = id);
 
         /// <summary>Inserts a publisher with a new Id when it has none, otherwise renames it.</summary>
         public static async Task<Publisher> AddPublisher(string table, Publisher item)
@@ -636,12 +658,13 @@ namespace myCollections.Data.Dals
         {
             using var connection = new SQLiteConnection(ConnectionString);
             await connection.OpenAsync().ConfigureAwait(false);
-            using var command = new SQLiteCommand("SELECT Id, Name, Path FROM Media WHERE Name=@param1 LIMIT 1", connection);
+            using var command = new SQLiteCommand("SELECT Id, Name, Path, MediaType_Id FROM Media WHERE Name=@param1 LIMIT 1", connection);
             _ = command.Parameters.AddWithValue("@param1", name);
             using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
             if (!await reader.ReadAsync().ConfigureAwait(false))
                 return null;
-            return new Media { Id = reader.GetString(0), Name = reader.GetString(1), Path = reader.IsDBNull(2) ? null : reader.GetString(2) };
+            return new Media { Id = reader.GetString(0), Name = reader.GetString(1), Path = reader.IsDBNull(2) ? null : reader.GetString(2),
+                               MediaTypeId = reader.IsDBNull(3) ? null : reader.GetString(3) };
         }
 
         /// <summary>Sets one foreign key of one item row (null unlinks it).</summary>
@@ -695,17 +718,17 @@ namespace myCollections.Data.Dals
             _ = insert.ExecuteNonQuery();
         }
 
-        /// <summary>Inserts a media (no Id yet) or updates its name and path.</summary>
+        /// <summary>Inserts a media (no Id yet) or updates its name, path and media type.</summary>
         public async Task AddMedia(Media item)
         {
             string commandString;
             if (string.IsNullOrWhiteSpace(item.Id))
             {
                 item.Id = Guid.NewGuid().ToString();
-                commandString = "INSERT INTO Media (Id, Name, Path) VALUES(@param1,@param2,@param3)";
+                commandString = "INSERT INTO Media (Id, Name, Path, MediaType_Id) VALUES(@param1,@param2,@param3,@param4)";
             }
             else
-                commandString = "UPDATE Media SET Name=@param2, Path=@param3 WHERE Id=@param1";
+                commandString = "UPDATE Media SET Name=@param2, Path=@param3, MediaType_Id=@param4 WHERE Id=@param1";
 
             using var connection = new SQLiteConnection(ConnectionString);
             await connection.OpenAsync().ConfigureAwait(false);
@@ -713,6 +736,7 @@ namespace myCollections.Data.Dals
             _ = command.Parameters.AddWithValue("@param1", item.Id);
             _ = command.Parameters.AddWithValue("@param2", item.Name);
             _ = command.Parameters.AddWithValue("@param3", item.Path);
+            _ = command.Parameters.AddWithValue("@param4", item.MediaTypeId);
             _ = await command.ExecuteNonQueryAsync().ConfigureAwait(false);
         }
 

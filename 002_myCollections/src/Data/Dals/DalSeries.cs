@@ -23,10 +23,11 @@ namespace myCollections.Data.Dals
                                                                Series_Season.PublicRating, Series_Season.NumID, Series_Season.AvailableEpisodes,
                                                                Series_Season.MissingEpisodes, Series_Season.TotalEpisodes, Series_Season.IsDeleted,
                                                                Series_Season.IsWhish, Series_Season.IsComplete, Series_Season.Watched, Series_Season.ToBeDeleted,
-                                                               Series_Season.ToWatch, Series_Season.smallCover, Media.Name
+                                                               Series_Season.ToWatch, Series_Season.smallCover, Media.Name, Series.Studio_Id, Movie_Studio.Name
                                                         FROM Series_Season
                                                         INNER JOIN Series ON (Series_Season.Series_Id = Series.Id)
                                                         INNER JOIN Media ON (Series_Season.Media_Id = Media.Id)
+                                                        LEFT JOIN Movie_Studio ON (Series.Studio_Id = Movie_Studio.Id)
                                                         WHERE Series_Season.Id=@param1;", connection);
                 _ = command.Parameters.AddWithValue("@param1", id);
                 using var reader = await command.ExecuteReaderAsync(System.Data.CommandBehavior.SingleRow).ConfigureAwait(false);
@@ -47,8 +48,8 @@ namespace myCollections.Data.Dals
         }
 
         /// <summary>
-        /// Stores the season and its series: a season without SerieId joins the series of the same
-        /// title, or a new one. Both rows are inserted or updated.
+        /// Stores the season and its series (with its studio): a season without SerieId joins the
+        /// series of the same title, or a new one. Both rows are inserted or updated.
         /// </summary>
         public static async Task<string> AddAsync(SeriesSeason entity)
         {
@@ -64,10 +65,10 @@ namespace myCollections.Data.Dals
             if (string.IsNullOrWhiteSpace(entity.Id))
                 entity.Id = Guid.NewGuid().ToString();
 
-            using var series = new SQLiteCommand(@"INSERT INTO Series (Id, Title, Description, Country, OfficialWebSite, IsInProduction, Runtime, Rated)
-                                                   VALUES(@param1,@param2,@param3,@param4,@param5,@param6,@param7,@param8)
+            using var series = new SQLiteCommand(@"INSERT INTO Series (Id, Title, Description, Country, OfficialWebSite, IsInProduction, Runtime, Rated, Studio_Id)
+                                                   VALUES(@param1,@param2,@param3,@param4,@param5,@param6,@param7,@param8,@param9)
                                                    ON CONFLICT(Id) DO UPDATE SET Title=@param2, Description=@param3, Country=@param4, OfficialWebSite=@param5,
-                                                       IsInProduction=@param6, Runtime=@param7, Rated=@param8", connection);
+                                                       IsInProduction=@param6, Runtime=@param7, Rated=@param8, Studio_Id=@param9", connection);
             _ = series.Parameters.AddWithValue("@param1", entity.SerieId);
             _ = series.Parameters.AddWithValue("@param2", entity.Title);
             _ = series.Parameters.AddWithValue("@param3", entity.Description);
@@ -76,6 +77,7 @@ namespace myCollections.Data.Dals
             _ = series.Parameters.AddWithValue("@param6", entity.IsInProduction);
             _ = series.Parameters.AddWithValue("@param7", entity.Runtime);
             _ = series.Parameters.AddWithValue("@param8", entity.Rated);
+            _ = series.Parameters.AddWithValue("@param9", (object)entity.Publisher?.Id ?? DBNull.Value);
             _ = await series.ExecuteNonQueryAsync().ConfigureAwait(false);
 
             using var season = new SQLiteCommand(@"INSERT INTO Series_Season (Id, Series_Id, Season, BarCode, Media_Id, Description, Comments, FileName, FilePath,
@@ -136,6 +138,7 @@ namespace myCollections.Data.Dals
             if (!reader.IsDBNull(27)) item.ToBeDeleted = reader.GetBoolean(27);
             if (!reader.IsDBNull(28)) item.ToWatch = reader.GetBoolean(28);
             if (!reader.IsDBNull(29)) item.Cover = (byte[])reader.GetValue(29);
+            if (!reader.IsDBNull(31)) item.Publisher = new Publisher { Id = reader.GetString(31), Name = reader.IsDBNull(32) ? null : reader.GetString(32) };
             return item;
         }
     }

@@ -6,7 +6,7 @@ PRAGMA page_size = 1024;
 CREATE TABLE Configuration (Key TEXT NOT NULL, Value TEXT);
 INSERT INTO Configuration (Key, Value) VALUES ('Version', '34');
 
-CREATE TABLE Media (Id TEXT PRIMARY KEY, Name TEXT NOT NULL, Path TEXT);
+CREATE TABLE Media (Id TEXT PRIMARY KEY, Name TEXT NOT NULL, Path TEXT, MediaType_Id TEXT);
 CREATE TABLE MediaType (Id TEXT PRIMARY KEY, Name TEXT, Image BLOB);
 CREATE TABLE Type (Id TEXT PRIMARY KEY, Name TEXT NOT NULL);
 INSERT INTO Type (Id, Name) VALUES ('Apps','Apps'), ('Books','Books'), ('Games','Games'), ('Movie','Movie'),
@@ -71,7 +71,7 @@ CREATE TABLE Nds (Id TEXT PRIMARY KEY, Title TEXT NOT NULL, BarCode TEXT, Editor
     PublicRating REAL, Rated INTEGER, NumID INTEGER, IsDeleted BOOLEAN, IsWhish BOOLEAN, IsComplete BOOLEAN, Watched BOOLEAN,
     ToBeDeleted BOOLEAN, ToWatch BOOLEAN, smallCover BLOB);
 CREATE TABLE Series (Id TEXT PRIMARY KEY, Title TEXT NOT NULL, Description TEXT, Country TEXT, OfficialWebSite TEXT,
-    IsInProduction BOOLEAN, Runtime INTEGER, Rated INTEGER);
+    IsInProduction BOOLEAN, Runtime INTEGER, Rated INTEGER, Studio_Id TEXT);
 CREATE TABLE Series_Season (Id TEXT PRIMARY KEY, Series_Id TEXT NOT NULL, Season INTEGER, BarCode TEXT, Media_Id TEXT NOT NULL,
     Description TEXT, Comments TEXT, FileName TEXT, FilePath TEXT, AddedDate DATETIME, ReleaseDate DATETIME, Rating INTEGER,
     PublicRating REAL, NumID INTEGER, AvailableEpisodes INTEGER, MissingEpisodes INTEGER, TotalEpisodes INTEGER, IsDeleted BOOLEAN,

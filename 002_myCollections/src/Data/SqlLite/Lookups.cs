@@ -9,6 +9,7 @@ namespace myCollections.Data.SqlLite
         public string Id { get; set; }
         public string Name { get; set; }
         public string Path { get; set; }
+        public string MediaTypeId { get; set; }
     }
 
     /// <summary>A publisher, editor or studio; the table depends on the item type.</summary>
