@@ -230,8 +230,8 @@ internal static partial class CommonServices
     }
 
     /// <summary>
-    /// Puts the values of a web or NFO look-up on the item; overwrite false keeps what the item
-    /// already has. Keys: Title, OriginalTitle, Description, Comments, BarCode, Released, Runtime,
+    /// Puts the values of a web or NFO look-up on the item, storing nothing (the item's save does);
+    /// overwrite false keeps what the item already has. Keys: Title, OriginalTitle, Description, Comments, BarCode, Released, Runtime,
     /// Rating, Editor, Platform, Language, Genres (genres or names), Links, Image and Background
     /// (addresses), TrailerSite, Director and Artist (artists), Format, DisplayAspectRatio,
     /// Audios, Subs.
@@ -264,11 +264,11 @@ internal static partial class CommonServices
 
         foreach (var key in new[] { "Genres", "Genre" })
             if (values[key] is IEnumerable genres and not string)
-                await GenreServices.AddGenres(genres.Cast<object>().Select(item => (item as Genre)?.DisplayName ?? item as string), entity).ConfigureAwait(false);
+                await GenreServices.AddGenres(genres.Cast<object>().Select(item => (item as Genre)?.DisplayName ?? item as string), entity, false).ConfigureAwait(false);
         if (values["Links"] is string link)
-            await LinksServices.AddLinksAsync(link, entity).ConfigureAwait(false);
+            await LinksServices.AddLinksAsync(link, entity, false).ConfigureAwait(false);
         else if (values["Links"] is IEnumerable<string> links)
-            foreach (var item in links) await LinksServices.AddLinksAsync(item, entity).ConfigureAwait(false);
+            foreach (var item in links) await LinksServices.AddLinksAsync(item, entity, false).ConfigureAwait(false);
 
         var hasCover = entity.Ressources?.Any(item => item.ResourcesType?.Name == RessourceType.Image.ToString()) == true;
         if (Text(RessourceType.Image.ToString()) != null && (overwrite || !hasCover))

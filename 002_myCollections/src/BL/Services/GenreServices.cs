@@ -22,10 +22,11 @@ internal static class GenreServices
     }
 
     /// <summary>
-    /// Adds the named genres the item does not have yet. A stored item gets its link rows now,
-    /// so importers can add genres after the first save.
+    /// Adds the named genres the item does not have yet. A stored item gets its link rows now
+    /// when store is true, so importers can add genres after the first save; a look-up passes
+    /// false, and the item's save stores them.
     /// </summary>
-    public static async Task<IList<Genre>> AddGenres(IEnumerable<string> names, IMyCollectionsData entity)
+    public static async Task<IList<Genre>> AddGenres(IEnumerable<string> names, IMyCollectionsData entity, bool store = true)
     {
         entity.Genres ??= new List<Genre>();
         foreach (var name in names ?? [])
@@ -33,7 +34,7 @@ internal static class GenreServices
             var genre = await GetGenre(name, entity.ObjectType).ConfigureAwait(false);
             if (genre == null || entity.Genres.Any(item => string.Equals(item.DisplayName, genre.DisplayName, StringComparison.OrdinalIgnoreCase)))
                 continue;
-            if (!string.IsNullOrWhiteSpace(entity.Id))
+            if (store && !string.IsNullOrWhiteSpace(entity.Id))
                 await Dal.LinkGenre(entity.ObjectType, CommonServices.GetLinkOwner(entity), genre).ConfigureAwait(false);
             entity.Genres.Add(genre);
         }
