@@ -82,6 +82,8 @@ namespace myCollections.Pages
                 AddHandler(UcGamezInfo.CmdScanButtonEvent, _scanClick);
 
                 CurrentEntityInfo.InitCombo();
+                // Games store no original title.
+                CurrentEntityInfo.LblOriginalTitle.Visibility = CurrentEntityInfo.TxtOriginalTitle.Visibility = Visibility.Collapsed;
                 Title = Application.Current.Resources["AddNewGame"].ToString();
             }
             catch (Exception ex)

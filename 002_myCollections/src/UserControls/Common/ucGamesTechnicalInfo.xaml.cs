@@ -59,6 +59,8 @@ namespace myCollections.UserControls.Common
       if (CurrentEntity != null)
       {
         DataContext = CurrentEntity;
+        // Bind runs again after a look-up, so the list is rebuilt rather than added to.
+        CurrentTrailers.Items.Clear();
         if (CurrentEntity.Ressources != null)
         {
           var trailers = CurrentEntity.Ressources.Where(x => x.ResourcesType.Name == RessourceType.Trailer.ToString());

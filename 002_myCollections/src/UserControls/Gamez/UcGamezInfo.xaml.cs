@@ -13,7 +13,8 @@ namespace myCollections.UserControls.Gamez
     /// <summary>
     /// The item's own fields, bound to CurrentEntity. Media, editor, platform, language and rating
     /// are typed names the editor saves through CommonServices.UpdateAsync; links are the
-    /// ListBox's items. The other editors use it too, without the platform and the scan button.
+    /// ListBox's items. The other editors use it too, without the platform and the scan button,
+    /// and each editor hides the boxes its kind does not store (language, original title).
     /// </summary>
     public partial class UcGamezInfo : UserControl
     {
