@@ -252,7 +252,7 @@ namespace myCollections.Pages
                         item.IsEnabled = true;
                         break;
 
-                    case "nniGenerateTvix":
+                    case "mniGenerateTvix":
                         switch (selectedItems)
                         {
                             case EntityType.Apps:
