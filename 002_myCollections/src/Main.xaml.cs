@@ -208,12 +208,7 @@ namespace myCollections
                         if (File.Exists(path)) File.Delete(path);
                     }
 
-                    var (ressources, field) = DalRessources.GetTable(item.EType);
-                    await Dal.DeleteGenreLinks(item.EType, item.Id).ConfigureAwait(true);
-                    await Dal.DeleteLinks(item.EType, item.Id).ConfigureAwait(true);
-                    await Dal.DeleteById(ressources, field, item.Id).ConfigureAwait(true);
-                    await Dal.DeleteById("Item_MetaData", "Item_Id", item.Id).ConfigureAwait(true);
-                    await Dal.DeleteById(Dal.GetItemTable(item.EType), "Id", item.Id).ConfigureAwait(true);
+                    await CommonServices.Delete(item).ConfigureAwait(true);
                     ((GridView.DataContext as CollectionViewSource)?.Source as ThumbItems)?.Remove(item);
                     _entities.Remove(item.Id);
                 }

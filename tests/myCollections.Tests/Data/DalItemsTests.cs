@@ -34,7 +34,7 @@ public class DalItemsTests
         var thumb = await DalBooks.GetThumb(book.Id);
         Assert.Equal(("Dune", "Fantasy", "Ann Lee", "Shelf"), (thumb.Name, thumb.Type, thumb.Artist, thumb.Media));
 
-        DalBooks.GetInstance.Purge(read);
+        await DalBooks.GetInstance.Purge(read);
         await TestDatabase.WaitUntil(() => db.Count("SELECT COUNT(*) FROM Artist") == 0);
         Assert.Null(await DalBooks.Get(book.Id, false, true));
         Assert.Equal(0, db.Count("SELECT COUNT(*) FROM Books_Ressources") + db.Count("SELECT COUNT(*) FROM Book_Links"));
@@ -98,7 +98,7 @@ public class DalItemsTests
         var thumb = await DalXxx.GetInstance.GetThumb(item.Id);
         Assert.Equal(("Night", "Fantasy", "Disk"), (thumb!.Name, thumb.Type, thumb.Media));
 
-        DalXxx.GetInstance.Purge(read);
+        await DalXxx.GetInstance.Purge(read);
         await TestDatabase.WaitUntil(() => db.Count("SELECT COUNT(*) FROM XXX") == 0);
         Assert.Equal(0, db.Count("SELECT COUNT(*) FROM XXX_Ressources") + db.Count("SELECT COUNT(*) FROM XXX_Links"));
     }

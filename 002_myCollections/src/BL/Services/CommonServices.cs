@@ -193,6 +193,42 @@ internal static partial class CommonServices
 
     public static Task SetWatched(IList items) => SetFlag(items, "Watched", true, item => item.Seen = true);
 
+    /// <summary>
+    /// Removes an item and the rows that point at it: genres, links, pictures, tags and loans, then
+    /// books, movies and adult films through their Dal's Purge, a season with its episodes, an
+    /// album with its artist links.
+    /// </summary>
+    public static async Task Delete(ThumbItem item)
+    {
+        var (ressources, field) = DalRessources.GetTable(item.EType);
+        await Dal.DeleteGenreLinks(item.EType, item.Id).ConfigureAwait(false);
+        await Dal.DeleteLinks(item.EType, item.Id).ConfigureAwait(false);
+        await Dal.DeleteById(ressources, field, item.Id).ConfigureAwait(false);
+        await Dal.DeleteById("Item_MetaData", "Item_Id", item.Id).ConfigureAwait(false);
+        await Dal.DeleteById("Loan", "Item_Id", item.Id).ConfigureAwait(false);
+        switch (item.EType)
+        {
+            case EntityType.Books:
+                await DalBooks.GetInstance.Purge(await DalBooks.Get(item.Id, false, true).ConfigureAwait(false) ?? new Books { Id = item.Id }).ConfigureAwait(false);
+                break;
+            case EntityType.Movie:
+                await DalMovie.GetInstance.Purge(item.Id).ConfigureAwait(false);
+                break;
+            case EntityType.XXX:
+                await DalXxx.GetInstance.Purge(await DalXxx.Get(item.Id, false).ConfigureAwait(false) ?? new XXX { Id = item.Id }).ConfigureAwait(false);
+                break;
+            case EntityType.Series:
+                await Dal.DeleteById("Episodes", "SeriesSeason_Id", item.Id).ConfigureAwait(false);
+                goto default;
+            case EntityType.Music:
+                await Dal.DeleteById("Music_Artist_Job", "Music_Id", item.Id).ConfigureAwait(false);
+                goto default;
+            default:
+                await Dal.DeleteById(Dal.GetItemTable(item.EType), "Id", item.Id).ConfigureAwait(false);
+                break;
+        }
+    }
+
     /// <summary>Sets one flag on each selected item's row and on its thumb.</summary>
     private static async Task SetFlag(IList items, string column, bool value, Action<ThumbItem> show)
     {

@@ -744,7 +744,7 @@ namespace myCollections.Data.Dals
         /// references that are loaded on the item, so artists are cleaned only when Artists was
         /// filled, for example by GetChild.
         /// </summary>
-        public async void Purge(Books item)
+        public async Task Purge(Books item)
         {
             if (item == null)
                 return;

@@ -1038,13 +1038,16 @@ namespace myCollections.Data.Dals
         }
 
         /// <summary>
-        /// Removes only the resources, the links and the movie row. Subtitle, audio, genre and
-        /// artist link rows for the Id are left in place.
+        /// Removes the resources, the links, the subtitles, the audio tracks, the artist links and
+        /// the movie row. Genre links are left in place.
         /// </summary>
         public async Task Purge(string id)
         {
             await Dal.DeleteById("Movie_Ressources", "Movie_Id", id).ConfigureAwait(false);
             await Dal.DeleteById("Movie_Links", "Movie_Id", id).ConfigureAwait(false);
+            await Dal.DeleteById("Movie_SubTitle", "Movie_Id", id).ConfigureAwait(false);
+            await Dal.DeleteById("Movie_Audio", "Movie_Id", id).ConfigureAwait(false);
+            await Dal.DeleteById("Movie_Artist_Job", "Movie_Id", id).ConfigureAwait(false);
             await Dal.DeleteById("Movie", "Id", id).ConfigureAwait(false);
         }
 

@@ -868,15 +868,19 @@ internal class DalXxx : IDisposable
 
 
     /// <summary>
-    /// Fire-and-forget, like Add. Resources and links are deleted before the entry row. The studio
-    /// check runs after the row is deleted, so the deleted entry no longer counts as a reference.
+    /// Resources, links, subtitles, audio tracks and artist links are deleted before the entry row.
+    /// The studio check runs after the row is deleted, so the deleted entry no longer counts as a
+    /// reference.
     /// </summary>
-    public async void Purge(XXX item)
+    public async Task Purge(XXX item)
     {
         if (!string.IsNullOrWhiteSpace(item.Id))
         {
             await Dal.DeleteById("XXX_Ressources", "XXX_Id", item.Id).ConfigureAwait(false);
             await Dal.DeleteById("XXX_Links", "XXX_Id", item.Id).ConfigureAwait(false);
+            await Dal.DeleteById("Movie_SubTitle", "Movie_Id", item.Id).ConfigureAwait(false);
+            await Dal.DeleteById("Movie_Audio", "Movie_Id", item.Id).ConfigureAwait(false);
+            await Dal.DeleteById("XXX_Artist_Job", "XXX_Id", item.Id).ConfigureAwait(false);
             await Dal.DeleteById("XXX", "Id", item.Id).ConfigureAwait(false);
         }
 
