@@ -106,9 +106,10 @@ namespace myCollections
                 {
                     _entities[entity.Id] = entity;
                     var item = entity as MyCollectionsData;
+                    var genres = await Dal.GetGenres(kind, CommonServices.GetLinkOwner(entity)).ConfigureAwait(true);
                     items.Add(new ThumbItem(entity.Title, entity.Id, default, entity.Runtime, entity.OriginalTitle, item?.IsDeleted ?? false,
                         kind, entity.MyRating, entity.PublicRating, entity.Description, item?.ToBeDeleted ?? false, entity.Media?.Name,
-                        entity.IsWhish, entity.IsComplete, entity.Watched, null, null, entity.Artists?.FirstOrDefault()?.FulleName,
+                        entity.IsWhish, entity.IsComplete, entity.Watched, string.Join(",", genres.Select(genre => genre.DisplayName)), null, entity.Artists?.FirstOrDefault()?.FulleName,
                         entity.ToWatch, null, entity.NumId, null, entity.SerieTitle, entity.SerieNumber, null, null,
                         entity.Publisher?.Name, item?.BarCode)
                     {
@@ -256,11 +257,25 @@ namespace myCollections
             return string.IsNullOrWhiteSpace(entity.FileName) ? entity.FilePath : Path.Combine(entity.FilePath ?? string.Empty, entity.FileName);
         }
 
-        private async void mniNewGame_Click(object sender, RoutedEventArgs e)
+        /// <summary>Opens the editor of the kind shown, in add mode, and reloads that kind after a save.</summary>
+        private async void mniNewItem_Click(object sender, RoutedEventArgs e)
         {
-            if (await ProVersionServices.DoILock(EntityType.Games).ConfigureAwait(true)) return;
-            if (new GameUpdate { Owner = this }.ShowDialog() == true && _kind == EntityType.Games)
-                await LoadItems(_kind);
+            var kind = _kind;
+            if (await ProVersionServices.DoILock(kind).ConfigureAwait(true)) return;
+            Window editor = kind switch
+            {
+                EntityType.Apps => new AppsUpdate(),
+                EntityType.Books => new BookUpdate(),
+                EntityType.Movie => new MovieUpdate(),
+                EntityType.Music => new MusicUpdate(),
+                EntityType.Nds => new NdsUpdate(),
+                EntityType.Series => new SerieUpdate(),
+                EntityType.XXX => new XxxUpdate(),
+                _ => new GameUpdate()
+            };
+            editor.Owner = this;
+            if (editor.ShowDialog() == true && _kind == kind)
+                await LoadItems(kind);
         }
 
         private void mniCreateNewMedia_Click(object sender, RoutedEventArgs e)

@@ -409,6 +409,13 @@ namespace myCollections.Data.Dals
             _ = await command.ExecuteNonQueryAsync().ConfigureAwait(false);
         }
 
+        /// <summary>The genres linked to an item (a season's are its series').</summary>
+        public static Task<List<Genre>> GetGenres(EntityType entityType, string itemId)
+        {
+            var (genreTable, linkTable, itemColumn, genreColumn) = GetGenreTables(entityType);
+            return GetGenres(genreTable, linkTable, itemColumn, itemId, genreColumn);
+        }
+
         public static Task DeleteGenreLinks(EntityType entityType, string itemId)
         {
             var tables = GetGenreTables(entityType);

@@ -743,16 +743,16 @@ namespace myCollections.UserControls.Common
         }
 
         /// <summary>
-        /// UpdateFromWeb is not awaited and UpdateThumbItems is async void, so UpdateEvent fires
-        /// and the cursor resets before the refresh has finished.
+        /// The rows are refilled from the stored items once the look-up has run. UpdateThumbItems
+        /// is async void, so each row shows its new values as they are copied in.
         /// </summary>
-        private void mniUpdateSelected_Click(object sender, RoutedEventArgs e)
+        private async void mniUpdateSelected_Click(object sender, RoutedEventArgs e)
         {
             Cursor = Cursors.Wait;
             // Copied to a list so later selection changes do not alter the set being updated.
             var stuffEdit = MainStack.SelectedItems.Cast<ThumbItem>().ToList();
 
-            CommonServices.UpdateFromWeb(stuffEdit, MySettings.FastSearch);
+            await CommonServices.UpdateFromWeb(stuffEdit, MySettings.FastSearch).ConfigureAwait(true);
 
             UpdateThumbItems(stuffEdit);
             // Create the event
@@ -807,9 +807,10 @@ namespace myCollections.UserControls.Common
             var objThumbItem = (ThumbItem)MainStack.SelectedItems[0];
             var type = objThumbItem.EType;
 
-            // The selection is passed live, not copied.
+            // The selection is passed live, not copied. A save reloads the items, so the genre
+            // filter reads their new genres.
             var cat = new SetTypes(MainStack.SelectedItems, type);
-            cat.ShowDialog();
+            if (cat.ShowDialog() == true) RaiseEvent(new RoutedEventArgs(SaveEvent));
         }
 
         private void mniLoanTo_Click(object sender, RoutedEventArgs e)
