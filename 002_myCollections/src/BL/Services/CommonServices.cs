@@ -194,16 +194,13 @@ internal static partial class CommonServices
     public static Task SetWatched(IList items) => SetFlag(items, "Watched", true, item => item.Seen = true);
 
     /// <summary>
-    /// Removes an item and the rows that point at it: genres, links, pictures, tags and loans, then
-    /// books, movies and adult films through their Dal's Purge, a season with its episodes, an
-    /// album with its artist links.
+    /// Removes an item and the rows that point at it: genres, tags and loans, then books, movies
+    /// and adult films through their Dal's Purge (which removes their links and pictures), the
+    /// other kinds' links and pictures, a season's episodes and an album's artist links.
     /// </summary>
     public static async Task Delete(ThumbItem item)
     {
-        var (ressources, field) = DalRessources.GetTable(item.EType);
         await Dal.DeleteGenreLinks(item.EType, item.Id).ConfigureAwait(false);
-        await Dal.DeleteLinks(item.EType, item.Id).ConfigureAwait(false);
-        await Dal.DeleteById(ressources, field, item.Id).ConfigureAwait(false);
         await Dal.DeleteById("Item_MetaData", "Item_Id", item.Id).ConfigureAwait(false);
         await Dal.DeleteById("Loan", "Item_Id", item.Id).ConfigureAwait(false);
         switch (item.EType)
@@ -224,6 +221,9 @@ internal static partial class CommonServices
                 await Dal.DeleteById("Music_Artist_Job", "Music_Id", item.Id).ConfigureAwait(false);
                 goto default;
             default:
+                var (ressources, field) = DalRessources.GetTable(item.EType);
+                await Dal.DeleteLinks(item.EType, item.Id).ConfigureAwait(false);
+                await Dal.DeleteById(ressources, field, item.Id).ConfigureAwait(false);
                 await Dal.DeleteById(Dal.GetItemTable(item.EType), "Id", item.Id).ConfigureAwait(false);
                 break;
         }
