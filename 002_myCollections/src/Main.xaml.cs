@@ -102,14 +102,14 @@ namespace myCollections
                 RootPanelMetaData.Children.Clear();
 
                 var items = new ThumbItems();
+                var genres = await Dal.GetGenreNames(kind).ConfigureAwait(true);
                 foreach (IMyCollectionsData entity in await Util.GetService(kind).GetAll().ConfigureAwait(true))
                 {
                     _entities[entity.Id] = entity;
                     var item = entity as MyCollectionsData;
-                    var genres = await Dal.GetGenres(kind, CommonServices.GetLinkOwner(entity)).ConfigureAwait(true);
                     items.Add(new ThumbItem(entity.Title, entity.Id, default, entity.Runtime, entity.OriginalTitle, item?.IsDeleted ?? false,
                         kind, entity.MyRating, entity.PublicRating, entity.Description, item?.ToBeDeleted ?? false, entity.Media?.Name,
-                        entity.IsWhish, entity.IsComplete, entity.Watched, string.Join(",", genres.Select(genre => genre.DisplayName)), null, entity.Artists?.FirstOrDefault()?.FulleName,
+                        entity.IsWhish, entity.IsComplete, entity.Watched, genres.GetValueOrDefault(CommonServices.GetLinkOwner(entity)), null, entity.Artists?.FirstOrDefault()?.FulleName,
                         entity.ToWatch, null, entity.NumId, null, entity.SerieTitle, entity.SerieNumber, null, null,
                         entity.Publisher?.Name, item?.BarCode)
                     {

@@ -65,7 +65,7 @@ public class GridAndMainTests
 
         // Main.LoadItems' Type for each item of the kind.
         var entity = Assert.Single((await Util.GetService(EntityType.Series).GetAll()).Cast<IMyCollectionsData>());
-        var type = string.Join(",", (await Dal.GetGenres(EntityType.Series, CommonServices.GetLinkOwner(entity))).Select(genre => genre.DisplayName));
+        var type = (await Dal.GetGenreNames(EntityType.Series)).GetValueOrDefault(CommonServices.GetLinkOwner(entity));
 
         Assert.Equal(["Drama", "Mystery"], type.Split(',').Order());
     }

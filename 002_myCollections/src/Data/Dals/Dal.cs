@@ -431,11 +431,24 @@ namespace myCollections.Data.Dals
             _ = await command.ExecuteNonQueryAsync().ConfigureAwait(false);
         }
 
-        /// <summary>The genres linked to an item (a season's are its series').</summary>
-        public static Task<List<Genre>> GetGenres(EntityType entityType, string itemId)
+        /// <summary>
+        /// Each item's genre names, comma-joined as SetTypes shows them, keyed by the item (a
+        /// season's by its series), in one query for the whole type.
+        /// </summary>
+        public static async Task<Dictionary<string, string>> GetGenreNames(EntityType entityType)
         {
             var (genreTable, linkTable, itemColumn, genreColumn) = GetGenreTables(entityType);
-            return GetGenres(genreTable, linkTable, itemColumn, itemId, genreColumn);
+            var items = new Dictionary<string, string>();
+            using var connection = new SQLiteConnection(ConnectionString);
+            await connection.OpenAsync().ConfigureAwait(false);
+            using var command = new SQLiteCommand($@"SELECT {linkTable}.{itemColumn}, GROUP_CONCAT({genreTable}.DisplayName)
+                                                     FROM {linkTable}
+                                                     INNER JOIN {genreTable} ON ({linkTable}.{genreColumn} = {genreTable}.Id)
+                                                     GROUP BY {linkTable}.{itemColumn}", connection);
+            using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
+            while (await reader.ReadAsync().ConfigureAwait(false))
+                items[reader.GetString(0)] = reader.GetString(1);
+            return items;
         }
 
         public static Task DeleteGenreLinks(EntityType entityType, string itemId)
