@@ -919,6 +919,77 @@ namespace myCollections.Data.Dals
             return entity.Id;
         }
 
+        /// <summary>
+        /// Reads an Apps or Nds row (their tables differ only in their seventh column, kindColumn,
+        /// which readKind puts on the item), with its links, pictures, publisher, genres, language
+        /// and tags when getChild.
+        /// </summary>
+        internal static async Task<T> GetItemRow<T>(EntityType entityType, string kindColumn, string id, bool getChild, Action<T, DbDataReader> readKind)
+            where T : MyCollectionsData, new()
+        {
+            var table = GetItemTable(entityType);
+            T item = null;
+            using (var connection = new SQLiteConnection(ConnectionString))
+            {
+                await connection.OpenAsync().ConfigureAwait(false);
+                using var command = new SQLiteCommand($@"SELECT {table}.Id, {table}.Title, {table}.BarCode, {table}.Editor_Id, {table}.Media_Id, {table}.Language_Id, {table}.{kindColumn},
+                                                               {table}.Description, {table}.Comments, {table}.FileName, {table}.FilePath, {table}.AddedDate, {table}.ReleaseDate,
+                                                               {table}.Rating, {table}.PublicRating, {table}.NumID, {table}.IsDeleted, {table}.IsWhish, {table}.IsComplete,
+                                                               {table}.Watched, {table}.ToBeDeleted, {table}.ToWatch, {table}.smallCover, Media.Name
+                                                        FROM {table}
+                                                        INNER JOIN Media ON ({table}.Media_Id = Media.Id)
+                                                        WHERE {table}.Id=@param1;", connection);
+                _ = command.Parameters.AddWithValue("@param1", id);
+                using var reader = await command.ExecuteReaderAsync(System.Data.CommandBehavior.SingleRow).ConfigureAwait(false);
+                if (await reader.ReadAsync().ConfigureAwait(false))
+                {
+                    item = new T
+                    {
+                        Id = reader.GetString(0),
+                        Title = reader.GetString(1),
+                        Media = new Media { Id = reader.GetString(4), Name = reader.GetString(23) }
+                    };
+                    if (!reader.IsDBNull(2)) item.BarCode = reader.GetString(2);
+                    if (!reader.IsDBNull(3)) item.Publisher = new Publisher { Id = reader.GetString(3) };
+                    if (!reader.IsDBNull(5)) item.Language = new Language { Id = reader.GetString(5) };
+                    if (!reader.IsDBNull(6)) readKind(item, reader);
+                    if (!reader.IsDBNull(7)) item.Description = reader.GetString(7);
+                    if (!reader.IsDBNull(8)) item.Comments = reader.GetString(8);
+                    if (!reader.IsDBNull(9)) item.FileName = reader.GetString(9);
+                    if (!reader.IsDBNull(10)) item.FilePath = reader.GetString(10);
+                    if (!reader.IsDBNull(11)) item.AddedDate = reader.GetDateTime(11);
+                    if (!reader.IsDBNull(12)) item.ReleaseDate = reader.GetDateTime(12);
+                    if (!reader.IsDBNull(13)) item.MyRating = reader.GetInt32(13);
+                    if (!reader.IsDBNull(14)) item.PublicRating = reader.GetDouble(14);
+                    if (!reader.IsDBNull(15)) item.NumId = reader.GetInt32(15);
+                    if (!reader.IsDBNull(16)) item.IsDeleted = reader.GetBoolean(16);
+                    if (!reader.IsDBNull(17)) item.IsWhish = reader.GetBoolean(17);
+                    if (!reader.IsDBNull(18)) item.IsComplete = reader.GetBoolean(18);
+                    if (!reader.IsDBNull(19)) item.Watched = reader.GetBoolean(19);
+                    if (!reader.IsDBNull(20)) item.ToBeDeleted = reader.GetBoolean(20);
+                    if (!reader.IsDBNull(21)) item.ToWatch = reader.GetBoolean(21);
+                    if (!reader.IsDBNull(22)) item.Cover = (byte[])reader.GetValue(22);
+                }
+            }
+
+            if (item != null && getChild)
+            {
+                var (links, linksColumn) = GetLinksTable(entityType);
+                var (ressources, ressourcesColumn) = DalRessources.GetTable(entityType);
+                var (genreTable, linkTable, itemColumn, genreColumn) = GetGenreTables(entityType);
+                item.Links = await GetLinks(links, linksColumn, item.Id).ConfigureAwait(false);
+                item.Ressources = await GetRessources(ressources, ressourcesColumn, item.Id).ConfigureAwait(false);
+                if (item.Publisher != null)
+                    item.Publisher = await GetPublisher(item.Publisher.Id, GetPublisherTable(entityType), "Id").ConfigureAwait(false);
+                item.Genres = await GetGenres(genreTable, linkTable, itemColumn, item.Id, genreColumn).ConfigureAwait(false);
+                if (item.Language != null)
+                    item.Language = await GetLanguageById(item.Language.Id).ConfigureAwait(false);
+                item.MetaDatas = await GetInstance.GetMetaDatas(item.Id).ConfigureAwait(false);
+            }
+
+            return item;
+        }
+
         #endregion
     }
 }
