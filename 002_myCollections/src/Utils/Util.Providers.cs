@@ -9,7 +9,15 @@ namespace myCollections.Utils
     /// <summary>The HTTP and JSON helpers of the web look-ups (BL/Providers).</summary>
     public static partial class Util
     {
-        private static readonly HttpClient RestClient = CreateRestClient();
+        /// <summary>The one client of the web look-ups: a browser's user agent, 30 seconds at most.</summary>
+        internal static readonly HttpClient RestClient = CreateRestClient();
+
+        /// <summary>
+        /// A look-up's base address without its trailing slash: the environment variable first, then
+        /// the app setting, then the built-in address (as SyncConfiguration reads Sync:ApiBase).
+        /// </summary>
+        internal static string GetSiteBase(string variable, string setting, string defaultUrl) =>
+            (Environment.GetEnvironmentVariable(variable) ?? System.Configuration.ConfigurationManager.AppSettings[setting] ?? defaultUrl).TrimEnd('/');
 
         private static HttpClient CreateRestClient()
         {

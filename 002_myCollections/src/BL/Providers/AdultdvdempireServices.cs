@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.ObjectModel;
-using System.Net.Http;
 using System.Threading.Tasks;
 using HtmlAgilityPack;
 using myCollections.Data;
@@ -18,15 +17,7 @@ namespace myCollections.BL.Providers
     {
         private const string DefaultUrl = @"https://www.adultdvdempire.com";
 
-        // Environment first, then app.config, then the built-in address (as SyncConfiguration reads Sync:ApiBase).
-        private static string Url => (Environment.GetEnvironmentVariable("MYCOLLECTIONS_ADULTDVDEMPIRE_SITE_BASE")
-            ?? System.Configuration.ConfigurationManager.AppSettings["AdultDvdEmpire:SiteBase"] ?? DefaultUrl).TrimEnd('/');
-
-        private static readonly HttpClient HttpClient = new()
-        {
-            Timeout = TimeSpan.FromSeconds(30),
-            DefaultRequestHeaders = { { "User-Agent", "Mozilla/5.0 (Windows NT 10.0; Win64; x64; rv:144.0) Gecko/20100101 Firefox/144.0" } }
-        };
+        private static string Url => Util.GetSiteBase("MYCOLLECTIONS_ADULTDVDEMPIRE_SITE_BASE", "AdultDvdEmpire:SiteBase", DefaultUrl);
 
         /// <summary>
         /// withPictures also takes each performer's thumbnail as ImageUrl. Returns null for a blank
@@ -41,7 +32,7 @@ namespace myCollections.BL.Providers
 
             try
             {
-                var html = HttpClient.GetStringAsync(Url + @"/performer/search?q=" + Uri.EscapeDataString(name.Trim()))
+                var html = Util.RestClient.GetStringAsync(Url + @"/performer/search?q=" + Uri.EscapeDataString(name.Trim()))
                     .ConfigureAwait(false).GetAwaiter().GetResult();
                 var document = new HtmlDocument();
                 document.LoadHtml(html);
@@ -84,7 +75,7 @@ namespace myCollections.BL.Providers
             try
             {
                 var url = id.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? id : Url + "/" + id.TrimStart('/');
-                var html = await HttpClient.GetStringAsync(url).ConfigureAwait(false);
+                var html = await Util.RestClient.GetStringAsync(url).ConfigureAwait(false);
                 var document = new HtmlDocument();
                 document.LoadHtml(html);
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.ObjectModel;
 using System.Globalization;
-using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using HtmlAgilityPack;
@@ -24,15 +23,7 @@ namespace myCollections.BL.Providers
         /// </summary>
         private const string DefaultUrl = @"https://www.amazon.{0}";
 
-        // Environment first, then app.config, then the built-in address (as SyncConfiguration reads Sync:ApiBase).
-        private static string Url => (Environment.GetEnvironmentVariable("MYCOLLECTIONS_AMAZON_SITE_BASE")
-            ?? System.Configuration.ConfigurationManager.AppSettings["Amazon:SiteBase"] ?? DefaultUrl).TrimEnd('/');
-
-        private static readonly HttpClient HttpClient = new()
-        {
-            Timeout = TimeSpan.FromSeconds(30),
-            DefaultRequestHeaders = { { "User-Agent", "Mozilla/5.0 (Windows NT 10.0; Win64; x64; rv:144.0) Gecko/20100101 Firefox/144.0" } }
-        };
+        private static string Url => Util.GetSiteBase("MYCOLLECTIONS_AMAZON_SITE_BASE", "Amazon:SiteBase", DefaultUrl);
 
         /// <summary>
         /// A known barcode is searched instead of the title. Returns null for a blank search or a
@@ -55,7 +46,7 @@ namespace myCollections.BL.Providers
                     url += @"&rh=n%3A" + (int)browserNode;
                 }
 
-                var html = HttpClient.GetStringAsync(url).ConfigureAwait(false).GetAwaiter().GetResult();
+                var html = Util.RestClient.GetStringAsync(url).ConfigureAwait(false).GetAwaiter().GetResult();
                 var document = new HtmlDocument();
                 document.LoadHtml(html);
 
@@ -100,7 +91,7 @@ namespace myCollections.BL.Providers
                 if (getPage)
                 {
                     var url = GetSite(country) + @"/dp/" + Uri.EscapeDataString(id);
-                    html = await HttpClient.GetStringAsync(url).ConfigureAwait(false);
+                    html = await Util.RestClient.GetStringAsync(url).ConfigureAwait(false);
                     objResults.Add("Links", url);
                 }
 

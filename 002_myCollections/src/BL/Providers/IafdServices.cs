@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.ObjectModel;
 using System.Globalization;
-using System.Net.Http;
 using System.Threading.Tasks;
 using HtmlAgilityPack;
 using myCollections.Data;
@@ -19,15 +18,7 @@ namespace myCollections.BL.Providers
     {
         private const string DefaultUrl = @"https://www.iafd.com";
 
-        // Environment first, then app.config, then the built-in address (as SyncConfiguration reads Sync:ApiBase).
-        private static string Url => (Environment.GetEnvironmentVariable("MYCOLLECTIONS_IAFD_SITE_BASE")
-            ?? System.Configuration.ConfigurationManager.AppSettings["Iafd:SiteBase"] ?? DefaultUrl).TrimEnd('/');
-
-        private static readonly HttpClient HttpClient = new()
-        {
-            Timeout = TimeSpan.FromSeconds(30),
-            DefaultRequestHeaders = { { "User-Agent", "Mozilla/5.0 (Windows NT 10.0; Win64; x64; rv:144.0) Gecko/20100101 Firefox/144.0" } }
-        };
+        private static string Url => Util.GetSiteBase("MYCOLLECTIONS_IAFD_SITE_BASE", "Iafd:SiteBase", DefaultUrl);
 
         /// <summary>
         /// Female and male performer tables are both read. Returns null for a blank name or a
@@ -42,7 +33,7 @@ namespace myCollections.BL.Providers
 
             try
             {
-                var html = HttpClient.GetStringAsync(Url + @"/results.asp?searchtype=comprehensive&searchstring=" + Uri.EscapeDataString(name.Trim()))
+                var html = Util.RestClient.GetStringAsync(Url + @"/results.asp?searchtype=comprehensive&searchstring=" + Uri.EscapeDataString(name.Trim()))
                     .ConfigureAwait(false).GetAwaiter().GetResult();
                 var document = new HtmlDocument();
                 document.LoadHtml(html);
@@ -91,7 +82,7 @@ namespace myCollections.BL.Providers
             try
             {
                 var url = id.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? id : Url + "/" + id.TrimStart('/');
-                var html = await HttpClient.GetStringAsync(url).ConfigureAwait(false);
+                var html = await Util.RestClient.GetStringAsync(url).ConfigureAwait(false);
                 var document = new HtmlDocument();
                 document.LoadHtml(html);
 

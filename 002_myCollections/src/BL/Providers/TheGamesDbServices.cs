@@ -28,11 +28,8 @@ namespace myCollections.BL.Providers
         private const string DefaultUrl = @"https://api.thegamesdb.net/v1";
         private const string DefaultCdnUrl = @"https://cdn.thegamesdb.net";
 
-        // Environment first, then app.config, then the built-in address (as SyncConfiguration reads Sync:ApiBase).
-        private static string Url => (Environment.GetEnvironmentVariable("MYCOLLECTIONS_THEGAMESDB_API_BASE")
-            ?? System.Configuration.ConfigurationManager.AppSettings["TheGamesDb:ApiBase"] ?? DefaultUrl).TrimEnd('/');
-        private static string CdnUrl => (Environment.GetEnvironmentVariable("MYCOLLECTIONS_THEGAMESDB_CDN_BASE")
-            ?? System.Configuration.ConfigurationManager.AppSettings["TheGamesDb:CdnBase"] ?? DefaultCdnUrl).TrimEnd('/');
+        private static string Url => Util.GetSiteBase("MYCOLLECTIONS_THEGAMESDB_API_BASE", "TheGamesDb:ApiBase", DefaultUrl);
+        private static string CdnUrl => Util.GetSiteBase("MYCOLLECTIONS_THEGAMESDB_CDN_BASE", "TheGamesDb:CdnBase", DefaultCdnUrl);
         private const string ApiKey = @"YOUR_THEGAMESDB_API_KEY";
 
         /// <summary>

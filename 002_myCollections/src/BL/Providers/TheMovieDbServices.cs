@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
-using System.Net.Http;
 using System.Threading.Tasks;
 using myCollections.Data;
 using myCollections.Data.Rest.TheMovieDb;
@@ -22,13 +21,8 @@ namespace myCollections.BL.Providers
         private const string DefaultImageBase = @"https://image.tmdb.org/t/p/original";
         private const string ApiKey = @"YOUR_TMDB_API_KEY";
 
-        // Environment first, then app.config, then the built-in address (as SyncConfiguration reads Sync:ApiBase).
-        private static string Url => (Environment.GetEnvironmentVariable("MYCOLLECTIONS_TMDB_API_BASE")
-            ?? System.Configuration.ConfigurationManager.AppSettings["Tmdb:ApiBase"] ?? DefaultUrl).TrimEnd('/');
-        private static string ImageBase => (Environment.GetEnvironmentVariable("MYCOLLECTIONS_TMDB_IMAGE_BASE")
-            ?? System.Configuration.ConfigurationManager.AppSettings["Tmdb:ImageBase"] ?? DefaultImageBase).TrimEnd('/');
-
-        private static readonly HttpClient HttpClient = new() { Timeout = TimeSpan.FromSeconds(30) };
+        private static string Url => Util.GetSiteBase("MYCOLLECTIONS_TMDB_API_BASE", "Tmdb:ApiBase", DefaultUrl);
+        private static string ImageBase => Util.GetSiteBase("MYCOLLECTIONS_TMDB_IMAGE_BASE", "Tmdb:ImageBase", DefaultImageBase);
 
         /// <summary>
         /// Returns null for a blank name or a failed request, and an empty collection when nobody
@@ -43,7 +37,7 @@ namespace myCollections.BL.Providers
 
             try
             {
-                var json = HttpClient.GetStringAsync(Url + @"/search/person?api_key=" + ApiKey + @"&query=" + Uri.EscapeDataString(name.Trim()))
+                var json = Util.RestClient.GetStringAsync(Url + @"/search/person?api_key=" + ApiKey + @"&query=" + Uri.EscapeDataString(name.Trim()))
                     .ConfigureAwait(false).GetAwaiter().GetResult();
                 var resultats = Util.Deserialize<TheMovieDbSearchPersonResponse>(json);
                 if (resultats?.Results == null)
@@ -77,7 +71,7 @@ namespace myCollections.BL.Providers
 
             try
             {
-                var json = await HttpClient.GetStringAsync(Url + @"/person/" + Uri.EscapeDataString(id) + @"?api_key=" + ApiKey).ConfigureAwait(false);
+                var json = await Util.RestClient.GetStringAsync(Url + @"/person/" + Uri.EscapeDataString(id) + @"?api_key=" + ApiKey).ConfigureAwait(false);
                 var person = Util.Deserialize<TheMovieDbPerson>(json);
                 if (person == null)
                 {
