@@ -41,6 +41,15 @@ public class DalItemsTests
     }
 
     [Fact]
+    public async Task Book_format_is_stored_when_AddBookFormat_returns()
+    {
+        using var db = await TestDatabase.CreateAsync();
+        var format = new FileFormat { Name = "epub" };
+        await DalBooks.GetInstance.AddBookFormat(format);
+        Assert.Equal(format.Id, (await DalBooks.GetInstance.GetBookFormatByName("epub")).Id);
+    }
+
+    [Fact]
     public async Task Movie_round_trip()
     {
         using var db = await TestDatabase.CreateAsync();

@@ -1005,7 +1005,7 @@ namespace myCollections.Data.Dals
         /// Inserts the format with a new GUID when it has no Id, otherwise updates it by Id. The
         /// new Id is written back onto the item.
         /// </summary>
-        public async void AddBookFormat(FileFormat item)
+        public async Task AddBookFormat(FileFormat item)
         {
             using var connection = new SQLiteConnection(_connectionString);
             await connection.OpenAsync().ConfigureAwait(false);

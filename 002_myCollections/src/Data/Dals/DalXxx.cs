@@ -130,10 +130,8 @@ internal class DalXxx : IDisposable
     /// <summary>
     /// Add a XXX
     /// </summary>
-    public static async void Add(XXX entity)
+    public static async Task Add(XXX entity)
     {
-        // Fire-and-forget wrapper. The caller gets no Task, so it cannot await completion or
-        // observe exceptions. Use AddAsync when the order of later steps matters.
         await AddAsync(entity).ConfigureAwait(false);
     }
 
