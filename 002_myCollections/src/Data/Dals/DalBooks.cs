@@ -210,7 +210,6 @@ namespace myCollections.Data.Dals
                 // Media is required here: a null Media throws, and the exception is logged and
                 // rethrown.
                 _ = command2.Parameters.AddWithValue("@param6", entity.Media.Id);
-                _ = command2.Parameters.AddWithValue("@param7", entity.BarCode);
 
                 if (entity.Language != null)
                     _ = command2.Parameters.AddWithValue("@param7", entity.Language.Id);

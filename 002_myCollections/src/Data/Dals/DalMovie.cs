@@ -1196,8 +1196,8 @@ namespace myCollections.Data.Dals
             double allocinerating = -1;
 
             System.Globalization.CultureInfo culture = Util.GetUsCulture();
-            if (!reader.IsDBNull(7) && !string.IsNullOrWhiteSpace(reader.GetString(7))) double.TryParse(reader.GetString(7), System.Globalization.NumberStyles.Float, culture, out imdbRating);
-            if (!reader.IsDBNull(6) && !string.IsNullOrWhiteSpace(reader.GetString(6))) double.TryParse(reader.GetString(6), System.Globalization.NumberStyles.Float, culture, out allocinerating);
+            if (!reader.IsDBNull(7) && !string.IsNullOrWhiteSpace(reader.GetString(7)) && !double.TryParse(reader.GetString(7), System.Globalization.NumberStyles.Float, culture, out imdbRating)) imdbRating = -1;
+            if (!reader.IsDBNull(6) && !string.IsNullOrWhiteSpace(reader.GetString(6)) && !double.TryParse(reader.GetString(6), System.Globalization.NumberStyles.Float, culture, out allocinerating)) allocinerating = -1;
             // The stored value at index 19 wins. Otherwise both parsed values are averaged, or
             // whichever one exists is used. For example, 7 and 8 give 7.5, and 6 with no second
             // value gives 6.
