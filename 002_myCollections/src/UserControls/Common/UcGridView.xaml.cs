@@ -246,9 +246,8 @@ namespace myCollections.UserControls.Common
                             saved = objAppsDetails.ShowDialog();
                             break;
                         case Utils.Enums.EntityType.Artist:
-                            // ConfigureAwait(false) can resume off the UI thread, and the window
-                            // built next needs the UI thread.
-                            var artist = await ArtistServices.GetById(thumbItem.Id).ConfigureAwait(false);
+                            // Resumes on the UI thread, which the window built next needs.
+                            var artist = await ArtistServices.GetById(thumbItem.Id).ConfigureAwait(true);
                             var artistDetail = new ArtistDetail(artist, Utils.Enums.EntityType.Artist);
                             saved = artistDetail.ShowDialog();
                             break;
@@ -360,11 +359,9 @@ namespace myCollections.UserControls.Common
                 }
         }
 
-        /// <summary>
-        /// Unlike the Books and Games overloads, this one has no null check on item or item.Media.
-        /// </summary>
         private static void FileThumbItem(ThumbItem thumbItem, Apps? item)
         {
+            if (item == null) return;
             thumbItem.Added = item.AddedDate;
             thumbItem.Cover = item.Cover;
             thumbItem.Deleted = item.IsDeleted;
@@ -379,7 +376,7 @@ namespace myCollections.UserControls.Common
             }
 
             thumbItem.IsComplete = item.IsComplete;
-            thumbItem.Media = item.Media.Name;
+            if (item.Media != null) thumbItem.Media = item.Media.Name;
             thumbItem.Name = item.Title;
             // A null rating stays null. Otherwise it is widened to double, for example 4 becomes
             // 4.0.
@@ -411,7 +408,7 @@ namespace myCollections.UserControls.Common
             }
 
             thumbItem.IsComplete = item.IsComplete;
-            thumbItem.Media = item.Media.Name;
+            if (item.Media != null) thumbItem.Media = item.Media.Name;
             thumbItem.Name = item.Title;
             thumbItem.MyRating = item.MyRating == null
                 ? default(int?)
@@ -445,7 +442,7 @@ namespace myCollections.UserControls.Common
             }
 
             thumbItem.IsComplete = item.IsComplete;
-            thumbItem.Media = item.Media.Name;
+            if (item.Media != null) thumbItem.Media = item.Media.Name;
             thumbItem.Name = item.Title;
             thumbItem.MyRating = item.MyRating == null
                 ? default(int?)
@@ -510,6 +507,7 @@ namespace myCollections.UserControls.Common
 
         private static void FileThumbItem(ThumbItem thumbItem, Music? item)
         {
+            if (item == null) return;
             thumbItem.Added = item.AddedDate;
             thumbItem.Cover = item.Cover;
             thumbItem.Deleted = item.IsDeleted;
@@ -522,7 +520,7 @@ namespace myCollections.UserControls.Common
             }
 
             thumbItem.IsComplete = item.IsComplete;
-            thumbItem.Media = item.Media.Name;
+            if (item.Media != null) thumbItem.Media = item.Media.Name;
             thumbItem.Name = item.Title;
             thumbItem.MyRating = item.MyRating == null
                 ? default(int?)
@@ -545,6 +543,7 @@ namespace myCollections.UserControls.Common
 
         private static void FileThumbItem(ThumbItem thumbItem, Nds? item)
         {
+            if (item == null) return;
             thumbItem.Added = item.AddedDate;
             thumbItem.Cover = item.Cover;
             thumbItem.Deleted = item.IsDeleted;
@@ -557,7 +556,7 @@ namespace myCollections.UserControls.Common
             }
 
             thumbItem.IsComplete = item.IsComplete;
-            thumbItem.Media = item.Media.Name;
+            if (item.Media != null) thumbItem.Media = item.Media.Name;
             thumbItem.Name = item.Title;
             thumbItem.MyRating = item.MyRating == null
                 ? default(int?)
@@ -613,7 +612,7 @@ namespace myCollections.UserControls.Common
             }
 
             thumbItem.IsComplete = item.IsComplete;
-            thumbItem.Media = item.Media.Name;
+            if (item.Media != null) thumbItem.Media = item.Media.Name;
             thumbItem.Name = item.Title;
             thumbItem.MyRating = item.MyRating == null
                 ? default(int?)
@@ -712,7 +711,7 @@ namespace myCollections.UserControls.Common
             {
                 var item = MainStack.SelectedItem as ThumbItem;
                 // The non-empty result is a message to show, not a path.
-                var results = await CommonServices.OpenFile(item).ConfigureAwait(false);
+                var results = await CommonServices.OpenFile(item).ConfigureAwait(true);
                 if (string.IsNullOrWhiteSpace(results)) return;
                 var parent = Util.TryFindParent<MetroWindow>(this);
 #pragma warning disable CA1416
@@ -767,10 +766,8 @@ namespace myCollections.UserControls.Common
         {
             Cursor = Cursors.Wait;
 
-            // ConfigureAwait(false) means the code that follows, including RaiseEvent and the
-            // cursor change, can run off the UI thread.
-            await CommonServices.SetClean(MainStack.SelectedItems, MySettings.FastSearch).ConfigureAwait(false);
-            UpdateThumbItems(MainStack.SelectedItems.Cast<ThumbItem>());
+            await CommonServices.SetClean(MainStack.SelectedItems, MySettings.FastSearch).ConfigureAwait(true);
+            UpdateThumbItems(MainStack.SelectedItems.Cast<ThumbItem>().ToList());
             // Create the event
             var args = new RoutedEventArgs(UpdateEvent);
             // Raise the event
@@ -787,7 +784,7 @@ namespace myCollections.UserControls.Common
         private async void mniMarkToDeleteSelected_Click(object sender, RoutedEventArgs e)
         {
             Cursor = Cursors.Wait;
-            await CommonServices.SetToBeDeleted(MainStack.SelectedItems).ConfigureAwait(false);
+            await CommonServices.SetToBeDeleted(MainStack.SelectedItems).ConfigureAwait(true);
             Cursor = null;
         }
 
@@ -940,9 +937,7 @@ namespace myCollections.UserControls.Common
             var thumbitem = MainStack.SelectedItem as ThumbItem;
             if (thumbitem != null)
             {
-                // After ConfigureAwait(false), RaiseEvent and the dialog that follow can run off
-                // the UI thread.
-                var intResults = await LoanServices.SetBackLoan(new Collection<string> { thumbitem.Id }).ConfigureAwait(false);
+                var intResults = await LoanServices.SetBackLoan(new Collection<string> { thumbitem.Id }).ConfigureAwait(true);
                 // Create the event
                 var args = new RoutedEventArgs(SaveEvent);
                 // Raise the event
@@ -969,14 +964,14 @@ namespace myCollections.UserControls.Common
         private async void mniToWatch_OnClick(object sender, RoutedEventArgs e)
         {
             Cursor = Cursors.Wait;
-            await CommonServices.SetToWatch(MainStack.SelectedItems).ConfigureAwait(false);
+            await CommonServices.SetToWatch(MainStack.SelectedItems).ConfigureAwait(true);
             Cursor = null;
         }
 
         private async void mniSeen_OnClick(object sender, RoutedEventArgs e)
         {
             Cursor = Cursors.Wait;
-            await CommonServices.SetWatched(MainStack.SelectedItems).ConfigureAwait(false);
+            await CommonServices.SetWatched(MainStack.SelectedItems).ConfigureAwait(true);
             Cursor = null;
         }
 
@@ -1014,7 +1009,7 @@ namespace myCollections.UserControls.Common
                         if (args.Parameter.GetType() == typeof(ThumbItem))
                         {
                             var item = args.Parameter as ThumbItem;
-                            var results = await CommonServices.OpenFile(item).ConfigureAwait(false);
+                            var results = await CommonServices.OpenFile(item).ConfigureAwait(true);
                             if (!string.IsNullOrWhiteSpace(results))
                             {
                                 var parent = Util.TryFindParent<MetroWindow>(this);
@@ -1028,7 +1023,7 @@ namespace myCollections.UserControls.Common
                     }
                     else
                     {
-                        var results = await CommonServices.OpenFile(MainStack.SelectedItem as ThumbItem).ConfigureAwait(false);
+                        var results = await CommonServices.OpenFile(MainStack.SelectedItem as ThumbItem).ConfigureAwait(true);
                         if (!string.IsNullOrWhiteSpace(results))
                         {
                             var parent = Util.TryFindParent<MetroWindow>(this);
@@ -1097,16 +1092,16 @@ namespace myCollections.UserControls.Common
                                 {
                                     case Utils.Enums.EntityType.Games:
                                         movie = await new GameServices().GetItem(item.Id, true)
-                                            .ConfigureAwait(false) as Gamez;
+                                            .ConfigureAwait(true) as Gamez;
                                         break;
                                     case Utils.Enums.EntityType.Movie:
-                                        movie = await new MovieServices().GetItem(item.Id, true).ConfigureAwait(false) as Movie;
+                                        movie = await new MovieServices().GetItem(item.Id, true).ConfigureAwait(true) as Movie;
                                         break;
                                     case Utils.Enums.EntityType.Nds:
-                                        movie = await new NdsServices().GetItem(item.Id, true).ConfigureAwait(false) as Nds;
+                                        movie = await new NdsServices().GetItem(item.Id, true).ConfigureAwait(true) as Nds;
                                         break;
                                     case Utils.Enums.EntityType.Series:
-                                        movie = await new SerieServices().GetItem(item.Id, true).ConfigureAwait(false) as SeriesSeason;
+                                        movie = await new SerieServices().GetItem(item.Id, true).ConfigureAwait(true) as SeriesSeason;
                                         break;
                                     case Utils.Enums.EntityType.Apps:
                                     case Utils.Enums.EntityType.All:
