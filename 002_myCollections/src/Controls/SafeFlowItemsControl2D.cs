@@ -36,7 +36,7 @@ namespace myCollections.Controls
 		{
 			var itemCount = Items.Count;
 
-			if (SelectedIndex < 0)
+			if (SelectedIndex < 0 && itemCount > 0)
 			{
 				SelectedIndex = 0;
 				return;

@@ -103,6 +103,7 @@ namespace myCollections.UserControls.Books
             LblAuthor.Text = objRtn.ToString().Trim();
             LblAuthor.ToolTip = objToolTip.ToString().Trim();
 
+            this.StcLink.Children.Clear();
             if (_objItem != null && _objItem.Links != null)
             {
                 foreach (var itm in _objItem.Links)

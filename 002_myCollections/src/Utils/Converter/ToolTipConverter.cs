@@ -39,9 +39,9 @@ namespace myCollections.Utils.Converter
                         if (!runtime.HasValue) return item.Name;
 
                         var time = TimeSpan.FromSeconds((long)runtime.Value);
-                        // Hours appear only when non-zero, so 3725 seconds gives "1:2:05" and 125
-                        // seconds gives "2:05"; minutes are not zero-padded.
-                        string timeString = (time.Hours > 0) ? $"{time.Hours}:{time.Minutes}:{time.Seconds:D2}" : $"{time.Minutes}:{time.Seconds:D2}";
+                        // Hours appear only when non-zero, so 3725 seconds gives "1:02:05" and 125
+                        // seconds gives "2:05".
+                        string timeString = (time.Hours > 0) ? $"{time.Hours}:{time.Minutes:D2}:{time.Seconds:D2}" : $"{time.Minutes}:{time.Seconds:D2}";
                         resultNameToShow = item.Name + " - " + timeString;
                         break;
                     case Order.Media:
