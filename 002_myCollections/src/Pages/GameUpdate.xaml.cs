@@ -503,7 +503,7 @@ namespace myCollections.Pages
             if (CurrentMetaData.CurrentEntity == null)
                 CurrentMetaData.CurrentEntity = _objEntity;
             CurrentEntityInfo.Refresh();
-            CurrentType.Refresh();
+            CurrentType?.Refresh();
             CurrentTechnicalInfo.Refresh();
         }
 
@@ -813,7 +813,7 @@ namespace myCollections.Pages
                 CmdClean.IsEnabled = false;
                 CmdUpdate.IsEnabled = false;
                 CmdUpdateWeb.IsEnabled = false;
-                if (!await GameServices.ParseNfo(_objEntity).ConfigureAwait(false))
+                if (!await GameServices.ParseNfo(_objEntity))
                     await DialogManager.ShowMessageAsync(this, Application.Current.Resources["Sorry"].ToString(), Application.Current.Resources["NoNfoFileFound"].ToString()).ConfigureAwait(true);
             }
             catch (UnauthorizedAccessException ex)
@@ -1262,7 +1262,7 @@ namespace myCollections.Pages
                 else
                     strTvixOutput = MySettings.TvixOutput;
 
-                strTvixOutput = await ThemeServices.CreateFiles(_objEntity, strTvixOutput).ConfigureAwait(false);
+                strTvixOutput = await ThemeServices.CreateFiles(_objEntity, strTvixOutput);
 
                 if (!string.IsNullOrWhiteSpace(strTvixOutput))
                     await DialogManager.ShowMessageAsync(this, Application.Current.Resources["Done"].ToString(), Application.Current.Resources["1LayoutGeneratedIn"] + " " + strTvixOutput).ConfigureAwait(true);
