@@ -1513,13 +1513,17 @@ namespace myCollections.Pages
             {
                 if (_videoSource == null)
                     _videoSource = new VideoCapture(0, VideoCaptureAPIs.ANY);
-                if (_videoSource != null)
+                if (_videoSource.IsOpened())
                 {
                     btnCancelPicture.Visibility = Visibility.Visible;
                     new Thread(PlayCamera).Start();
                 }
                 else
+                {
+                    _videoSource.Dispose();
+                    _videoSource = null;
                     await DialogManager.ShowMessageAsync(this, Application.Current.Resources["Sorry"].ToString(), Application.Current.Resources["NoDeviceFound"].ToString());
+                }
             }
             catch (Exception e1)
             {
@@ -1602,6 +1606,7 @@ namespace myCollections.Pages
                     }
                     // Once the loop exits, the entity is rebound, which replaces the last camera
                     // frame with the entity's real cover.
+                    _videoSource?.Dispose();
                     _videoSource = null;
                     Cv2.DestroyAllWindows();
                     Dispatcher.BeginInvoke(new ThreadStart(Bind));
@@ -1662,6 +1667,7 @@ namespace myCollections.Pages
                             }));
                         }
                     }
+                    _videoSource?.Dispose();
                     _videoSource = null;
                     Cv2.DestroyAllWindows();
                 }
@@ -1683,14 +1689,18 @@ namespace myCollections.Pages
             {
                 if (_videoSource == null)
                     _videoSource = new VideoCapture(0, VideoCaptureAPIs.ANY);
-                if (_videoSource != null)
+                if (_videoSource.IsOpened())
                 {
                     btnTakePicture.Visibility = Visibility.Visible;
                     btnCancelPicture.Visibility = Visibility.Visible;
                     new Thread(TakePicture).Start();
                 }
                 else
+                {
+                    _videoSource.Dispose();
+                    _videoSource = null;
                     await DialogManager.ShowMessageAsync(this, Application.Current.Resources["Sorry"].ToString(), Application.Current.Resources["NoDeviceFound"].ToString());
+                }
             }
             catch (Exception e1)
             {
