@@ -149,7 +149,7 @@ namespace myCollections.Pages
                 _searchResults = null;
                 // This blocks the worker on an async call, which is acceptable only because this
                 // is the worker thread and not the dispatcher.
-                _searchInfo.Search = _objEntity.Title.CleanExtensions().ConfigureAwait(false).GetAwaiter().GetResult();
+                _searchInfo.Search = (string.IsNullOrWhiteSpace(_objEntity.Title) ? _searchInfo.Search : _objEntity.Title).CleanExtensions().ConfigureAwait(false).GetAwaiter().GetResult();
                 // Only Amazon and TheGamesDb are searched. Any other provider leaves
                 // _searchResults null, and the completed handler then treats that as "no results".
                 switch (_searchInfo.Provider)
@@ -873,6 +873,7 @@ namespace myCollections.Pages
                 var strSearch = _objEntity.Title;
                 if (string.IsNullOrWhiteSpace(strSearch))
                     strSearch = CurrentEntityInfo.TxtBarCode.Text;
+                _searchInfo.Search = strSearch;
 
                 NextProvider();
             }
@@ -1077,6 +1078,7 @@ namespace myCollections.Pages
                 var strSearch = _objEntity.BarCode;
                 if (string.IsNullOrWhiteSpace(strSearch))
                     strSearch = CurrentEntityInfo.TxtTitle.Text;
+                _searchInfo.Search = strSearch;
                 NextProvider();
             }
             catch (Exception ex)
