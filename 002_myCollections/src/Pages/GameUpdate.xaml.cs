@@ -1421,7 +1421,7 @@ namespace myCollections.Pages
             }
             catch (Exception exception)
             {
-                Util.LogException(exception, $"Index :{_imgIndex} Count :{_objEntity.Ressources.Count}");
+                CatchException(exception, $"Index :{_imgIndex} Count :{_objEntity.Ressources.Count}");
             }
         }
 
