@@ -587,7 +587,7 @@ namespace myCollections.Pages
                     _links.Add(item.ToString());
 
                 // --- Trailers : remove existing ones, add new ones ---
-                var oldTrailers = _objEntity.Ressources.Where(x => x.ResourcesType.Name == RessourceType.Trailer.ToString()).ToList();
+                var oldTrailers = _objEntity.Ressources.Where(x => x.ResourcesType?.Name == RessourceType.Trailer.ToString()).ToList();
                 foreach (var trailer in oldTrailers)
                 {
                     _objEntity.Ressources.Remove(trailer);
@@ -1325,7 +1325,7 @@ namespace myCollections.Pages
         {
             if (_objEntity?.Ressources == null) return new List<Ressource>();
             return _objEntity.Ressources
-                .Where(x => x.ResourcesType.Name != RessourceType.Trailer.ToString() && !x.IsOld)
+                .Where(x => x.ResourcesType?.Name != RessourceType.Trailer.ToString() && !x.IsOld)
                 .ToList();
         }
 

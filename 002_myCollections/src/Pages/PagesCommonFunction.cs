@@ -75,8 +75,8 @@ namespace myCollections.Pages
 
                 // The image shown is the first non-trailer entry, not necessarily the one at the
                 // new index.
-                if (item.Ressources.Any(x => x.ResourcesType.Name != "Trailer"))
-                    return Util.CreateImage(item.Ressources.First(x => x.ResourcesType.Name != "Trailer").Value);
+                if (item.Ressources.Any(x => x.ResourcesType?.Name != "Trailer"))
+                    return Util.CreateImage(item.Ressources.First(x => x.ResourcesType?.Name != "Trailer").Value);
 
                 return new BitmapImage(defaultImagePath);
             }
