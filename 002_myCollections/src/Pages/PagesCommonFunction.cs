@@ -62,8 +62,9 @@ namespace myCollections.Pages
                 RessourcesServices.DeleteRessource(selectedElement , item.ObjectType);
                 Util.DeleteCacheCover(item.Id);
                 // Index steps back one, for example from 2 to 1 after deleting the third of four
-                // pictures.
-                index--;
+                // pictures, but not below the first.
+                if (index > 0)
+                    index--;
 
                 if (item.Ressources.Count == 0)
                 {
@@ -190,8 +191,8 @@ namespace myCollections.Pages
         }
 
         /// <summary>
-        /// Only an HTML drop containing the StartFragment marker adds a picture; anything else
-        /// returns null.
+        /// Only an HTML drop containing the StartFragment marker and an href after it adds a
+        /// picture; anything else returns null.
         /// </summary>
         public static BitmapImage ImageDrop(MyCollectionsData item , ref int index , DragEventArgs e)
         {
@@ -206,6 +207,8 @@ namespace myCollections.Pages
                     // example <a href="A"> gives A.
                     url = url.Substring(url.IndexOf(identifingString , System.StringComparison.Ordinal) + identifingString.Length);
                     identifingString = "href=\"";
+                    if (url.IndexOf(identifingString , System.StringComparison.InvariantCultureIgnoreCase) < 0)
+                        return null;
                     url = url.Substring(url.IndexOf(identifingString , System.StringComparison.InvariantCultureIgnoreCase) + identifingString.Length);
                     identifingString = "\"";
                     url = url.Substring(0 , url.IndexOf(identifingString , System.StringComparison.InvariantCultureIgnoreCase));
