@@ -46,14 +46,16 @@ namespace myCollections.Utils
                 return;
 
             // The semaphore starts at zero, so Start waits for the first non-empty frame. The
-            // release in finally also unblocks Start when opening the camera throws.
+            // release in finally also unblocks Start when opening the camera throws. The loop
+            // releases it once and then finds the captured variable null.
             var initializationSemaphore = new SemaphoreSlim(initialCount: 0, maxCount: 1);
+            var firstFrame = initializationSemaphore;
             _cancellationTokenSource = new CancellationTokenSource();
             _previewTask = Task.Run(async () =>
             {
                 try
                 {
-                    var videoCapture = new VideoCapture();
+                    using var videoCapture = new VideoCapture();
                     if (!videoCapture.Open(CameraDeviceId))
                     {
                         throw new ApplicationException("Cannot connect to camera");
@@ -67,9 +69,8 @@ namespace myCollections.Utils
 
                             if (!frame.Empty())
                             {
-                                // Start sets this captured variable to null after its wait, so
-                                // frames after the first skip the release.
-                                initializationSemaphore?.Release();
+                                Interlocked.Exchange(ref initializationSemaphore, null)?.Release();
+                                _lastFrame?.Dispose();
                                 _lastFrame = frame.ToBitmap();
                 
                                 var lastFrameBitmapImage = _lastFrame.ToBitmapSource();
@@ -87,18 +88,16 @@ namespace myCollections.Utils
                             await Task.Delay(33);
                         }
                     }
-
-                    videoCapture?.Dispose();
                 }
                 finally
                 {
-                    initializationSemaphore?.Release();
+                    Interlocked.Exchange(ref initializationSemaphore, null)?.Release();
+                    _lastFrame?.Dispose();
                 }
             }, cancellationToken: _cancellationTokenSource.Token);
 
-            await initializationSemaphore.WaitAsync();
-            initializationSemaphore.Dispose();
-            initializationSemaphore = null;
+            await firstFrame.WaitAsync();
+            firstFrame.Dispose();
 
             // A faulted task means the camera could not be opened; awaiting it rethrows that
             // exception to the caller of Start.
@@ -142,8 +141,8 @@ namespace myCollections.Utils
         /// </summary>
         public async Task Stop()
         {
-            // Once cancellation has been requested, later Stop calls return at once.
-            if (_cancellationTokenSource.IsCancellationRequested)
+            // Before Start, or once cancellation has been requested, Stop returns at once.
+            if (_cancellationTokenSource == null || _cancellationTokenSource.IsCancellationRequested)
                 return;
 
             if (!_previewTask.IsCompleted)
@@ -157,9 +156,11 @@ namespace myCollections.Utils
 
         public void Dispose()
         {
-            // This only requests cancellation and does not wait for the loop to end.
+            // This only requests cancellation and does not wait for the loop to end; a running
+            // loop disposes its last frame itself when it ends.
             _cancellationTokenSource?.Cancel();
-            _lastFrame?.Dispose();
+            if (_previewTask == null || _previewTask.IsCompleted)
+                _lastFrame?.Dispose();
         }
     }
 }
