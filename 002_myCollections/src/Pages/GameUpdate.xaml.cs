@@ -149,7 +149,7 @@ namespace myCollections.Pages
                 _searchResults = null;
                 // This blocks the worker on an async call, which is acceptable only because this
                 // is the worker thread and not the dispatcher.
-                _searchInfo.Search = _objEntity.Title.CleanExtensions().ConfigureAwait(false).GetAwaiter().GetResult();
+                _searchInfo.Search = (string.IsNullOrWhiteSpace(_objEntity.Title) ? _searchInfo.Search : _objEntity.Title).CleanExtensions().ConfigureAwait(false).GetAwaiter().GetResult();
                 // Only Amazon and TheGamesDb are searched. Any other provider leaves
                 // _searchResults null, and the completed handler then treats that as "no results".
                 switch (_searchInfo.Provider)
@@ -503,7 +503,7 @@ namespace myCollections.Pages
             if (CurrentMetaData.CurrentEntity == null)
                 CurrentMetaData.CurrentEntity = _objEntity;
             CurrentEntityInfo.Refresh();
-            CurrentType.Refresh();
+            CurrentType?.Refresh();
             CurrentTechnicalInfo.Refresh();
         }
 
@@ -587,7 +587,7 @@ namespace myCollections.Pages
                     _links.Add(item.ToString());
 
                 // --- Trailers : remove existing ones, add new ones ---
-                var oldTrailers = _objEntity.Ressources.Where(x => x.ResourcesType.Name == RessourceType.Trailer.ToString()).ToList();
+                var oldTrailers = _objEntity.Ressources.Where(x => x.ResourcesType?.Name == RessourceType.Trailer.ToString()).ToList();
                 foreach (var trailer in oldTrailers)
                 {
                     _objEntity.Ressources.Remove(trailer);
@@ -813,7 +813,7 @@ namespace myCollections.Pages
                 CmdClean.IsEnabled = false;
                 CmdUpdate.IsEnabled = false;
                 CmdUpdateWeb.IsEnabled = false;
-                if (!await GameServices.ParseNfo(_objEntity).ConfigureAwait(false))
+                if (!await GameServices.ParseNfo(_objEntity))
                     await DialogManager.ShowMessageAsync(this, Application.Current.Resources["Sorry"].ToString(), Application.Current.Resources["NoNfoFileFound"].ToString()).ConfigureAwait(true);
             }
             catch (UnauthorizedAccessException ex)
@@ -873,6 +873,7 @@ namespace myCollections.Pages
                 var strSearch = _objEntity.Title;
                 if (string.IsNullOrWhiteSpace(strSearch))
                     strSearch = CurrentEntityInfo.TxtBarCode.Text;
+                _searchInfo.Search = strSearch;
 
                 NextProvider();
             }
@@ -1077,6 +1078,7 @@ namespace myCollections.Pages
                 var strSearch = _objEntity.BarCode;
                 if (string.IsNullOrWhiteSpace(strSearch))
                     strSearch = CurrentEntityInfo.TxtTitle.Text;
+                _searchInfo.Search = strSearch;
                 NextProvider();
             }
             catch (Exception ex)
@@ -1262,7 +1264,7 @@ namespace myCollections.Pages
                 else
                     strTvixOutput = MySettings.TvixOutput;
 
-                strTvixOutput = await ThemeServices.CreateFiles(_objEntity, strTvixOutput).ConfigureAwait(false);
+                strTvixOutput = await ThemeServices.CreateFiles(_objEntity, strTvixOutput);
 
                 if (!string.IsNullOrWhiteSpace(strTvixOutput))
                     await DialogManager.ShowMessageAsync(this, Application.Current.Resources["Done"].ToString(), Application.Current.Resources["1LayoutGeneratedIn"] + " " + strTvixOutput).ConfigureAwait(true);
@@ -1323,7 +1325,7 @@ namespace myCollections.Pages
         {
             if (_objEntity?.Ressources == null) return new List<Ressource>();
             return _objEntity.Ressources
-                .Where(x => x.ResourcesType.Name != RessourceType.Trailer.ToString() && !x.IsOld)
+                .Where(x => x.ResourcesType?.Name != RessourceType.Trailer.ToString() && !x.IsOld)
                 .ToList();
         }
 
@@ -1419,7 +1421,7 @@ namespace myCollections.Pages
             }
             catch (Exception exception)
             {
-                Util.LogException(exception, $"Index :{_imgIndex} Count :{_objEntity.Ressources.Count}");
+                CatchException(exception, $"Index :{_imgIndex} Count :{_objEntity.Ressources.Count}");
             }
         }
 
@@ -1513,13 +1515,17 @@ namespace myCollections.Pages
             {
                 if (_videoSource == null)
                     _videoSource = new VideoCapture(0, VideoCaptureAPIs.ANY);
-                if (_videoSource != null)
+                if (_videoSource.IsOpened())
                 {
                     btnCancelPicture.Visibility = Visibility.Visible;
                     new Thread(PlayCamera).Start();
                 }
                 else
+                {
+                    _videoSource.Dispose();
+                    _videoSource = null;
                     await DialogManager.ShowMessageAsync(this, Application.Current.Resources["Sorry"].ToString(), Application.Current.Resources["NoDeviceFound"].ToString());
+                }
             }
             catch (Exception e1)
             {
@@ -1602,6 +1608,7 @@ namespace myCollections.Pages
                     }
                     // Once the loop exits, the entity is rebound, which replaces the last camera
                     // frame with the entity's real cover.
+                    _videoSource?.Dispose();
                     _videoSource = null;
                     Cv2.DestroyAllWindows();
                     Dispatcher.BeginInvoke(new ThreadStart(Bind));
@@ -1662,6 +1669,7 @@ namespace myCollections.Pages
                             }));
                         }
                     }
+                    _videoSource?.Dispose();
                     _videoSource = null;
                     Cv2.DestroyAllWindows();
                 }
@@ -1683,14 +1691,18 @@ namespace myCollections.Pages
             {
                 if (_videoSource == null)
                     _videoSource = new VideoCapture(0, VideoCaptureAPIs.ANY);
-                if (_videoSource != null)
+                if (_videoSource.IsOpened())
                 {
                     btnTakePicture.Visibility = Visibility.Visible;
                     btnCancelPicture.Visibility = Visibility.Visible;
                     new Thread(TakePicture).Start();
                 }
                 else
+                {
+                    _videoSource.Dispose();
+                    _videoSource = null;
                     await DialogManager.ShowMessageAsync(this, Application.Current.Resources["Sorry"].ToString(), Application.Current.Resources["NoDeviceFound"].ToString());
+                }
             }
             catch (Exception e1)
             {
