@@ -11,7 +11,7 @@ public class EpubTests : IDisposable
     private static readonly XNamespace Dc = "http://purl.org/dc/elements/1.1/";
     private readonly string _folder = Directory.CreateTempSubdirectory("myCollectionsEpub").FullName;
 
-    private string WriteBook(bool withLanguage)
+    private string WriteBook(bool withLanguage, string? ncxHref = null)
     {
         var path = Path.Combine(_folder, "book.epub");
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
@@ -25,12 +25,14 @@ public class EpubTests : IDisposable
         var metadata = new XElement(Opf + "metadata", new XAttribute(XNamespace.Xmlns + "dc", Dc),
             new XElement(Dc + "title", "Dune"), new XElement(Dc + "creator", "Frank Herbert"));
         if (withLanguage) metadata.Add(new XElement(Dc + "language", "en"));
-        Add("OEBPS/content.opf", new XDocument(new XElement(Opf + "package", new XAttribute("version", "2.0"), metadata,
+        var opf = new XDocument(new XElement(Opf + "package", new XAttribute("version", "2.0"), metadata,
             new XElement(Opf + "manifest",
                 new XElement(Opf + "item", new XAttribute("id", "c2"), new XAttribute("href", "Text/two.xhtml"), new XAttribute("media-type", "application/xhtml+xml")),
                 new XElement(Opf + "item", new XAttribute("id", "c1"), new XAttribute("href", "Text/one.xhtml"), new XAttribute("media-type", "application/xhtml+xml"))),
-            new XElement(Opf + "spine", new XElement(Opf + "itemref", new XAttribute("idref", "c1")), new XElement(Opf + "itemref", new XAttribute("idref", "c2")))))
-            .ToString());
+            new XElement(Opf + "spine", new XElement(Opf + "itemref", new XAttribute("idref", "c1")), new XElement(Opf + "itemref", new XAttribute("idref", "c2")))));
+        if (ncxHref != null)
+            opf.Root!.Element(Opf + "manifest")!.Add(new XElement(Opf + "item", new XAttribute("id", "old"), new XAttribute("href", ncxHref), new XAttribute("media-type", "application/x-dtbncx+xml")));
+        Add("OEBPS/content.opf", opf.ToString());
         Add("OEBPS/Text/one.xhtml", "<html/>");
         Add("OEBPS/Text/two.xhtml", "<html/>");
         return path;
@@ -67,6 +69,18 @@ public class EpubTests : IDisposable
         var opf = Read(fixedPath, "OEBPS/content.opf");
         Assert.Equal("ncx", (string?)opf.Descendants(Opf + "spine").Single().Attribute("toc"));
         Assert.Contains(opf.Descendants(Opf + "item"), i => (string?)i.Attribute("href") == "toc.ncx");
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void Fixed_book_starts_with_its_mimetype_uncompressed(bool ncx)
+    {
+        var fixedPath = ncx ? NcxRebuilder.EnsureValidNcx(WriteBook(true), out _) : EpubLanguageFixer.EnsureLanguage(WriteBook(false), out _);
+
+        using var zip = ZipFile.OpenRead(fixedPath);
+        Assert.Equal("mimetype", zip.Entries[0].FullName);
+        Assert.Equal(zip.Entries[0].Length, zip.Entries[0].CompressedLength);
     }
 
     public void Dispose() => Directory.Delete(_folder, true);

@@ -97,7 +97,12 @@ namespace myCollections.Utils.Epub
                 // first.
                 if (File.Exists(outPath)) File.Delete(outPath);
 
-                ZipFile.CreateFromDirectory(work, outPath, CompressionLevel.Optimal, false);
+                // The mimetype entry goes first and uncompressed, as EPUB readers require.
+                using (var zip = ZipFile.Open(outPath, ZipArchiveMode.Create))
+                    foreach (var name in Directory.GetFiles(work, "*", SearchOption.AllDirectories)
+                                 .Select(f => Path.GetRelativePath(work, f).Replace('\\', '/')).OrderBy(n => n != "mimetype"))
+                        zip.CreateEntryFromFile(Path.Combine(work, name), name,
+                            name == "mimetype" ? CompressionLevel.NoCompression : CompressionLevel.Optimal);
                 return outPath;
             }
             finally
