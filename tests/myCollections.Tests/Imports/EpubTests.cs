@@ -83,5 +83,14 @@ public class EpubTests : IDisposable
         Assert.Equal(zip.Entries[0].Length, zip.Entries[0].CompressedLength);
     }
 
+    [Fact]
+    public void NcxRebuilder_points_an_existing_ncx_item_at_the_rebuilt_toc()
+    {
+        var fixedPath = NcxRebuilder.EnsureValidNcx(WriteBook(true, "nav/old.ncx"), out _);
+
+        var item = Read(fixedPath, "OEBPS/content.opf").Descendants(Opf + "item").Single(i => (string?)i.Attribute("id") == "old");
+        Assert.Equal("toc.ncx", (string?)item.Attribute("href"));
+    }
+
     public void Dispose() => Directory.Delete(_folder, true);
 }

@@ -71,8 +71,8 @@ namespace myCollections.Utils.Epub
                 var item = doc.Descendants(ns + "item")
                               .FirstOrDefault(i => (string)i.Attribute("media-type") == "application/x-dtbncx+xml");
 
-                // An existing NCX item, found by media type, is kept with its own href and spine
-                // toc. A new item is added only when none exists.
+                // An existing NCX item, found by media type, keeps its id and spine toc but now
+                // refers to the rebuilt toc.ncx. A new item is added only when none exists.
                 if (item == null)
                 {
                     doc.Descendants(ns + "manifest").First()
@@ -85,6 +85,7 @@ namespace myCollections.Utils.Epub
                     var spineEl = doc.Descendants(ns + "spine").First();
                     spineEl.SetAttributeValue("toc", "ncx");
                 }
+                else item.SetAttributeValue("href", Path.GetRelativePath(opfDir, ncxPath));
 
                 // The OPF is saved even when the manifest did not change.
                 doc.Save(opf);
