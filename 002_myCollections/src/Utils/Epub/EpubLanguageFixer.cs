@@ -29,11 +29,11 @@ namespace myCollections.Utils.Epub
             var work = Path.Combine(Path.GetTempPath(), "epub_" + Guid.NewGuid());
             Directory.CreateDirectory(work);
 
-            // Extract EPUB to temporary directory
-            ZipFile.ExtractToDirectory(epubPath, work);
-
             try
             {
+                // Extract EPUB to temporary directory
+                ZipFile.ExtractToDirectory(epubPath, work);
+
                 var opf = Directory.GetFiles(work, "*.opf", SearchOption.AllDirectories).FirstOrDefault();
                 // With no .opf the input path is returned and languageAdded stays false. Only the
                 // first .opf found is examined.

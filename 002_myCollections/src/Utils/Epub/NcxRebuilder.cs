@@ -30,10 +30,10 @@ namespace myCollections.Utils.Epub
             var work = Path.Combine(Path.GetTempPath(), "epub_" + Guid.NewGuid());
             Directory.CreateDirectory(work);
 
-            ZipFile.ExtractToDirectory(epubPath, work);
-
             try
             {
+                ZipFile.ExtractToDirectory(epubPath, work);
+
                 var opf = Directory.GetFiles(work, "*.opf", SearchOption.AllDirectories).FirstOrDefault();
                 if (opf == null) return epubPath;
 
