@@ -32,6 +32,7 @@ public sealed class ImageCacheCoordinator
         if (asset.Hash is not null && cached.ETag is not null &&
             !string.Equals(asset.Hash, cached.ETag, StringComparison.Ordinal))
         {
+            await cached.Content.DisposeAsync().ConfigureAwait(false);
             await cache.InvalidateAsync(asset.CacheKey, cancellationToken).ConfigureAwait(false);
             return null;
         }
