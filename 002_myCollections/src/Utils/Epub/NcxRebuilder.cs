@@ -30,10 +30,10 @@ namespace myCollections.Utils.Epub
             var work = Path.Combine(Path.GetTempPath(), "epub_" + Guid.NewGuid());
             Directory.CreateDirectory(work);
 
-            ZipFile.ExtractToDirectory(epubPath, work);
-
             try
             {
+                ZipFile.ExtractToDirectory(epubPath, work);
+
                 var opf = Directory.GetFiles(work, "*.opf", SearchOption.AllDirectories).FirstOrDefault();
                 if (opf == null) return epubPath;
 
@@ -71,8 +71,8 @@ namespace myCollections.Utils.Epub
                 var item = doc.Descendants(ns + "item")
                               .FirstOrDefault(i => (string)i.Attribute("media-type") == "application/x-dtbncx+xml");
 
-                // An existing NCX item, found by media type, is kept with its own href and spine
-                // toc. A new item is added only when none exists.
+                // An existing NCX item, found by media type, keeps its id and spine toc but now
+                // refers to the rebuilt toc.ncx. A new item is added only when none exists.
                 if (item == null)
                 {
                     doc.Descendants(ns + "manifest").First()
@@ -85,6 +85,7 @@ namespace myCollections.Utils.Epub
                     var spineEl = doc.Descendants(ns + "spine").First();
                     spineEl.SetAttributeValue("toc", "ncx");
                 }
+                else item.SetAttributeValue("href", Path.GetRelativePath(opfDir, ncxPath));
 
                 // The OPF is saved even when the manifest did not change.
                 doc.Save(opf);
@@ -97,7 +98,12 @@ namespace myCollections.Utils.Epub
                 // first.
                 if (File.Exists(outPath)) File.Delete(outPath);
 
-                ZipFile.CreateFromDirectory(work, outPath, CompressionLevel.Optimal, false);
+                // The mimetype entry goes first and uncompressed, as EPUB readers require.
+                using (var zip = ZipFile.Open(outPath, ZipArchiveMode.Create))
+                    foreach (var name in Directory.GetFiles(work, "*", SearchOption.AllDirectories)
+                                 .Select(f => Path.GetRelativePath(work, f).Replace('\\', '/')).OrderBy(n => n != "mimetype"))
+                        zip.CreateEntryFromFile(Path.Combine(work, name), name,
+                            name == "mimetype" ? CompressionLevel.NoCompression : CompressionLevel.Optimal);
                 return outPath;
             }
             finally
