@@ -89,6 +89,17 @@ public class ImportTests
     }
 
     [Fact]
+    public async Task Csv_import_reads_an_export_line_without_the_public_rating()
+    {
+        using var db = await TestDatabase.CreateAsync();
+        using var import = new ImportGames(new List<string> { "Game;Myst;Cyan;1993-09-24;5;An island;Puzzle;2020-01-01;Shelf;games;myst.iso;;PC;30;Old;;;0456" }, db.AddMedia("Shelf"));
+        await RunAsync(import);
+
+        var myst = Assert.Single(await Games());
+        Assert.Equal(("An island", "Puzzle", "myst.iso", "PC", (int?)30), (myst.Description, Assert.Single(myst.Genres).RealName, myst.FileName, myst.Platform.Name, myst.Runtime));
+    }
+
+    [Fact]
     public async Task Collectorz_import_adds_the_games_of_a_file()
     {
         using var db = await TestDatabase.CreateAsync();

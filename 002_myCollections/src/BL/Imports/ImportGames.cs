@@ -177,11 +177,11 @@ namespace myCollections.BL.Imports
                                 AddedDate = DateTime.Now
                             })
                             {
-                                // A line with 18 or more fields carries an extra public-rating
+                                // A line with 19 or more fields carries an extra public-rating
                                 // column at index 5, and every column from the description onward
-                                // moves right by one. For example, with 18 fields the description
+                                // moves right by one. For example, with 19 fields the description
                                 // is read from index 6 and the platform from index 13.
-                                int shift = attributes.Length >= 18 ? 1 : 0;
+                                int shift = attributes.Length >= 19 ? 1 : 0;
 
                                 if (attributes.Length > 2 && !string.IsNullOrWhiteSpace(attributes[2]))
                                     games.Publisher = await PublisherServices.GetPublisher(attributes[2], "App_Editor").ConfigureAwait(false);
