@@ -97,6 +97,18 @@ public class EditorsStoreTests
     }
 
     [Fact]
+    public async Task A_looked_up_subtitle_is_stored_once_as_its_language()
+    {
+        using var db = await TestDatabase.CreateAsync();
+        var movie = new Movie { Title = "Alien" };
+        await MovieServices.Fill(new Hashtable { ["Subs"] = new List<string> { "Klingon" } }, movie, false);
+        await CommonServices.UpdateAsync(movie, null, "Shelf", null, [], [], null, null, null, [], true);
+
+        Assert.Equal(1L, db.Count("SELECT COUNT(*) FROM Language WHERE DisplayName = 'Klingon'"));
+        Assert.Equal("Klingon", Assert.Single(await Dal.GetSubTitle(movie.Id)).DisplayName);
+    }
+
+    [Fact]
     public async Task A_game_read_from_its_nfo_and_saved_twice_has_each_trailer_once()
     {
         using var db = await TestDatabase.CreateAsync();

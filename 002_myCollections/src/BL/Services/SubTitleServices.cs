@@ -24,7 +24,6 @@ class SubTitleServices
                 bool bFind = objEntity.Subtitles.Any(movieSub => movieSub.DisplayName == lang.DisplayName);
                 if (!bFind)
                 {
-                    lang = new Language() { ShortName = sub, DisplayName = sub };
                     objEntity.Subtitles.Add(lang);
                 }
             }
