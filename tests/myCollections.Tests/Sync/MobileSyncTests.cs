@@ -43,6 +43,19 @@ public class MobileSyncTests
     }
 
     [Fact]
+    public async Task Changes_of_a_switched_off_kind_do_not_hold_back_the_others()
+    {
+        using var db = await CatalogPublishingTests.CreateDatabaseAsync();
+        await MobileSyncCategorySettingsStore.ActivateSelectionAsync([myCollections.Utils.Enums.EntityType.Books]);
+        var store = new SqliteSyncStore();
+        await DalGames.AddAsync(new Gamez { Title = "Halo", Media = new Media { Id = db.AddMedia("Shelf") } });
+        await DalBooks.Add(new Books { Title = "Dune", Media = new Media { Id = db.AddMedia("Box") } });
+
+        var change = Assert.Single(await store.ReadPendingChangesAsync(1, default));
+        Assert.Equal(CollectionEntityKind.Books, change.EntityKind);
+    }
+
+    [Fact]
     public async Task Cover_is_uploaded_and_downloaded_through_the_links()
     {
         using var db = await CatalogPublishingTests.CreateDatabaseAsync();

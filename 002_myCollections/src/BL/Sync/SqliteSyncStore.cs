@@ -64,10 +64,9 @@ namespace myCollections.BL.Sync
         #region ILocalCollectionStore
 
         /// <summary>
-        /// Returns at most maxItems unprocessed changes, oldest first. Rows that have no payload
-        /// are filled in from the live item before they are returned. Disabled kinds are filtered
-        /// out only after the LIMIT. A batch can therefore hold fewer than maxItems even when more
-        /// rows are waiting, and the rows of disabled kinds stay in the table.
+        /// Returns at most maxItems unprocessed changes of the enabled kinds, oldest first. Rows
+        /// that have no payload are filled in from the live item before they are returned. The
+        /// rows of disabled kinds are left out before the LIMIT and stay in the table.
         /// </summary>
         public async Task<IReadOnlyList<SyncChange>> ReadPendingChangesAsync(int maxItems, CancellationToken cancellationToken)
         {
@@ -76,9 +75,10 @@ namespace myCollections.BL.Sync
             using var connection = new SQLiteConnection(_connectionString);
             await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
             using var command = connection.CreateCommand();
+            var disabledKinds = AddCatalogKindParameters(command, TrackedTables.Select(entry => entry.Kind).Where(kind => !ShouldSync(kind)).ToArray());
             command.CommandText = @"SELECT Id, EntityId, EntityKind, ChangeType, Timestamp, Payload, Metadata
                                  FROM SyncChanges
-                                 WHERE Processed = 0
+                                 WHERE Processed = 0 AND EntityKind NOT IN (" + disabledKinds + @")
                                  ORDER BY Timestamp ASC
                                  LIMIT @limit";
             command.Parameters.AddWithValue("@limit", maxItems);
@@ -111,7 +111,7 @@ namespace myCollections.BL.Sync
                 changes[i] = await HydrateChangeAsync(changes[i], connection, cancellationToken).ConfigureAwait(false);
             }
 
-            // Disabled kinds are hydrated and persisted like the others, but are not handed out.
+            // Disabled kinds were left out by the query and are not handed out.
             return changes
                 .Where(change => ShouldSync(change.EntityKind))
                 .ToList();
