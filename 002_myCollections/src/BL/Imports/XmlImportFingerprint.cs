@@ -439,6 +439,10 @@ namespace myCollections.BL.Imports
                 if (type != RessourceType.Image.ToString() && type != RessourceType.Background.ToString() && type != "Trailer")
                     continue;
 
+                // Left out without bytes, as on the XML side.
+                if (type != "Trailer" && (resource.Value == null || resource.Value.Length == 0))
+                    continue;
+
                 CanonicalFingerprint resourceFingerprint = new CanonicalFingerprint("Ressource");
                 resourceFingerprint.Add("Type", type);
 
