@@ -47,6 +47,12 @@ public partial class ArtistDetail
     {
         InitializeComponent();
         _entityType = entityType;
+        _backgroundSearch.DoWork += _backgroundSearch_DoWork;
+        _backgroundSearch.RunWorkerCompleted += _backgroundSearch_RunWorkerCompleted;
+        _backgroundParse.DoWork += _backgroundParse_DoWork;
+        _backgroundParse.RunWorkerCompleted += _backgroundParse_RunWorkerCompleted;
+        _backgroundFilling.DoWork += _backgroundFilling_DoWork;
+        _backgroundFilling.RunWorkerCompleted += _backgroundFilling_RunWorkerCompleted;
         Init(fullname);
     }
 
@@ -70,7 +76,7 @@ public partial class ArtistDetail
     private readonly System.ComponentModel.BackgroundWorker _backgroundFilling = new();
 
 
-    private async void _backgroundSearch_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
+    private void _backgroundSearch_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
     {
         try
         {
@@ -274,7 +280,7 @@ public partial class ArtistDetail
             // The filled artist is pushed back into the control before Refresh so the view shows
             // the fetched data.
             UserControlArtistDetailcArtistDetail.Artist = _artist;
-            await UserControlArtistDetailcArtistDetail.Refresh(_entityType).ConfigureAwait(false);
+            await UserControlArtistDetailcArtistDetail.Refresh(_entityType);
             Cursor = null;
             BusyIndicator.IsBusy = false;
             IsEnabledControls(true);
@@ -299,7 +305,7 @@ public partial class ArtistDetail
     {
         // The artist is looked up by full name. If nothing is found, Refresh is skipped and the
         // control stays empty.
-        UserControlArtistDetailcArtistDetail.Artist = await ArtistServices.Get(fullname).ConfigureAwait(false);
+        UserControlArtistDetailcArtistDetail.Artist = await ArtistServices.Get(fullname);
         UserControlArtistDetailcArtistDetail.EntityType = _entityType;
         if (UserControlArtistDetailcArtistDetail.Artist == null)
             return;

@@ -65,7 +65,7 @@ namespace myCollections.UserControls.Common
         #region Private Methods
 
         #region BackgroundEvents
-        private async void _backgroundSearch_DoWork(object sender, DoWorkEventArgs e)
+        private void _backgroundSearch_DoWork(object sender, DoWorkEventArgs e)
         {
             try
             {
@@ -93,7 +93,7 @@ namespace myCollections.UserControls.Common
             }
             catch (MyCollectionsException ex)
             {
-                CatchException(ex);
+                Dispatcher.Invoke(() => CatchException(ex));
             }
         }
         private async void _backgroundSearch_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
@@ -247,7 +247,7 @@ namespace myCollections.UserControls.Common
             {
                 // Credits are loaded once and reused while the artist already holds some.
                 if (Artist.ArtistCredits == null || !Artist.ArtistCredits.Any())
-                    Artist.ArtistCredits = await ArtistServices.GetCredits(Artist).ConfigureAwait(false);
+                    Artist.ArtistCredits = await ArtistServices.GetCredits(Artist);
 
                 LblName.Text = Artist.FulleName;
                 if (Artist.BirthDay.HasValue)
@@ -305,7 +305,7 @@ namespace myCollections.UserControls.Common
             // duplicates. Clearing Children forces a rebuild.
             if (WrpOwnItems.Children.Count == 0)
             {
-                ownedItems = await ArtistServices.GetOwned(Artist, entityType).ConfigureAwait(false);
+                ownedItems = await ArtistServices.GetOwned(Artist, entityType);
                 if (ownedItems != null)
                     foreach (var item in ownedItems)
                     {
