@@ -346,7 +346,7 @@ public partial class ArtistDetail
     {
         // Bio is copied from the LblBio text onto the artist before it is written, unless it shows
         // the placeholder of an empty bio (a look-up may have filled the bio behind it).
-        if (UserControlArtistDetailcArtistDetail.LblBio.Text != "No Bio !")
+        if (UserControlArtistDetailcArtistDetail.Artist != null && UserControlArtistDetailcArtistDetail.LblBio.Text != "No Bio !")
             UserControlArtistDetailcArtistDetail.Artist.Bio = UserControlArtistDetailcArtistDetail.LblBio.Text;
         ArtistServices.Update(UserControlArtistDetailcArtistDetail.Artist, GlobalSettings.FastSearch);
         // DialogResult true tells the caller that a save happened.

@@ -325,6 +325,8 @@ namespace myCollections.UserControls.Common
             }
             if (WrpToBuyItems.Children.Count == 0)
             {
+                // Owned titles are read here too when the owned panel was already filled.
+                ownedItems ??= await ArtistServices.GetOwned(Artist, entityType);
                 if (Artist.ArtistCredits != null)
                 {
                     // Duplicate credits are dropped by ArtistCreditComparer, then the rest are
@@ -372,16 +374,17 @@ namespace myCollections.UserControls.Common
                 img.Freeze();
                 ImgPicture.Source = img;
                 // The default image is written back into Picture, so later calls take the first
-                // branch.
-                _artist.Picture = Util.ConvertBitmapImageToByteArray(img);
+                // branch, unless the user deleted the picture.
+                if (!_artist.DontUseDefaultPicture)
+                    _artist.Picture = Util.ConvertBitmapImageToByteArray(img);
             }
         }
         private void mniDeleteImage_Click(object sender, RoutedEventArgs e)
         {
             if (_artist.Picture != null)
             {
-                // The flag is set before clearing. ShowPicture then finds Picture null and stores
-                // the default image in it again.
+                // The flag is set before clearing, so ShowPicture shows the default image without
+                // storing it in Picture.
                 _artist.DontUseDefaultPicture = true;
                 _artist.Picture = null;
                 ShowPicture();
