@@ -80,6 +80,7 @@ public partial class ArtistDetail
     {
         try
         {
+            _errorMessage = string.Empty;
             _artist = UserControlArtistDetailcArtistDetail.Artist;
             // The search term is first and last name joined by a space and trimmed, so a missing
             // last name gives "Ann" rather than "Ann ".
@@ -451,10 +452,6 @@ public partial class ArtistDetail
         // up-to-date message.
         if (!ArtistServices.IsComplete(_artist))
         {
-            // This message is built before the provider advances, so it names the provider that
-            // was just tried.
-            _searchInfo.Message =
-                $"{System.Windows.Application.Current.Resources["SearchingInfoFrom"]} {_searchInfo.Provider} {System.Windows.Application.Current.Resources["PleaseWait"]}";
             // The order is null, then TMDB, then Adult DVD Empire, then IAFD, then null. Reaching
             // null ends the chain.
             if (_searchInfo.Provider == null)
@@ -467,6 +464,9 @@ public partial class ArtistDetail
                 _searchInfo.Provider = null;
             else
                 _searchInfo.Provider = null;
+            // Built after the provider advances, so it names the provider about to be searched.
+            _searchInfo.Message =
+                $"{System.Windows.Application.Current.Resources["SearchingInfoFrom"]} {_searchInfo.Provider} {System.Windows.Application.Current.Resources["PleaseWait"]}";
             if (_searchInfo.Provider.HasValue)
             {
                 // A new search starts only while the parse worker is idle.

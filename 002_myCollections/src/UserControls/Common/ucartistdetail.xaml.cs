@@ -206,7 +206,6 @@ namespace myCollections.UserControls.Common
             // artist filled, so later providers only supply what earlier ones left missing.
             if (!ArtistServices.IsComplete(Artist))
             {
-                _searchInfo.Message = $"{Application.Current.Resources["SearchingInfoFrom"]} {_searchInfo.Provider} {Application.Current.Resources["PleaseWait"]}";
                 if (!_searchInfo.Provider.HasValue)
                     _searchInfo.Provider = SitesProvider.Tmdb;
                 else if (_searchInfo.Provider == SitesProvider.Tmdb)
@@ -217,6 +216,7 @@ namespace myCollections.UserControls.Common
                     _searchInfo.Provider = null;
                 else
                     _searchInfo.Provider = null;
+                _searchInfo.Message = $"{Application.Current.Resources["SearchingInfoFrom"]} {_searchInfo.Provider} {Application.Current.Resources["PleaseWait"]}";
 
                 if (_searchInfo.Provider.HasValue)
                 {
@@ -253,9 +253,9 @@ namespace myCollections.UserControls.Common
                 if (Artist.BirthDay.HasValue)
                 {
                     LblBirth.Text = Artist.BirthDay.Value.ToLongDateString();
-                    // Age counts calendar years only. Born 31 Dec 1980 and shown on 1 Jan 2024, it
-                    // gives 44.
-                    TxtAge.Text = (DateTime.Now.Year - Artist.BirthDay.Value.Year).ToString(CultureInfo.InvariantCulture);
+                    // Age in whole years: one less while this year's birthday is still to come.
+                    var years = DateTime.Now.Year - Artist.BirthDay.Value.Year;
+                    TxtAge.Text = (DateTime.Now < Artist.BirthDay.Value.AddYears(years) ? years - 1 : years).ToString(CultureInfo.InvariantCulture);
                     LblBorn.Visibility = Visibility.Visible;
                     TxtAge.Visibility = Visibility.Visible;
                     LblAge.Visibility = Visibility.Visible;
@@ -270,7 +270,10 @@ namespace myCollections.UserControls.Common
                 {
                     LblDeath.Text = "Death : " + Artist.Death.Value.ToLongDateString();
                     if (Artist.BirthDay.HasValue)
-                        TxtAge.Text = (Artist.Death.Value.Year - Artist.BirthDay.Value.Year).ToString(CultureInfo.InvariantCulture);
+                    {
+                        var years = Artist.Death.Value.Year - Artist.BirthDay.Value.Year;
+                        TxtAge.Text = (Artist.Death.Value < Artist.BirthDay.Value.AddYears(years) ? years - 1 : years).ToString(CultureInfo.InvariantCulture);
+                    }
                     LblDeath.Visibility = Visibility.Visible;
                 }
                 else
