@@ -47,6 +47,12 @@ public partial class ArtistDetail
     {
         InitializeComponent();
         _entityType = entityType;
+        _backgroundSearch.DoWork += _backgroundSearch_DoWork;
+        _backgroundSearch.RunWorkerCompleted += _backgroundSearch_RunWorkerCompleted;
+        _backgroundParse.DoWork += _backgroundParse_DoWork;
+        _backgroundParse.RunWorkerCompleted += _backgroundParse_RunWorkerCompleted;
+        _backgroundFilling.DoWork += _backgroundFilling_DoWork;
+        _backgroundFilling.RunWorkerCompleted += _backgroundFilling_RunWorkerCompleted;
         Init(fullname);
     }
 
@@ -70,10 +76,11 @@ public partial class ArtistDetail
     private readonly System.ComponentModel.BackgroundWorker _backgroundFilling = new();
 
 
-    private async void _backgroundSearch_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
+    private void _backgroundSearch_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
     {
         try
         {
+            _errorMessage = string.Empty;
             _artist = UserControlArtistDetailcArtistDetail.Artist;
             // The search term is first and last name joined by a space and trimmed, so a missing
             // last name gives "Ann" rather than "Ann ".
@@ -274,7 +281,7 @@ public partial class ArtistDetail
             // The filled artist is pushed back into the control before Refresh so the view shows
             // the fetched data.
             UserControlArtistDetailcArtistDetail.Artist = _artist;
-            await UserControlArtistDetailcArtistDetail.Refresh(_entityType).ConfigureAwait(false);
+            await UserControlArtistDetailcArtistDetail.Refresh(_entityType);
             Cursor = null;
             BusyIndicator.IsBusy = false;
             IsEnabledControls(true);
@@ -299,7 +306,7 @@ public partial class ArtistDetail
     {
         // The artist is looked up by full name. If nothing is found, Refresh is skipped and the
         // control stays empty.
-        UserControlArtistDetailcArtistDetail.Artist = await ArtistServices.Get(fullname).ConfigureAwait(false);
+        UserControlArtistDetailcArtistDetail.Artist = await ArtistServices.Get(fullname);
         UserControlArtistDetailcArtistDetail.EntityType = _entityType;
         if (UserControlArtistDetailcArtistDetail.Artist == null)
             return;
@@ -340,7 +347,7 @@ public partial class ArtistDetail
     {
         // Bio is copied from the LblBio text onto the artist before it is written, unless it shows
         // the placeholder of an empty bio (a look-up may have filled the bio behind it).
-        if (UserControlArtistDetailcArtistDetail.LblBio.Text != "No Bio !")
+        if (UserControlArtistDetailcArtistDetail.Artist != null && UserControlArtistDetailcArtistDetail.LblBio.Text != "No Bio !")
             UserControlArtistDetailcArtistDetail.Artist.Bio = UserControlArtistDetailcArtistDetail.LblBio.Text;
         ArtistServices.Update(UserControlArtistDetailcArtistDetail.Artist, GlobalSettings.FastSearch);
         // DialogResult true tells the caller that a save happened.
@@ -445,10 +452,6 @@ public partial class ArtistDetail
         // up-to-date message.
         if (!ArtistServices.IsComplete(_artist))
         {
-            // This message is built before the provider advances, so it names the provider that
-            // was just tried.
-            _searchInfo.Message =
-                $"{System.Windows.Application.Current.Resources["SearchingInfoFrom"]} {_searchInfo.Provider} {System.Windows.Application.Current.Resources["PleaseWait"]}";
             // The order is null, then TMDB, then Adult DVD Empire, then IAFD, then null. Reaching
             // null ends the chain.
             if (_searchInfo.Provider == null)
@@ -461,6 +464,9 @@ public partial class ArtistDetail
                 _searchInfo.Provider = null;
             else
                 _searchInfo.Provider = null;
+            // Built after the provider advances, so it names the provider about to be searched.
+            _searchInfo.Message =
+                $"{System.Windows.Application.Current.Resources["SearchingInfoFrom"]} {_searchInfo.Provider} {System.Windows.Application.Current.Resources["PleaseWait"]}";
             if (_searchInfo.Provider.HasValue)
             {
                 // A new search starts only while the parse worker is idle.

@@ -65,7 +65,7 @@ namespace myCollections.UserControls.Common
         #region Private Methods
 
         #region BackgroundEvents
-        private async void _backgroundSearch_DoWork(object sender, DoWorkEventArgs e)
+        private void _backgroundSearch_DoWork(object sender, DoWorkEventArgs e)
         {
             try
             {
@@ -93,7 +93,7 @@ namespace myCollections.UserControls.Common
             }
             catch (MyCollectionsException ex)
             {
-                CatchException(ex);
+                Dispatcher.Invoke(() => CatchException(ex));
             }
         }
         private async void _backgroundSearch_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
@@ -206,7 +206,6 @@ namespace myCollections.UserControls.Common
             // artist filled, so later providers only supply what earlier ones left missing.
             if (!ArtistServices.IsComplete(Artist))
             {
-                _searchInfo.Message = $"{Application.Current.Resources["SearchingInfoFrom"]} {_searchInfo.Provider} {Application.Current.Resources["PleaseWait"]}";
                 if (!_searchInfo.Provider.HasValue)
                     _searchInfo.Provider = SitesProvider.Tmdb;
                 else if (_searchInfo.Provider == SitesProvider.Tmdb)
@@ -217,6 +216,7 @@ namespace myCollections.UserControls.Common
                     _searchInfo.Provider = null;
                 else
                     _searchInfo.Provider = null;
+                _searchInfo.Message = $"{Application.Current.Resources["SearchingInfoFrom"]} {_searchInfo.Provider} {Application.Current.Resources["PleaseWait"]}";
 
                 if (_searchInfo.Provider.HasValue)
                 {
@@ -247,15 +247,15 @@ namespace myCollections.UserControls.Common
             {
                 // Credits are loaded once and reused while the artist already holds some.
                 if (Artist.ArtistCredits == null || !Artist.ArtistCredits.Any())
-                    Artist.ArtistCredits = await ArtistServices.GetCredits(Artist).ConfigureAwait(false);
+                    Artist.ArtistCredits = await ArtistServices.GetCredits(Artist);
 
                 LblName.Text = Artist.FulleName;
                 if (Artist.BirthDay.HasValue)
                 {
                     LblBirth.Text = Artist.BirthDay.Value.ToLongDateString();
-                    // Age counts calendar years only. Born 31 Dec 1980 and shown on 1 Jan 2024, it
-                    // gives 44.
-                    TxtAge.Text = (DateTime.Now.Year - Artist.BirthDay.Value.Year).ToString(CultureInfo.InvariantCulture);
+                    // Age in whole years: one less while this year's birthday is still to come.
+                    var years = DateTime.Now.Year - Artist.BirthDay.Value.Year;
+                    TxtAge.Text = (DateTime.Now < Artist.BirthDay.Value.AddYears(years) ? years - 1 : years).ToString(CultureInfo.InvariantCulture);
                     LblBorn.Visibility = Visibility.Visible;
                     TxtAge.Visibility = Visibility.Visible;
                     LblAge.Visibility = Visibility.Visible;
@@ -270,7 +270,10 @@ namespace myCollections.UserControls.Common
                 {
                     LblDeath.Text = "Death : " + Artist.Death.Value.ToLongDateString();
                     if (Artist.BirthDay.HasValue)
-                        TxtAge.Text = (Artist.Death.Value.Year - Artist.BirthDay.Value.Year).ToString(CultureInfo.InvariantCulture);
+                    {
+                        var years = Artist.Death.Value.Year - Artist.BirthDay.Value.Year;
+                        TxtAge.Text = (Artist.Death.Value < Artist.BirthDay.Value.AddYears(years) ? years - 1 : years).ToString(CultureInfo.InvariantCulture);
+                    }
                     LblDeath.Visibility = Visibility.Visible;
                 }
                 else
@@ -305,7 +308,7 @@ namespace myCollections.UserControls.Common
             // duplicates. Clearing Children forces a rebuild.
             if (WrpOwnItems.Children.Count == 0)
             {
-                ownedItems = await ArtistServices.GetOwned(Artist, entityType).ConfigureAwait(false);
+                ownedItems = await ArtistServices.GetOwned(Artist, entityType);
                 if (ownedItems != null)
                     foreach (var item in ownedItems)
                     {
@@ -325,6 +328,8 @@ namespace myCollections.UserControls.Common
             }
             if (WrpToBuyItems.Children.Count == 0)
             {
+                // Owned titles are read here too when the owned panel was already filled.
+                ownedItems ??= await ArtistServices.GetOwned(Artist, entityType);
                 if (Artist.ArtistCredits != null)
                 {
                     // Duplicate credits are dropped by ArtistCreditComparer, then the rest are
@@ -372,16 +377,17 @@ namespace myCollections.UserControls.Common
                 img.Freeze();
                 ImgPicture.Source = img;
                 // The default image is written back into Picture, so later calls take the first
-                // branch.
-                _artist.Picture = Util.ConvertBitmapImageToByteArray(img);
+                // branch, unless the user deleted the picture.
+                if (!_artist.DontUseDefaultPicture)
+                    _artist.Picture = Util.ConvertBitmapImageToByteArray(img);
             }
         }
         private void mniDeleteImage_Click(object sender, RoutedEventArgs e)
         {
             if (_artist.Picture != null)
             {
-                // The flag is set before clearing. ShowPicture then finds Picture null and stores
-                // the default image in it again.
+                // The flag is set before clearing, so ShowPicture shows the default image without
+                // storing it in Picture.
                 _artist.DontUseDefaultPicture = true;
                 _artist.Picture = null;
                 ShowPicture();
