@@ -32,6 +32,14 @@ public class ProvidersTests
     }
 
     [Fact]
+    public void TheGamesDb_searches_the_whole_title_with_its_hash_or_ampersand()
+    {
+        // Cut at the "#" or "&", the search would be for "Mario Kart" and find Mario Kart DS.
+        Assert.Empty(TheGamesDbServices.Search("Mario Kart #2", GamesPlateform.All));
+        Assert.Empty(TheGamesDbServices.Search("Mario Kart & Co", GamesPlateform.Nds));
+    }
+
+    [Fact]
     public async Task Updating_selected_games_from_the_grid_fills_them()
     {
         // The grid starts it on the UI thread, whose context runs one thing at a time.

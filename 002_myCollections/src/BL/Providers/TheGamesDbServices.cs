@@ -59,14 +59,14 @@ namespace myCollections.BL.Providers
             switch (plateform)
             {
                 case GamesPlateform.All:
-                    uri = new Uri(Url + @"/Games/ByGameName?apikey=" + ApiKey + @"&name=" + strSearch);
+                    uri = new Uri(Url + @"/Games/ByGameName?apikey=" + ApiKey + @"&name=" + Uri.EscapeDataString(strSearch));
                     break;
                 case GamesPlateform.Nds:
                     uri = new Uri(Url + @"/Games/ByGameName?apikey=" + ApiKey + @"&filter=[8]" + @"&name=" +
-                                 strSearch);
+                                 Uri.EscapeDataString(strSearch));
                     break;
                 default:
-                    uri = new Uri(Url + @"/Games/ByGameName?apikey=" + ApiKey + @"&name=" + strSearch);
+                    uri = new Uri(Url + @"/Games/ByGameName?apikey=" + ApiKey + @"&name=" + Uri.EscapeDataString(strSearch));
                     break;
             }
             // Blocking on Result makes Search synchronous. The calling thread waits for the whole
@@ -614,8 +614,9 @@ namespace myCollections.BL.Providers
         }
 
         /// <summary>
-        /// Returns an empty string for a blank url or a non-200 status, which is logged. Returns
-        /// null when an exception is caught. Callers should treat both as no data.
+        /// Returns an empty string for a blank url or a non-200 status, which is logged unless it is
+        /// 404, 429 or 522. Returns null when an exception is caught. Callers should treat both as
+        /// no data.
         /// </summary>
         public static async Task<string> GetRest(string url)
         {
@@ -645,7 +646,13 @@ namespace myCollections.BL.Providers
                         {
                             results = await response.Content.ReadAsStringAsync();
                         }
-                        else
+                        else if (response.StatusCode == HttpStatusCode.TooManyRequests)
+                        {
+                            // HttpClient throws no WebException, so the catch below never sees
+                            // these statuses: 429 waits one second, 404 and 522 stay silent.
+                            Thread.Sleep(1000);
+                        }
+                        else if (response.StatusCode != HttpStatusCode.NotFound && response.StatusCode != (HttpStatusCode)522)
                         {
                             Util.LogException(new WebException(response.StatusCode.ToString()), url, true);
                         }
