@@ -39,8 +39,7 @@ namespace myCollections.BL.Providers
                     }
 
                     var page = browser.NewPageAsync().Result;
-                    // The search text is appended to the query string as-is, without URL encoding.
-                    _ = page.GotoAsync("https://www.allocine.fr/rechercher/?q=" + search).Result;
+                    _ = page.GotoAsync("https://www.allocine.fr/rechercher/?q=" + Uri.EscapeDataString(search)).Result;
                     // This waits until at least one result card is rendered. If no card appears,
                     // Playwright's default timeout throws, which surfaces here wrapped in an
                     // AggregateException because of .Result, so the method returns null.
@@ -123,14 +122,13 @@ namespace myCollections.BL.Providers
         public static async Task<Hashtable> ParseMovieScreenScrap(string url)
         {
             var objResults = new Hashtable();
+            IPlaywright? playwright = null;
+            IBrowser? browser = null;
             try
             {
                 var page = new HtmlDocument();
 
-                // This Playwright instance is never disposed, and the browser is closed only on
-                // the success path.
-                var playwright = await Playwright.CreateAsync().ConfigureAwait(false);
-                IBrowser? browser;
+                playwright = await Playwright.CreateAsync().ConfigureAwait(false);
                 try
                 {
                     // Only a PlaywrightException triggers the fallback to bundled Chromium here;
@@ -376,16 +374,21 @@ namespace myCollections.BL.Providers
                     Console.WriteLine("Distributeur non trouvé.");
                 }
 
-                // Closing errors are ignored so that a failed close cannot discard results already
-                // collected.
                 objResults.Add("Links", fullUrl);
-                try { await browser.CloseAsync().ConfigureAwait(false); } catch { }
                 return objResults;
             }
             catch (Exception ex)
             {
                 Util.LogException(ex, url, true);
                 return null;
+            }
+            finally
+            {
+                // The browser and its driver are released on every path. Closing errors are
+                // ignored so that a failed close cannot discard results already collected.
+                if (browser != null)
+                    try { await browser.CloseAsync().ConfigureAwait(false); } catch { }
+                playwright?.Dispose();
             }
         }
 

@@ -13,8 +13,7 @@ namespace myCollections.BL.Providers
 
         public static System.Collections.ObjectModel.Collection<PartialMatche> Search(string album, string artistName)
         {
-            // "&" is replaced by a space because the terms are concatenated into the query string
-            // unescaped, where "&" would start a new parameter.
+            // "&" is replaced by a space in both terms.
             if (!string.IsNullOrEmpty(artistName))
                 artistName = artistName.Replace("&", " ");
 
@@ -23,7 +22,7 @@ namespace myCollections.BL.Providers
 
             // Only the album goes into the query; the artist is used afterwards to filter the
             // results locally.
-            Uri url = new Uri("http://www.theaudiodb.com/api/v1/json/2/" + "searchalbum.php?a=" + album);
+            Uri url = new Uri("http://www.theaudiodb.com/api/v1/json/2/" + "searchalbum.php?a=" + Uri.EscapeDataString(album ?? string.Empty));
             var results = GetRest(url.ToString());
 
             // GetRest returns an empty string on a non-200 status and null on an exception; both
@@ -44,10 +43,10 @@ namespace myCollections.BL.Providers
                 var tmp = new System.Collections.ObjectModel.Collection<PartialMatche>();
 
                 List<AudioDbAlbum> currentAlbums = null;
-                // Artist names are compared case-insensitively via ToUpper; an entry with a null
-                // StrArtist makes this lambda throw.
+                // Artist names are compared case-insensitively via ToUpper; an entry with no
+                // StrArtist never matches.
                 if (!string.IsNullOrWhiteSpace(artistName))
-                    currentAlbums = audioDbSearchResponse.Album.Where(x => x.StrArtist.ToUpper() == artistName.ToUpper()).ToList();
+                    currentAlbums = audioDbSearchResponse.Album.Where(x => x?.StrArtist?.ToUpper() == artistName.ToUpper()).ToList();
 
                 // When no album matches the artist, or no artist was given, every returned album
                 // is offered instead of none.

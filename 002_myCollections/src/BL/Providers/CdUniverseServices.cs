@@ -145,8 +145,9 @@ internal static class CdUniverseServices
         try
         {
             // Absolute addresses are used as given; anything else is resolved against BaseUri, so
-            // a relative product path still reaches the JSON endpoint.
-            var productUri = TryResolveProductUri(url);
+            // a relative product path still reaches the JSON endpoint. Page HTML (getPage false)
+            // is no address and gives none.
+            var productUri = getPage ? TryResolveProductUri(url) : null;
             JsonDocument? productDocument = null;
             if (productUri is not null)
                 productDocument = await GetProductJsonAsync(productUri, cancellationToken).ConfigureAwait(false);
@@ -159,8 +160,7 @@ internal static class CdUniverseServices
             }
             else
             {
-                // When getPage is false the url argument itself is treated as the HTML to parse,
-                // while productUri is still resolved from the same string for the JSON lookup.
+                // When getPage is false the url argument itself is treated as the HTML to parse.
                 html = url;
             }
 
@@ -228,7 +228,7 @@ internal static class CdUniverseServices
             {
                 if (productUri is not null)
                     results["Links"] = productUri.AbsoluteUri;
-                else
+                else if (getPage)
                     results["Links"] = url;
             }
 
