@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Concurrent;
+using System.Xml.Linq;
 using myCollections.BL.Providers;
 using myCollections.BL.Services;
 using myCollections.Data.SqlLite;
@@ -37,6 +38,31 @@ public class ProvidersTests
         // Cut at the "#" or "&", the search would be for "Mario Kart" and find Mario Kart DS.
         Assert.Empty(TheGamesDbServices.Search("Mario Kart #2", GamesPlateform.All));
         Assert.Empty(TheGamesDbServices.Search("Mario Kart & Co", GamesPlateform.Nds));
+    }
+
+    [Theory]
+    [InlineData("<year>0</year>")]
+    [InlineData("<thumb>poster.jpg</thumb>")]
+    public async Task A_Kodi_movie_nfo_with_year_0_or_a_local_thumb_but_no_base_path_is_read(string element)
+    {
+        using var db = await TestDatabase.CreateAsync();
+        var movie = new Movie();
+        await XbmcServices.ParseNfo(XElement.Parse($"<movie><title>Heat</title>{element}<plot>A heist.</plot></movie>"), movie);
+        Assert.Equal(("Heat", "A heist.", (DateTime?)null), (movie.Title, movie.Description, movie.ReleaseDate));
+    }
+
+    [Theory]
+    [InlineData("poster.jpg", "Image")]
+    [InlineData("fanart.jpg", "Background")]
+    public async Task A_Kodi_movie_nfo_reads_a_local_thumb_from_its_base_path(string file, string type)
+    {
+        using var db = await TestDatabase.CreateAsync();
+        File.WriteAllBytes(Path.Combine(db.Folder, file), [1, 2, 3]);
+        var movie = new Movie();
+        await XbmcServices.ParseNfo(XElement.Parse($"<movie><title>Heat</title><basepath>{db.Folder}</basepath><thumb>{file}</thumb></movie>"), movie);
+        var ressource = Assert.Single(movie.Ressources);
+        Assert.Equal(type, ressource.ResourcesType.Name);
+        Assert.Equal([1, 2, 3], ressource.Value);
     }
 
     [Fact]

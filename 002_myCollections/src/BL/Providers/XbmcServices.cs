@@ -65,11 +65,12 @@ namespace myCollections.BL.Providers
                             infos.Add("Rating", value);
 
                         value = Util.GetElementValue(file, "year");
-                        if (!string.IsNullOrWhiteSpace(value))
+                        if (!string.IsNullOrWhiteSpace(value) && value != "0")
                         {
                             DateTime addeDateTime;
-                            // A full date is tried first. If that fails, a bare year becomes
-                            // January 1 of that year: "1999" gives 1999-01-01.
+                            // A year of "0" (unknown) is skipped, as for series. A full date is
+                            // tried first. If that fails, a bare year becomes January 1 of that
+                            // year: "1999" gives 1999-01-01.
                             if (DateTime.TryParse(value, out addeDateTime))
                                 myCollectionsData.ReleaseDate = addeDateTime;
                             else
@@ -197,7 +198,7 @@ namespace myCollections.BL.Providers
                         // The match is case-sensitive, so only "poster" and "Poster" count. A
                         // value such as "POSTER" is skipped.
                         IEnumerable<XElement> imagesElements = thumbElements.Where(x => x.Value.Contains("poster") || x.Value.Contains("Poster"));
-                        string basepath = Util.GetElementValue(file, "basepath");
+                        string basepath = Util.GetElementValue(file, "basepath") ?? string.Empty;
                         bool find = false;
 
                         foreach (XElement image in imagesElements)
@@ -213,9 +214,9 @@ namespace myCollections.BL.Providers
                             else if (File.Exists(Path.Combine(basepath, image.Value)))
                             {
                                 // A local poster goes straight into the resources instead of into
-                                // infos. Here the flag is true; the backdrop call below passes
-                                // false.
-                                await RessourcesServices.AddImage(await Util.GetLocalImage(image.Value), myCollectionsData, true);
+                                // infos, as the default cover; the local backdrop below goes in as
+                                // a background.
+                                await RessourcesServices.AddImage(await Util.GetLocalImage(Path.Combine(basepath, image.Value)), myCollectionsData, true);
                                 find = true;
                                 break;
                             }
@@ -246,7 +247,7 @@ namespace myCollections.BL.Providers
                             }
                             else if (File.Exists(Path.Combine(basepath, image.Value)))
                             {
-                                await RessourcesServices.AddImage(await Util.GetLocalImage(image.Value), myCollectionsData, false);
+                                await RessourcesServices.AddBackgroundAsync(await Util.GetLocalImage(Path.Combine(basepath, image.Value)), myCollectionsData);
                                 break;
                             }
                         }
@@ -499,7 +500,7 @@ namespace myCollections.BL.Providers
                             }
                             else if (File.Exists(image.Value))
                             {
-                                await RessourcesServices.AddImage(await Util.GetLocalImage(image.Value), myCollectionsData, false);
+                                await RessourcesServices.AddBackgroundAsync(await Util.GetLocalImage(image.Value), myCollectionsData);
                                 break;
                             }
                         }
