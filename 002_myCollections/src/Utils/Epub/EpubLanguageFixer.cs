@@ -65,13 +65,8 @@ namespace myCollections.Utils.Epub
 
                 if (File.Exists(outPath)) File.Delete(outPath);
 
-                // Entries sit at the archive root, as they did in the extracted file.
-                // The mimetype entry goes first and uncompressed, as EPUB readers require.
-                using (var zip = ZipFile.Open(outPath, ZipArchiveMode.Create))
-                    foreach (var name in Directory.GetFiles(work, "*", SearchOption.AllDirectories)
-                                 .Select(f => Path.GetRelativePath(work, f).Replace('\\', '/')).OrderBy(n => n != "mimetype"))
-                        zip.CreateEntryFromFile(Path.Combine(work, name), name,
-                            name == "mimetype" ? CompressionLevel.NoCompression : CompressionLevel.Optimal);
+                // Entries sit at the archive root, as they did in the extracted file, mimetype first.
+                NcxRebuilder.Pack(work, outPath);
                 return outPath;
             }
             finally

@@ -98,18 +98,26 @@ namespace myCollections.Utils.Epub
                 // first.
                 if (File.Exists(outPath)) File.Delete(outPath);
 
-                // The mimetype entry goes first and uncompressed, as EPUB readers require.
-                using (var zip = ZipFile.Open(outPath, ZipArchiveMode.Create))
-                    foreach (var name in Directory.GetFiles(work, "*", SearchOption.AllDirectories)
-                                 .Select(f => Path.GetRelativePath(work, f).Replace('\\', '/')).OrderBy(n => n != "mimetype"))
-                        zip.CreateEntryFromFile(Path.Combine(work, name), name,
-                            name == "mimetype" ? CompressionLevel.NoCompression : CompressionLevel.Optimal);
+                Pack(work, outPath);
                 return outPath;
             }
             finally
             {
                 Directory.Delete(work, true);
             }
+        }
+
+        /// <summary>
+        /// Zips the extracted book in work into outPath, entries at the archive root. The mimetype
+        /// entry goes first and uncompressed, as EPUB readers require.
+        /// </summary>
+        internal static void Pack(string work, string outPath)
+        {
+            using var zip = ZipFile.Open(outPath, ZipArchiveMode.Create);
+            foreach (var name in Directory.GetFiles(work, "*", SearchOption.AllDirectories)
+                         .Select(f => Path.GetRelativePath(work, f).Replace('\\', '/')).OrderBy(n => n != "mimetype"))
+                zip.CreateEntryFromFile(Path.Combine(work, name), name,
+                    name == "mimetype" ? CompressionLevel.NoCompression : CompressionLevel.Optimal);
         }
 
         /// <summary>
