@@ -385,23 +385,23 @@ public sealed class AzureSyncTransport : IRemoteSyncTransport, ICatalogSyncTrans
             uri += $"&key={Uri.EscapeDataString(this._activeLicense.Key)}";
         }
 
-        using var message = await _httpClient
+        using var response = await _httpClient
             .GetAsync(uri, cancellationToken)
             .ConfigureAwait(false);
 
-        await EnsureSuccessAsync(message, cancellationToken).ConfigureAwait(false);
+        await EnsureSuccessAsync(response, cancellationToken).ConfigureAwait(false);
 
-        var response = await message.Content
+        var payload = await response.Content
             .ReadFromJsonAsync<SyncPullResponse>(SerializerOptions, cancellationToken)
             .ConfigureAwait(false) ?? new SyncPullResponse();
 
         return new SyncBatch
         {
-            Changes = response.Items?.Select(dto => dto.ToDomain()).ToArray() ?? Array.Empty<SyncChange>(),
-            Watermark = response.WatermarkToken is not null
-                ? SyncWatermark.FromServer(response.WatermarkToken, response.WatermarkUpdatedAt ?? DateTimeOffset.UtcNow)
+            Changes = payload.Items?.Select(dto => dto.ToDomain()).ToArray() ?? Array.Empty<SyncChange>(),
+            Watermark = payload.WatermarkToken is not null
+                ? SyncWatermark.FromServer(payload.WatermarkToken, payload.WatermarkUpdatedAt ?? DateTimeOffset.UtcNow)
                 : since,
-            HasMoreResults = response.HasMore,
+            HasMoreResults = payload.HasMore,
         };
     }
 
