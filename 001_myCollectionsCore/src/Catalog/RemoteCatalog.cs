@@ -111,10 +111,10 @@ public static class CatalogSnapshotHashing
     }
 
     /// <summary>
-    /// Despite the name, keys with any of the v2, v3 or v4 prefixes count as current; comparison is
-    /// ordinal and case-sensitive, and a null key throws.
+    /// Keys with any of the v2, v3 or v4 prefixes, which hash the material fields, count; comparison
+    /// is ordinal and case-sensitive, and a null key throws.
     /// </summary>
-    public static bool UsesCurrentVersion(string idempotencyKey)
+    public static bool UsesMaterialVersion(string idempotencyKey)
         => MaterialVersionPrefixes.Any(prefix =>
             idempotencyKey.StartsWith(prefix, StringComparison.Ordinal));
 
