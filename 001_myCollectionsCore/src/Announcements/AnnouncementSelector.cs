@@ -63,12 +63,12 @@ public static class AnnouncementSelector
         // An empty status is treated as published; any other value except "published" in any case
         // excludes the announcement.
         if (!string.IsNullOrWhiteSpace(announcement.Status)
-            && !string.Equals(announcement.Status, "published", StringComparison.OrdinalIgnoreCase))
+            && !string.Equals(announcement.Status, AnnouncementStatuses.Published, StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }
 
-        if (!string.Equals(announcement.DisplayMode, "banner", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(announcement.DisplayMode, AnnouncementDisplayModes.Banner, StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }
@@ -202,7 +202,7 @@ public static class AnnouncementSelector
 
     private static bool MatchesAudience(string audience, string edition)
         => string.IsNullOrWhiteSpace(audience)
-            || string.Equals(audience, "all", StringComparison.OrdinalIgnoreCase)
+            || string.Equals(audience, AnnouncementAudiences.All, StringComparison.OrdinalIgnoreCase)
             || string.Equals(audience, "*", StringComparison.Ordinal)
             || string.Equals(audience, edition, StringComparison.OrdinalIgnoreCase);
 
