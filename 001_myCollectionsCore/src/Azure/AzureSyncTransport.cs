@@ -141,7 +141,6 @@ public sealed class AzureSyncTransport : IRemoteSyncTransport, ICatalogSyncTrans
                 return currentToken;
             }
 
-            currentToken = _catalogToken;
             // The refresh path has the same one-minute margin, applied to the refresh token's own
             // expiry. If the refresh token is also near expiry, this block is skipped and the
             // method falls through to a full credential login.
