@@ -105,7 +105,7 @@ namespace myCollections.UserControls.Common
                 if (_searchResults.Count == 1)
                 {
                     _searchInfo.Id = _searchResults[0].Link;
-                    BusyIndicator.BusyMessage = (string)$"{Application.Current.Resources["GettingInfoFor"]} {_artist.FulleName} {Application.Current.Resources["From"]} {_searchInfo.Provider} {Application.Current.Resources["PleaseWait"]}";
+                    BusyIndicator.BusyMessage = $"{Application.Current.Resources["GettingInfoFor"]} {_artist.FulleName} {Application.Current.Resources["From"]} {_searchInfo.Provider} {Application.Current.Resources["PleaseWait"]}";
                     _backgroundParse.RunWorkerAsync();
                 }
                 else
@@ -115,7 +115,7 @@ namespace myCollections.UserControls.Common
                     if (!String.IsNullOrWhiteSpace(objWindow.SelectedLink))
                     {
                         _searchInfo.Id = objWindow.SelectedLink;
-                        BusyIndicator.BusyMessage = (string)$"{Application.Current.Resources["GettingInfoFor"]} {_artist.FulleName} {Application.Current.Resources["From"]} {_searchInfo.Provider} {Application.Current.Resources["PleaseWait"]}";
+                        BusyIndicator.BusyMessage = $"{Application.Current.Resources["GettingInfoFor"]} {_artist.FulleName} {Application.Current.Resources["From"]} {_searchInfo.Provider} {Application.Current.Resources["PleaseWait"]}";
                         _backgroundParse.RunWorkerAsync();
                     }
                     else if (_searchInfo.SearchMode == SearchMode.All)
@@ -163,7 +163,7 @@ namespace myCollections.UserControls.Common
             // other mode stops.
             if (_itemResults != null && _itemResults.Count > 0)
             {
-                BusyIndicator.BusyMessage = (string)$"{Application.Current.Resources["ProcessingInfoFor"]} {_artist.FulleName} {Application.Current.Resources["PleaseWait"]}";
+                BusyIndicator.BusyMessage = $"{Application.Current.Resources["ProcessingInfoFor"]} {_artist.FulleName} {Application.Current.Resources["PleaseWait"]}";
                 _backgroundFilling.RunWorkerAsync();
             }
             else
