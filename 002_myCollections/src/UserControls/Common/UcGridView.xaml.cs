@@ -307,37 +307,37 @@ namespace myCollections.UserControls.Common
                     case Utils.Enums.EntityType.Apps:
                         {
                             using Apps? obj = await new AppServices().GetItem(item.Id, true).ConfigureAwait(false) as Apps;
-                            FileThumbItem(item, obj);
+                            FillThumbItem(item, obj);
                             break;
                         }
                     case Utils.Enums.EntityType.Books:
                         {
                             using Books? obj = await new BookServices().GetItem(item.Id, true).ConfigureAwait(false) as Books;
-                            FileThumbItem(item, obj);
+                            FillThumbItem(item, obj);
                             break;
                         }
                     case Utils.Enums.EntityType.Games:
                         {
                             using Gamez? obj = await new GameServices().GetItem(item.Id, true).ConfigureAwait(false) as Gamez;
-                            FileThumbItem(item, obj);
+                            FillThumbItem(item, obj);
                             break;
                         }
                     case Utils.Enums.EntityType.Movie:
                         {
                             using Movie? obj = await new MovieServices().GetItem(item.Id, true).ConfigureAwait(false) as Movie;
-                            FileThumbItem(item, obj);
+                            FillThumbItem(item, obj);
                             break;
                         }
                     case Utils.Enums.EntityType.Music:
                         {
                             using Music? obj = await new MusicServices().GetItem(item.Id, true).ConfigureAwait(false) as Music;
-                            FileThumbItem(item, obj);
+                            FillThumbItem(item, obj);
                             break;
                         }
                     case Utils.Enums.EntityType.Nds:
                         {
                             using Nds? obj = await new NdsServices().GetItem(item.Id, true).ConfigureAwait(false) as Nds;
-                            FileThumbItem(item, obj);
+                            FillThumbItem(item, obj);
                             break;
                         }
                     case Utils.Enums.EntityType.Series:
@@ -347,19 +347,19 @@ namespace myCollections.UserControls.Common
                                      await new SerieServices().GetItem(item.Id, true).ConfigureAwait(false) as
                                          SeriesSeason)
                         {
-                            FileThumbItem(item, obj);
+                            FillThumbItem(item, obj);
                         }
                         break;
                     case Utils.Enums.EntityType.XXX:
                         {
                             using XXX? obj = await new XxxServices().GetItem(item.Id, true).ConfigureAwait(false) as XXX;
-                            FileThumbItem(item, obj);
+                            FillThumbItem(item, obj);
                             break;
                         }
                 }
         }
 
-        private static void FileThumbItem(ThumbItem thumbItem, Apps? item)
+        private static void FillThumbItem(ThumbItem thumbItem, Apps? item)
         {
             if (item == null) return;
             thumbItem.Added = item.AddedDate;
@@ -393,7 +393,7 @@ namespace myCollections.UserControls.Common
         /// <summary>
         /// Returns without changes when either argument is null, so the row keeps its old values.
         /// </summary>
-        private static void FileThumbItem(ThumbItem? thumbItem, Books? item)
+        private static void FillThumbItem(ThumbItem? thumbItem, Books? item)
         {
             if (thumbItem == null || item == null) return;
             thumbItem.Added = item.AddedDate;
@@ -427,7 +427,7 @@ namespace myCollections.UserControls.Common
             thumbItem.Artist = text;
         }
 
-        private static void FileThumbItem(ThumbItem thumbItem, Gamez? item)
+        private static void FillThumbItem(ThumbItem thumbItem, Gamez? item)
         {
             if (item == null) return;
             thumbItem.Added = item.AddedDate;
@@ -454,7 +454,7 @@ namespace myCollections.UserControls.Common
             thumbItem.ToWatch = item.ToWatch;
         }
 
-        private static void FileThumbItem(ThumbItem? thumbItem, Movie? item)
+        private static void FillThumbItem(ThumbItem? thumbItem, Movie? item)
         {
             if (item == null) return;
             thumbItem.Added = item.AddedDate;
@@ -505,7 +505,7 @@ namespace myCollections.UserControls.Common
             thumbItem.ToWatch = item.ToWatch;
         }
 
-        private static void FileThumbItem(ThumbItem thumbItem, Music? item)
+        private static void FillThumbItem(ThumbItem thumbItem, Music? item)
         {
             if (item == null) return;
             thumbItem.Added = item.AddedDate;
@@ -541,7 +541,7 @@ namespace myCollections.UserControls.Common
             thumbItem.Artist = text;
         }
 
-        private static void FileThumbItem(ThumbItem thumbItem, Nds? item)
+        private static void FillThumbItem(ThumbItem thumbItem, Nds? item)
         {
             if (item == null) return;
             thumbItem.Added = item.AddedDate;
@@ -568,7 +568,7 @@ namespace myCollections.UserControls.Common
             thumbItem.ToWatch = item.ToWatch;
         }
 
-        private static void FileThumbItem(ThumbItem thumbItem, SeriesSeason? item)
+        private static void FillThumbItem(ThumbItem thumbItem, SeriesSeason? item)
         {
             if (item == null) return;
             thumbItem.Added = item.AddedDate;
@@ -597,7 +597,7 @@ namespace myCollections.UserControls.Common
             thumbItem.ToBuy = item.IsWhish;
             thumbItem.ToWatch = item.ToWatch;
         }
-        private static void FileThumbItem(ThumbItem thumbItem, XXX? item)
+        private static void FillThumbItem(ThumbItem thumbItem, XXX? item)
         {
             if (item == null || thumbItem == null) return;
             thumbItem.Added = item.AddedDate;
