@@ -1325,8 +1325,8 @@ namespace myCollections.UserControls.Common
                 // The export runs inside the modal ProgressBar dialog. objExport is disposed when
                 // the method ends, after that dialog closes.
                 using var objExport = new HtmlExporter(MainStack.SelectedItems, Utils.Enums.HtmlModel.Multiverse);
-                var svs = new Pages.ProgressBar(objExport);
-                svs.ShowDialog();
+                var progressDialog = new Pages.ProgressBar(objExport);
+                progressDialog.ShowDialog();
                 var parent = Util.TryFindParent<MetroWindow>(this);
 #pragma warning disable CA1416
                 if (parent != null)
@@ -1350,8 +1350,8 @@ namespace myCollections.UserControls.Common
             {
                 Cursor = Cursors.Wait;
                 using var objExport = new HtmlExporter(MainStack.SelectedItems, Utils.Enums.HtmlModel.myCollections);
-                var svs = new Pages.ProgressBar(objExport);
-                svs.ShowDialog();
+                var progressDialog = new Pages.ProgressBar(objExport);
+                progressDialog.ShowDialog();
                 var parent = Util.TryFindParent<MetroWindow>(this);
 #pragma warning disable CA1416
                 if (parent != null)
@@ -1386,21 +1386,21 @@ namespace myCollections.UserControls.Common
                 if (folderBrowser.ShowDialog() != true) return;
                 using var objExport = new XmlExporter(folderBrowser.SelectedPath, MainStack.SelectedItems);
 #pragma warning restore CA1416
-                var svs = new Pages.ProgressBar(objExport);
-                svs.ShowDialog();
+                var progressDialog = new Pages.ProgressBar(objExport);
+                progressDialog.ShowDialog();
                 var parent = Util.TryFindParent<MetroWindow>(this);
                 if (parent != null)
 #pragma warning disable CA1416
                 {
                     // An empty Message from the progress dialog means success. Any text is shown
                     // as the error.
-                    if (string.IsNullOrWhiteSpace(svs.Message))
+                    if (string.IsNullOrWhiteSpace(progressDialog.Message))
                         DialogManager.ShowMessageAsync(parent, System.Windows.Application.Current.Resources["Done"]
                                 .ToString()!,
                             System.Windows.Application.Current.Resources["ExportCompleted"]
                             .ToString()!).ConfigureAwait(true);
                     else
-                        DialogManager.ShowMessageAsync(parent, "Sorry!", svs.Message).ConfigureAwait(true);
+                        DialogManager.ShowMessageAsync(parent, "Sorry!", progressDialog.Message).ConfigureAwait(true);
                 }
 #pragma warning restore CA1416
             }
@@ -1419,29 +1419,29 @@ namespace myCollections.UserControls.Common
             {
                 Cursor = Cursors.Wait;
 #pragma warning disable CA1416
-                var folderBrowser2 = new Ookii.Dialogs.Wpf.VistaFolderBrowserDialog
+                var folderBrowser = new Ookii.Dialogs.Wpf.VistaFolderBrowserDialog
                 {
                     Description = System.Windows.Application.Current.Resources["SelectFolder"].ToString()!,
                     UseDescriptionForTitle = true,
                     ShowNewFolderButton = true,
                     SelectedPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
                 };
-                if (folderBrowser2.ShowDialog() != true) return;
-                using var objExport = new PdfExporter(folderBrowser2.SelectedPath, MainStack.SelectedItems);
+                if (folderBrowser.ShowDialog() != true) return;
+                using var objExport = new PdfExporter(folderBrowser.SelectedPath, MainStack.SelectedItems);
 #pragma warning restore CA1416
-                var svs = new Pages.ProgressBar(objExport);
-                svs.ShowDialog();
+                var progressDialog = new Pages.ProgressBar(objExport);
+                progressDialog.ShowDialog();
                 var parent = Util.TryFindParent<MetroWindow>(this);
                 if (parent != null)
 #pragma warning disable CA1416
                 {
-                    if (string.IsNullOrWhiteSpace(svs.Message))
+                    if (string.IsNullOrWhiteSpace(progressDialog.Message))
                         DialogManager.ShowMessageAsync(parent, System.Windows.Application.Current.Resources["Done"]
                                 .ToString()!,
                             System.Windows.Application.Current.Resources["ExportCompleted"]
                             .ToString()!).ConfigureAwait(true);
                     else
-                        DialogManager.ShowMessageAsync(parent, "Sorry!", svs.Message).ConfigureAwait(true);
+                        DialogManager.ShowMessageAsync(parent, "Sorry!", progressDialog.Message).ConfigureAwait(true);
                 }
 #pragma warning restore CA1416
             }
@@ -1461,29 +1461,29 @@ namespace myCollections.UserControls.Common
                 Cursor = Cursors.Wait;
 
 #pragma warning disable CA1416
-                var folderBrowser2 = new Ookii.Dialogs.Wpf.VistaFolderBrowserDialog
+                var folderBrowser = new Ookii.Dialogs.Wpf.VistaFolderBrowserDialog
                 {
                     Description = System.Windows.Application.Current.Resources["SelectFolder"].ToString()!,
                     UseDescriptionForTitle = true,
                     ShowNewFolderButton = true,
                     SelectedPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
                 };
-                if (folderBrowser2.ShowDialog() != true) return;
-                using var objExport = new CsvExportercs(folderBrowser2.SelectedPath, MainStack.SelectedItems);
+                if (folderBrowser.ShowDialog() != true) return;
+                using var objExport = new CsvExportercs(folderBrowser.SelectedPath, MainStack.SelectedItems);
 #pragma warning restore CA1416
-                var svs = new Pages.ProgressBar(objExport);
-                svs.ShowDialog();
+                var progressDialog = new Pages.ProgressBar(objExport);
+                progressDialog.ShowDialog();
                 var parent = Util.TryFindParent<MetroWindow>(this);
                 if (parent != null)
 #pragma warning disable CA1416
                 {
-                    if (string.IsNullOrWhiteSpace(svs.Message))
+                    if (string.IsNullOrWhiteSpace(progressDialog.Message))
                         DialogManager.ShowMessageAsync(parent, System.Windows.Application.Current.Resources["Done"]
                                 .ToString()!,
                             System.Windows.Application.Current.Resources["ExportCompleted"]
                             .ToString()!).ConfigureAwait(true);
                     else
-                        DialogManager.ShowMessageAsync(parent, "Sorry!", svs.Message).ConfigureAwait(true);
+                        DialogManager.ShowMessageAsync(parent, "Sorry!", progressDialog.Message).ConfigureAwait(true);
                 }
 #pragma warning restore CA1416
             }
