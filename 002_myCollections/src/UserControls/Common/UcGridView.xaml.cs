@@ -1264,20 +1264,20 @@ namespace myCollections.UserControls.Common
         {
             _parentWindow ??= Window.GetWindow(this);
             if (_parentWindow == null) return;
-            if (_parentWindow.FindName("RootPanel") is not WrapPanel mainPannel) return;
-            if (_parentWindow.FindName("RootPanelMetaData") is not WrapPanel pannel) return;
+            if (_parentWindow.FindName("RootPanel") is not WrapPanel typePanel) return;
+            if (_parentWindow.FindName("RootPanelMetaData") is not WrapPanel metaDataPanel) return;
             var service = Util.GetService(entityType);
-            if (mainPannel == null || pannel == null || service == null) return;
+            if (typePanel == null || metaDataPanel == null || service == null) return;
 
             // Checked values are read before the panels are cleared, so selections survive a
             // refresh when the names still match.
-            var selectedTypes = GetCheckedFilterValues(mainPannel);
-            var selectedMetaData = GetCheckedFilterValues(pannel);
+            var selectedTypes = GetCheckedFilterValues(typePanel);
+            var selectedMetaData = GetCheckedFilterValues(metaDataPanel);
             var typeNames = await service.GetTypesName().ConfigureAwait(true);
             var metaDataNames = await MetaDataServices.Get(entityType).ConfigureAwait(true);
 
-            FillFilterPanel(mainPannel, typeNames, selectedTypes);
-            FillFilterPanel(pannel, metaDataNames, selectedMetaData);
+            FillFilterPanel(typePanel, typeNames, selectedTypes);
+            FillFilterPanel(metaDataPanel, metaDataNames, selectedMetaData);
         }
 
         /// <summary>
