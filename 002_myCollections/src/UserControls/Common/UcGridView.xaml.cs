@@ -1087,21 +1087,21 @@ namespace myCollections.UserControls.Common
                         {
                             if (args.Parameter is ThumbItem item)
                             {
-                                IMyCollectionsData movie = null;
+                                IMyCollectionsData entity = null;
                                 switch (item.EType)
                                 {
                                     case Utils.Enums.EntityType.Games:
-                                        movie = await new GameServices().GetItem(item.Id, true)
+                                        entity = await new GameServices().GetItem(item.Id, true)
                                             .ConfigureAwait(true) as Gamez;
                                         break;
                                     case Utils.Enums.EntityType.Movie:
-                                        movie = await new MovieServices().GetItem(item.Id, true).ConfigureAwait(true) as Movie;
+                                        entity = await new MovieServices().GetItem(item.Id, true).ConfigureAwait(true) as Movie;
                                         break;
                                     case Utils.Enums.EntityType.Nds:
-                                        movie = await new NdsServices().GetItem(item.Id, true).ConfigureAwait(true) as Nds;
+                                        entity = await new NdsServices().GetItem(item.Id, true).ConfigureAwait(true) as Nds;
                                         break;
                                     case Utils.Enums.EntityType.Series:
-                                        movie = await new SerieServices().GetItem(item.Id, true).ConfigureAwait(true) as SeriesSeason;
+                                        entity = await new SerieServices().GetItem(item.Id, true).ConfigureAwait(true) as SeriesSeason;
                                         break;
                                     case Utils.Enums.EntityType.Apps:
                                     case Utils.Enums.EntityType.All:
@@ -1112,12 +1112,12 @@ namespace myCollections.UserControls.Common
                                         break;
                                 }
 
-                                if (movie != null)
+                                if (entity != null)
                                 {
                                     // The trailer is matched by resource type name against the
                                     // enum name "Trailer".
                                     var trailer =
-                                        movie.Ressources.FirstOrDefault(x =>
+                                        entity.Ressources.FirstOrDefault(x =>
                                             x.ResourcesType.Name == Utils.Enums.RessourceType.Trailer.ToString());
                                     if (trailer != null)
                                     {
