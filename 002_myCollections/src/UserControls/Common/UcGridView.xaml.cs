@@ -1125,8 +1125,8 @@ namespace myCollections.UserControls.Common
                                         // window. Otherwise the link opens externally.
                                         if (trailer.Value != null)
                                         {
-                                            var geckoBrowser = new IEBrowser(trailer.Link, Util.GetString(trailer.Value));
-                                            geckoBrowser.Show();
+                                            var browser = new IEBrowser(trailer.Link, Util.GetString(trailer.Value));
+                                            browser.Show();
                                         }
                                         else
                                             Util.OpenUrl(trailer.Link);
