@@ -749,11 +749,11 @@ namespace myCollections.UserControls.Common
         {
             Cursor = Cursors.Wait;
             // Copied to a list so later selection changes do not alter the set being updated.
-            var stuffEdit = MainStack.SelectedItems.Cast<ThumbItem>().ToList();
+            var itemsToUpdate = MainStack.SelectedItems.Cast<ThumbItem>().ToList();
 
-            await CommonServices.UpdateFromWeb(stuffEdit, MySettings.FastSearch).ConfigureAwait(true);
+            await CommonServices.UpdateFromWeb(itemsToUpdate, MySettings.FastSearch).ConfigureAwait(true);
 
-            UpdateThumbItems(stuffEdit);
+            UpdateThumbItems(itemsToUpdate);
             // Create the event
             var args = new RoutedEventArgs(UpdateEvent);
             // Raise the event
