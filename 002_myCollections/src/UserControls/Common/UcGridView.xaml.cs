@@ -661,7 +661,7 @@ namespace myCollections.UserControls.Common
                 foreach (var sd in _gridSort)
                 {
                     MainStack.Items.SortDescriptions.Add(sd);
-                    foreach (var column in MainStack.Columns.Where(aa => aa.SortMemberPath == sd.PropertyName))
+                    foreach (var column in MainStack.Columns.Where(col => col.SortMemberPath == sd.PropertyName))
                     {
                         column.SortDirection = sd.Direction;
                     }
@@ -672,7 +672,7 @@ namespace myCollections.UserControls.Common
                 foreach (var sd in FirstSort)
                 {
                     MainStack.Items.SortDescriptions.Add(sd);
-                    foreach (var column in MainStack.Columns.Where(aa => aa.SortMemberPath == sd.PropertyName))
+                    foreach (var column in MainStack.Columns.Where(col => col.SortMemberPath == sd.PropertyName))
                     {
                         column.SortDirection = sd.Direction;
                     }
