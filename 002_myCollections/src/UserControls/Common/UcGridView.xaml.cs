@@ -19,7 +19,6 @@ using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
 using myCollections.BL.Export;
 using myCollections.Data.SqlLite;
-using MySettings = myCollections.Utils.GlobalSettings;
 
 namespace myCollections.UserControls.Common
 {
@@ -55,14 +54,14 @@ namespace myCollections.UserControls.Common
                 InitializeComponent();
                 // With no saved column order, the columns keep the order they are declared in the
                 // XAML.
-                if (MySettings.AllColumnOrders == null) return;
-                for (var i = 0; i < MySettings.AllColumnOrders.Count; i++)
+                if (GlobalSettings.AllColumnOrders == null) return;
+                for (var i = 0; i < GlobalSettings.AllColumnOrders.Count; i++)
                 {
-                    if (string.IsNullOrWhiteSpace(MySettings.AllColumnOrders[i])) continue;
+                    if (string.IsNullOrWhiteSpace(GlobalSettings.AllColumnOrders[i])) continue;
                     // Each saved entry is the DisplayIndex for the column at the same position in
                     // the XAML column list. Blank entries keep the XAML order, and a non-numeric
                     // entry throws out of the loop, leaving the remaining columns in XAML order.
-                    var column = Convert.ToInt32(MySettings.AllColumnOrders[i]);
+                    var column = Convert.ToInt32(GlobalSettings.AllColumnOrders[i]);
                     // If more entries are saved than there are columns, this indexer throws and
                     // the rest of the saved order is skipped. An out-of-range DisplayIndex also
                     // throws here.
@@ -751,7 +750,7 @@ namespace myCollections.UserControls.Common
             // Copied to a list so later selection changes do not alter the set being updated.
             var itemsToUpdate = MainStack.SelectedItems.Cast<ThumbItem>().ToList();
 
-            await CommonServices.UpdateFromWeb(itemsToUpdate, MySettings.FastSearch).ConfigureAwait(true);
+            await CommonServices.UpdateFromWeb(itemsToUpdate, GlobalSettings.FastSearch).ConfigureAwait(true);
 
             UpdateThumbItems(itemsToUpdate);
             // Create the event
@@ -766,7 +765,7 @@ namespace myCollections.UserControls.Common
         {
             Cursor = Cursors.Wait;
 
-            await CommonServices.SetClean(MainStack.SelectedItems, MySettings.FastSearch).ConfigureAwait(true);
+            await CommonServices.SetClean(MainStack.SelectedItems, GlobalSettings.FastSearch).ConfigureAwait(true);
             UpdateThumbItems(MainStack.SelectedItems.Cast<ThumbItem>().ToList());
             // Create the event
             var args = new RoutedEventArgs(UpdateEvent);
@@ -1222,7 +1221,7 @@ namespace myCollections.UserControls.Common
             {
                 colOrder.Add(col.DisplayIndex.ToString());
             }
-            MySettings.AllColumnOrders = colOrder;
+            GlobalSettings.AllColumnOrders = colOrder;
         }
 
         private void btnFilter_Click(object sender, RoutedEventArgs e)
@@ -1311,7 +1310,7 @@ namespace myCollections.UserControls.Common
                     Content = text,
                     IsChecked = selectedValues.Contains(text),
                     Width = 150,
-                    FontSize = MySettings.FontSize,
+                    FontSize = GlobalSettings.FontSize,
                 };
 
                 rootPanel.Children.Add(checkBox);
