@@ -19,7 +19,6 @@ using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
 using myCollections.BL.Export;
 using myCollections.Data.SqlLite;
-using MySettings = myCollections.Utils.GlobalSettings;
 
 namespace myCollections.UserControls.Common
 {
@@ -55,14 +54,14 @@ namespace myCollections.UserControls.Common
                 InitializeComponent();
                 // With no saved column order, the columns keep the order they are declared in the
                 // XAML.
-                if (MySettings.AllColumnOrders == null) return;
-                for (var i = 0; i < MySettings.AllColumnOrders.Count; i++)
+                if (GlobalSettings.AllColumnOrders == null) return;
+                for (var i = 0; i < GlobalSettings.AllColumnOrders.Count; i++)
                 {
-                    if (string.IsNullOrWhiteSpace(MySettings.AllColumnOrders[i])) continue;
+                    if (string.IsNullOrWhiteSpace(GlobalSettings.AllColumnOrders[i])) continue;
                     // Each saved entry is the DisplayIndex for the column at the same position in
                     // the XAML column list. Blank entries keep the XAML order, and a non-numeric
                     // entry throws out of the loop, leaving the remaining columns in XAML order.
-                    var column = Convert.ToInt32(MySettings.AllColumnOrders[i]);
+                    var column = Convert.ToInt32(GlobalSettings.AllColumnOrders[i]);
                     // If more entries are saved than there are columns, this indexer throws and
                     // the rest of the saved order is skipped. An out-of-range DisplayIndex also
                     // throws here.
@@ -307,37 +306,37 @@ namespace myCollections.UserControls.Common
                     case Utils.Enums.EntityType.Apps:
                         {
                             using Apps? obj = await new AppServices().GetItem(item.Id, true).ConfigureAwait(false) as Apps;
-                            FileThumbItem(item, obj);
+                            FillThumbItem(item, obj);
                             break;
                         }
                     case Utils.Enums.EntityType.Books:
                         {
                             using Books? obj = await new BookServices().GetItem(item.Id, true).ConfigureAwait(false) as Books;
-                            FileThumbItem(item, obj);
+                            FillThumbItem(item, obj);
                             break;
                         }
                     case Utils.Enums.EntityType.Games:
                         {
                             using Gamez? obj = await new GameServices().GetItem(item.Id, true).ConfigureAwait(false) as Gamez;
-                            FileThumbItem(item, obj);
+                            FillThumbItem(item, obj);
                             break;
                         }
                     case Utils.Enums.EntityType.Movie:
                         {
                             using Movie? obj = await new MovieServices().GetItem(item.Id, true).ConfigureAwait(false) as Movie;
-                            FileThumbItem(item, obj);
+                            FillThumbItem(item, obj);
                             break;
                         }
                     case Utils.Enums.EntityType.Music:
                         {
                             using Music? obj = await new MusicServices().GetItem(item.Id, true).ConfigureAwait(false) as Music;
-                            FileThumbItem(item, obj);
+                            FillThumbItem(item, obj);
                             break;
                         }
                     case Utils.Enums.EntityType.Nds:
                         {
                             using Nds? obj = await new NdsServices().GetItem(item.Id, true).ConfigureAwait(false) as Nds;
-                            FileThumbItem(item, obj);
+                            FillThumbItem(item, obj);
                             break;
                         }
                     case Utils.Enums.EntityType.Series:
@@ -347,19 +346,19 @@ namespace myCollections.UserControls.Common
                                      await new SerieServices().GetItem(item.Id, true).ConfigureAwait(false) as
                                          SeriesSeason)
                         {
-                            FileThumbItem(item, obj);
+                            FillThumbItem(item, obj);
                         }
                         break;
                     case Utils.Enums.EntityType.XXX:
                         {
                             using XXX? obj = await new XxxServices().GetItem(item.Id, true).ConfigureAwait(false) as XXX;
-                            FileThumbItem(item, obj);
+                            FillThumbItem(item, obj);
                             break;
                         }
                 }
         }
 
-        private static void FileThumbItem(ThumbItem thumbItem, Apps? item)
+        private static void FillThumbItem(ThumbItem thumbItem, Apps? item)
         {
             if (item == null) return;
             thumbItem.Added = item.AddedDate;
@@ -393,7 +392,7 @@ namespace myCollections.UserControls.Common
         /// <summary>
         /// Returns without changes when either argument is null, so the row keeps its old values.
         /// </summary>
-        private static void FileThumbItem(ThumbItem? thumbItem, Books? item)
+        private static void FillThumbItem(ThumbItem? thumbItem, Books? item)
         {
             if (thumbItem == null || item == null) return;
             thumbItem.Added = item.AddedDate;
@@ -427,7 +426,7 @@ namespace myCollections.UserControls.Common
             thumbItem.Artist = text;
         }
 
-        private static void FileThumbItem(ThumbItem thumbItem, Gamez? item)
+        private static void FillThumbItem(ThumbItem thumbItem, Gamez? item)
         {
             if (item == null) return;
             thumbItem.Added = item.AddedDate;
@@ -454,7 +453,7 @@ namespace myCollections.UserControls.Common
             thumbItem.ToWatch = item.ToWatch;
         }
 
-        private static void FileThumbItem(ThumbItem? thumbItem, Movie? item)
+        private static void FillThumbItem(ThumbItem? thumbItem, Movie? item)
         {
             if (item == null) return;
             thumbItem.Added = item.AddedDate;
@@ -505,7 +504,7 @@ namespace myCollections.UserControls.Common
             thumbItem.ToWatch = item.ToWatch;
         }
 
-        private static void FileThumbItem(ThumbItem thumbItem, Music? item)
+        private static void FillThumbItem(ThumbItem thumbItem, Music? item)
         {
             if (item == null) return;
             thumbItem.Added = item.AddedDate;
@@ -541,7 +540,7 @@ namespace myCollections.UserControls.Common
             thumbItem.Artist = text;
         }
 
-        private static void FileThumbItem(ThumbItem thumbItem, Nds? item)
+        private static void FillThumbItem(ThumbItem thumbItem, Nds? item)
         {
             if (item == null) return;
             thumbItem.Added = item.AddedDate;
@@ -568,7 +567,7 @@ namespace myCollections.UserControls.Common
             thumbItem.ToWatch = item.ToWatch;
         }
 
-        private static void FileThumbItem(ThumbItem thumbItem, SeriesSeason? item)
+        private static void FillThumbItem(ThumbItem thumbItem, SeriesSeason? item)
         {
             if (item == null) return;
             thumbItem.Added = item.AddedDate;
@@ -597,7 +596,7 @@ namespace myCollections.UserControls.Common
             thumbItem.ToBuy = item.IsWhish;
             thumbItem.ToWatch = item.ToWatch;
         }
-        private static void FileThumbItem(ThumbItem thumbItem, XXX? item)
+        private static void FillThumbItem(ThumbItem thumbItem, XXX? item)
         {
             if (item == null || thumbItem == null) return;
             thumbItem.Added = item.AddedDate;
@@ -661,7 +660,7 @@ namespace myCollections.UserControls.Common
                 foreach (var sd in _gridSort)
                 {
                     MainStack.Items.SortDescriptions.Add(sd);
-                    foreach (var column in MainStack.Columns.Where(aa => aa.SortMemberPath == sd.PropertyName))
+                    foreach (var column in MainStack.Columns.Where(col => col.SortMemberPath == sd.PropertyName))
                     {
                         column.SortDirection = sd.Direction;
                     }
@@ -672,7 +671,7 @@ namespace myCollections.UserControls.Common
                 foreach (var sd in FirstSort)
                 {
                     MainStack.Items.SortDescriptions.Add(sd);
-                    foreach (var column in MainStack.Columns.Where(aa => aa.SortMemberPath == sd.PropertyName))
+                    foreach (var column in MainStack.Columns.Where(col => col.SortMemberPath == sd.PropertyName))
                     {
                         column.SortDirection = sd.Direction;
                     }
@@ -749,11 +748,11 @@ namespace myCollections.UserControls.Common
         {
             Cursor = Cursors.Wait;
             // Copied to a list so later selection changes do not alter the set being updated.
-            var stuffEdit = MainStack.SelectedItems.Cast<ThumbItem>().ToList();
+            var itemsToUpdate = MainStack.SelectedItems.Cast<ThumbItem>().ToList();
 
-            await CommonServices.UpdateFromWeb(stuffEdit, MySettings.FastSearch).ConfigureAwait(true);
+            await CommonServices.UpdateFromWeb(itemsToUpdate, GlobalSettings.FastSearch).ConfigureAwait(true);
 
-            UpdateThumbItems(stuffEdit);
+            UpdateThumbItems(itemsToUpdate);
             // Create the event
             var args = new RoutedEventArgs(UpdateEvent);
             // Raise the event
@@ -766,7 +765,7 @@ namespace myCollections.UserControls.Common
         {
             Cursor = Cursors.Wait;
 
-            await CommonServices.SetClean(MainStack.SelectedItems, MySettings.FastSearch).ConfigureAwait(true);
+            await CommonServices.SetClean(MainStack.SelectedItems, GlobalSettings.FastSearch).ConfigureAwait(true);
             UpdateThumbItems(MainStack.SelectedItems.Cast<ThumbItem>().ToList());
             // Create the event
             var args = new RoutedEventArgs(UpdateEvent);
@@ -1087,21 +1086,21 @@ namespace myCollections.UserControls.Common
                         {
                             if (args.Parameter is ThumbItem item)
                             {
-                                IMyCollectionsData movie = null;
+                                IMyCollectionsData entity = null;
                                 switch (item.EType)
                                 {
                                     case Utils.Enums.EntityType.Games:
-                                        movie = await new GameServices().GetItem(item.Id, true)
+                                        entity = await new GameServices().GetItem(item.Id, true)
                                             .ConfigureAwait(true) as Gamez;
                                         break;
                                     case Utils.Enums.EntityType.Movie:
-                                        movie = await new MovieServices().GetItem(item.Id, true).ConfigureAwait(true) as Movie;
+                                        entity = await new MovieServices().GetItem(item.Id, true).ConfigureAwait(true) as Movie;
                                         break;
                                     case Utils.Enums.EntityType.Nds:
-                                        movie = await new NdsServices().GetItem(item.Id, true).ConfigureAwait(true) as Nds;
+                                        entity = await new NdsServices().GetItem(item.Id, true).ConfigureAwait(true) as Nds;
                                         break;
                                     case Utils.Enums.EntityType.Series:
-                                        movie = await new SerieServices().GetItem(item.Id, true).ConfigureAwait(true) as SeriesSeason;
+                                        entity = await new SerieServices().GetItem(item.Id, true).ConfigureAwait(true) as SeriesSeason;
                                         break;
                                     case Utils.Enums.EntityType.Apps:
                                     case Utils.Enums.EntityType.All:
@@ -1112,12 +1111,12 @@ namespace myCollections.UserControls.Common
                                         break;
                                 }
 
-                                if (movie != null)
+                                if (entity != null)
                                 {
                                     // The trailer is matched by resource type name against the
                                     // enum name "Trailer".
                                     var trailer =
-                                        movie.Ressources.FirstOrDefault(x =>
+                                        entity.Ressources.FirstOrDefault(x =>
                                             x.ResourcesType.Name == Utils.Enums.RessourceType.Trailer.ToString());
                                     if (trailer != null)
                                     {
@@ -1125,8 +1124,8 @@ namespace myCollections.UserControls.Common
                                         // window. Otherwise the link opens externally.
                                         if (trailer.Value != null)
                                         {
-                                            var geckoBrowser = new IEBrowser(trailer.Link, Util.GetString(trailer.Value));
-                                            geckoBrowser.Show();
+                                            var browser = new IEBrowser(trailer.Link, Util.GetString(trailer.Value));
+                                            browser.Show();
                                         }
                                         else
                                             Util.OpenUrl(trailer.Link);
@@ -1222,7 +1221,7 @@ namespace myCollections.UserControls.Common
             {
                 colOrder.Add(col.DisplayIndex.ToString());
             }
-            MySettings.AllColumnOrders = colOrder;
+            GlobalSettings.AllColumnOrders = colOrder;
         }
 
         private void btnFilter_Click(object sender, RoutedEventArgs e)
@@ -1264,20 +1263,20 @@ namespace myCollections.UserControls.Common
         {
             _parentWindow ??= Window.GetWindow(this);
             if (_parentWindow == null) return;
-            if (_parentWindow.FindName("RootPanel") is not WrapPanel mainPannel) return;
-            if (_parentWindow.FindName("RootPanelMetaData") is not WrapPanel pannel) return;
+            if (_parentWindow.FindName("RootPanel") is not WrapPanel typePanel) return;
+            if (_parentWindow.FindName("RootPanelMetaData") is not WrapPanel metaDataPanel) return;
             var service = Util.GetService(entityType);
-            if (mainPannel == null || pannel == null || service == null) return;
+            if (typePanel == null || metaDataPanel == null || service == null) return;
 
             // Checked values are read before the panels are cleared, so selections survive a
             // refresh when the names still match.
-            var selectedTypes = GetCheckedFilterValues(mainPannel);
-            var selectedMetaData = GetCheckedFilterValues(pannel);
+            var selectedTypes = GetCheckedFilterValues(typePanel);
+            var selectedMetaData = GetCheckedFilterValues(metaDataPanel);
             var typeNames = await service.GetTypesName().ConfigureAwait(true);
             var metaDataNames = await MetaDataServices.Get(entityType).ConfigureAwait(true);
 
-            FillFilterPanel(mainPannel, typeNames, selectedTypes);
-            FillFilterPanel(pannel, metaDataNames, selectedMetaData);
+            FillFilterPanel(typePanel, typeNames, selectedTypes);
+            FillFilterPanel(metaDataPanel, metaDataNames, selectedMetaData);
         }
 
         /// <summary>
@@ -1311,7 +1310,7 @@ namespace myCollections.UserControls.Common
                     Content = text,
                     IsChecked = selectedValues.Contains(text),
                     Width = 150,
-                    FontSize = MySettings.FontSize,
+                    FontSize = GlobalSettings.FontSize,
                 };
 
                 rootPanel.Children.Add(checkBox);
@@ -1325,8 +1324,8 @@ namespace myCollections.UserControls.Common
                 // The export runs inside the modal ProgressBar dialog. objExport is disposed when
                 // the method ends, after that dialog closes.
                 using var objExport = new HtmlExporter(MainStack.SelectedItems, Utils.Enums.HtmlModel.Multiverse);
-                var svs = new Pages.ProgressBar(objExport);
-                svs.ShowDialog();
+                var progressDialog = new Pages.ProgressBar(objExport);
+                progressDialog.ShowDialog();
                 var parent = Util.TryFindParent<MetroWindow>(this);
 #pragma warning disable CA1416
                 if (parent != null)
@@ -1350,8 +1349,8 @@ namespace myCollections.UserControls.Common
             {
                 Cursor = Cursors.Wait;
                 using var objExport = new HtmlExporter(MainStack.SelectedItems, Utils.Enums.HtmlModel.myCollections);
-                var svs = new Pages.ProgressBar(objExport);
-                svs.ShowDialog();
+                var progressDialog = new Pages.ProgressBar(objExport);
+                progressDialog.ShowDialog();
                 var parent = Util.TryFindParent<MetroWindow>(this);
 #pragma warning disable CA1416
                 if (parent != null)
@@ -1386,21 +1385,21 @@ namespace myCollections.UserControls.Common
                 if (folderBrowser.ShowDialog() != true) return;
                 using var objExport = new XmlExporter(folderBrowser.SelectedPath, MainStack.SelectedItems);
 #pragma warning restore CA1416
-                var svs = new Pages.ProgressBar(objExport);
-                svs.ShowDialog();
+                var progressDialog = new Pages.ProgressBar(objExport);
+                progressDialog.ShowDialog();
                 var parent = Util.TryFindParent<MetroWindow>(this);
                 if (parent != null)
 #pragma warning disable CA1416
                 {
                     // An empty Message from the progress dialog means success. Any text is shown
                     // as the error.
-                    if (string.IsNullOrWhiteSpace(svs.Message))
+                    if (string.IsNullOrWhiteSpace(progressDialog.Message))
                         DialogManager.ShowMessageAsync(parent, System.Windows.Application.Current.Resources["Done"]
                                 .ToString()!,
                             System.Windows.Application.Current.Resources["ExportCompleted"]
                             .ToString()!).ConfigureAwait(true);
                     else
-                        DialogManager.ShowMessageAsync(parent, "Sorry!", svs.Message).ConfigureAwait(true);
+                        DialogManager.ShowMessageAsync(parent, "Sorry!", progressDialog.Message).ConfigureAwait(true);
                 }
 #pragma warning restore CA1416
             }
@@ -1419,29 +1418,29 @@ namespace myCollections.UserControls.Common
             {
                 Cursor = Cursors.Wait;
 #pragma warning disable CA1416
-                var folderBrowser2 = new Ookii.Dialogs.Wpf.VistaFolderBrowserDialog
+                var folderBrowser = new Ookii.Dialogs.Wpf.VistaFolderBrowserDialog
                 {
                     Description = System.Windows.Application.Current.Resources["SelectFolder"].ToString()!,
                     UseDescriptionForTitle = true,
                     ShowNewFolderButton = true,
                     SelectedPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
                 };
-                if (folderBrowser2.ShowDialog() != true) return;
-                using var objExport = new PdfExporter(folderBrowser2.SelectedPath, MainStack.SelectedItems);
+                if (folderBrowser.ShowDialog() != true) return;
+                using var objExport = new PdfExporter(folderBrowser.SelectedPath, MainStack.SelectedItems);
 #pragma warning restore CA1416
-                var svs = new Pages.ProgressBar(objExport);
-                svs.ShowDialog();
+                var progressDialog = new Pages.ProgressBar(objExport);
+                progressDialog.ShowDialog();
                 var parent = Util.TryFindParent<MetroWindow>(this);
                 if (parent != null)
 #pragma warning disable CA1416
                 {
-                    if (string.IsNullOrWhiteSpace(svs.Message))
+                    if (string.IsNullOrWhiteSpace(progressDialog.Message))
                         DialogManager.ShowMessageAsync(parent, System.Windows.Application.Current.Resources["Done"]
                                 .ToString()!,
                             System.Windows.Application.Current.Resources["ExportCompleted"]
                             .ToString()!).ConfigureAwait(true);
                     else
-                        DialogManager.ShowMessageAsync(parent, "Sorry!", svs.Message).ConfigureAwait(true);
+                        DialogManager.ShowMessageAsync(parent, "Sorry!", progressDialog.Message).ConfigureAwait(true);
                 }
 #pragma warning restore CA1416
             }
@@ -1461,29 +1460,29 @@ namespace myCollections.UserControls.Common
                 Cursor = Cursors.Wait;
 
 #pragma warning disable CA1416
-                var folderBrowser2 = new Ookii.Dialogs.Wpf.VistaFolderBrowserDialog
+                var folderBrowser = new Ookii.Dialogs.Wpf.VistaFolderBrowserDialog
                 {
                     Description = System.Windows.Application.Current.Resources["SelectFolder"].ToString()!,
                     UseDescriptionForTitle = true,
                     ShowNewFolderButton = true,
                     SelectedPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
                 };
-                if (folderBrowser2.ShowDialog() != true) return;
-                using var objExport = new CsvExportercs(folderBrowser2.SelectedPath, MainStack.SelectedItems);
+                if (folderBrowser.ShowDialog() != true) return;
+                using var objExport = new CsvExportercs(folderBrowser.SelectedPath, MainStack.SelectedItems);
 #pragma warning restore CA1416
-                var svs = new Pages.ProgressBar(objExport);
-                svs.ShowDialog();
+                var progressDialog = new Pages.ProgressBar(objExport);
+                progressDialog.ShowDialog();
                 var parent = Util.TryFindParent<MetroWindow>(this);
                 if (parent != null)
 #pragma warning disable CA1416
                 {
-                    if (string.IsNullOrWhiteSpace(svs.Message))
+                    if (string.IsNullOrWhiteSpace(progressDialog.Message))
                         DialogManager.ShowMessageAsync(parent, System.Windows.Application.Current.Resources["Done"]
                                 .ToString()!,
                             System.Windows.Application.Current.Resources["ExportCompleted"]
                             .ToString()!).ConfigureAwait(true);
                     else
-                        DialogManager.ShowMessageAsync(parent, "Sorry!", svs.Message).ConfigureAwait(true);
+                        DialogManager.ShowMessageAsync(parent, "Sorry!", progressDialog.Message).ConfigureAwait(true);
                 }
 #pragma warning restore CA1416
             }
