@@ -233,7 +233,7 @@ namespace myCollections.Data.Azur
             catch (OperationCanceledException) { }
             catch (HttpRequestException) { }
             // Telemetry must never block user work.
-            catch (Exception ex2) { Util.LogException(ex2, param, false); }
+            catch (Exception telemetryError) { Util.LogException(telemetryError, param, false); }
         }
 
         /// <summary>
@@ -242,8 +242,7 @@ namespace myCollections.Data.Azur
         /// </summary>
         public Task LogInfoAsync(string message, string param)
         {
-            var ex = new Exception(message);
-            return LogExceptionAsync(ex, param);
+            return LogExceptionAsync(new Exception(message), param);
         }
 
         public async Task NotifyEvent(string usage)
