@@ -20,7 +20,7 @@ namespace myCollections.Data.Rest.Deezer
         public string Next { get; set; }
     }
 
-    class DezzerTracks
+    class DeezerTracks
     {
         public List<DeezerTrack> Data { get; set; }
     }
