@@ -234,7 +234,7 @@ namespace myCollections.Pages
         /// named here keep their current state, and kinds not listed in an inner switch leave that
         /// entry unchanged.
         /// </summary>
-        public static void SetContextMenu(EntityType selectedItems , ContextMenu context)
+        public static void SetContextMenu(EntityType entityType , ContextMenu context)
         {
             foreach (MenuItem item in context.Items)
             {
@@ -256,7 +256,7 @@ namespace myCollections.Pages
                         break;
 
                     case "mniGenerateTvix":
-                        switch (selectedItems)
+                        switch (entityType)
                         {
                             case EntityType.Apps:
                             case EntityType.Books:
@@ -275,7 +275,7 @@ namespace myCollections.Pages
                         break;
 
                     case "mniSendKindle":
-                        switch (selectedItems)
+                        switch (entityType)
                         {
                             case EntityType.Apps:
                             case EntityType.Games:
@@ -295,7 +295,7 @@ namespace myCollections.Pages
 
                     case "mniToWatch":
                         item.IsEnabled = true;
-                        switch (selectedItems)
+                        switch (entityType)
                         {
                             case EntityType.Apps:
                             case EntityType.Games:
@@ -323,7 +323,7 @@ namespace myCollections.Pages
 
                     case "mniSeen":
                         item.IsEnabled = true;
-                        switch (selectedItems)
+                        switch (entityType)
                         {
                             case EntityType.Apps:
                             case EntityType.Games:
