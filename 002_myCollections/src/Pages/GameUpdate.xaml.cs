@@ -1254,7 +1254,7 @@ namespace myCollections.Pages
                 // In per-folder mode, the output goes next to the game: the file path plus the
                 // file name when both are set, the file path alone otherwise, and the global
                 // output folder when there is no path.
-                if (Convert.ToBoolean(MySettings.TvixInFolder))
+                if (MySettings.TvixInFolder)
                     if (string.IsNullOrWhiteSpace(_objEntity.FilePath))
                         strTvixOutput = MySettings.TvixOutput;
                     else if (!string.IsNullOrWhiteSpace(_objEntity.FileName))

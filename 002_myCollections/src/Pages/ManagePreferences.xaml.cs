@@ -71,9 +71,9 @@ namespace myCollections.Pages
         {
             try
             {
-                ChkCleanTitle.IsChecked = Convert.ToBoolean(Data.SqlLite.MySettings.CleanTitle);
-                ChkHideDetails.IsChecked = Convert.ToBoolean(Data.SqlLite.MySettings.HideDetails);
-                ChkAutoRename.IsChecked = Convert.ToBoolean(Data.SqlLite.MySettings.RenameFile);
+                ChkCleanTitle.IsChecked = Data.SqlLite.MySettings.CleanTitle;
+                ChkHideDetails.IsChecked = Data.SqlLite.MySettings.HideDetails;
+                ChkAutoRename.IsChecked = Data.SqlLite.MySettings.RenameFile;
                 TxtXxxPassword.Password = Data.SqlLite.MySettings.XXXPass;
                 ChkFastSearch.IsChecked = GlobalSettings.FastSearch;
                 ChkUpdateId3.IsChecked = Data.SqlLite.MySettings.UpdateMusicID3OnSave;
