@@ -1312,8 +1312,8 @@ namespace myCollections.Pages
         {
             var theme = MySettings.TvixThemeGames;
             var xmlPath = ThemeServices.GetThemeXmlPath(theme);
-            var screenScrap = new TvixThemeManager(_objEntity, xmlPath);
-            screenScrap.ShowDialog();
+            var themeManager = new TvixThemeManager(_objEntity, xmlPath);
+            themeManager.ShowDialog();
         }
 
         /// <summary>
