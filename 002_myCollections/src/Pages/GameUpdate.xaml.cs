@@ -1527,14 +1527,14 @@ namespace myCollections.Pages
                     await DialogManager.ShowMessageAsync(this, Application.Current.Resources["Sorry"].ToString(), Application.Current.Resources["NoDeviceFound"].ToString());
                 }
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
                 if (_videoSource != null && !_videoSource.IsDisposed)
                 {
                     _videoSource.Dispose();
                     _videoSource = null;
                 }
-                Util.LogException(e1);
+                Util.LogException(ex);
             }
         }
 
@@ -1614,14 +1614,14 @@ namespace myCollections.Pages
                     Dispatcher.BeginInvoke(new ThreadStart(Bind));
                 }
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
                 if (_videoSource != null && !_videoSource.IsDisposed)
                 {
                     _videoSource.Dispose();
                     _videoSource = null;
                 }
-                Util.LogException(e1);
+                Util.LogException(ex);
             }
         }
 
@@ -1674,14 +1674,14 @@ namespace myCollections.Pages
                     Cv2.DestroyAllWindows();
                 }
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
                 if (_videoSource != null && !_videoSource.IsDisposed)
                 {
                     _videoSource.Dispose();
                     _videoSource = null;
                 }
-                Util.LogException(e1);
+                Util.LogException(ex);
             }
         }
 
@@ -1704,14 +1704,14 @@ namespace myCollections.Pages
                     await DialogManager.ShowMessageAsync(this, Application.Current.Resources["Sorry"].ToString(), Application.Current.Resources["NoDeviceFound"].ToString());
                 }
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
                 if (_videoSource != null && !_videoSource.IsDisposed)
                 {
                     _videoSource.Dispose();
                     _videoSource = null;
                 }
-                Util.LogException(e1);
+                Util.LogException(ex);
             }
         }
 
