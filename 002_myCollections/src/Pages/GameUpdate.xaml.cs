@@ -567,11 +567,11 @@ namespace myCollections.Pages
                     _platform = CurrentEntityInfo.CboPlatform.Text;
                 if (!string.IsNullOrWhiteSpace(CurrentEntityInfo.CboRating.Text))
                 {
-                    int objConverted;
+                    int rating;
                     // A non-numeric rating is ignored silently and keeps the entity's existing
                     // rating.
-                    if (int.TryParse(CurrentEntityInfo.CboRating.Text.Trim(), out objConverted))
-                        _objEntity.MyRating = objConverted;
+                    if (int.TryParse(CurrentEntityInfo.CboRating.Text.Trim(), out rating))
+                        _objEntity.MyRating = rating;
                 }
 
                 // Completeness is only ever raised here, never cleared. An entity already marked
