@@ -751,23 +751,23 @@ namespace myCollections.Pages
             switch (_currentUc)
             {
                 case CurrentUc.Info:
-                    var storyBoard = (Storyboard)Application.Current.Resources["slideOutItems"];
-                    storyBoard.Begin(CurrentEntityInfo);
+                    var infoSlideOut = (Storyboard)Application.Current.Resources["slideOutItems"];
+                    infoSlideOut.Begin(CurrentEntityInfo);
                     break;
 
                 case CurrentUc.Types:
-                    var storyBoard2 = (Storyboard)Application.Current.Resources["slideOutItems"];
-                    storyBoard2.Begin(CurrentType);
+                    var typesSlideOut = (Storyboard)Application.Current.Resources["slideOutItems"];
+                    typesSlideOut.Begin(CurrentType);
                     break;
 
                 case CurrentUc.Technical:
-                    var storyBoard3 = (Storyboard)Application.Current.Resources["slideOutItems"];
-                    storyBoard3.Begin(CurrentTechnicalInfo);
+                    var technicalSlideOut = (Storyboard)Application.Current.Resources["slideOutItems"];
+                    technicalSlideOut.Begin(CurrentTechnicalInfo);
                     break;
 
                 case CurrentUc.MetaData:
-                    var storyBoard4 = (Storyboard)Application.Current.Resources["slideOutItems"];
-                    storyBoard4.Begin(CurrentMetaData);
+                    var metaDataSlideOut = (Storyboard)Application.Current.Resources["slideOutItems"];
+                    metaDataSlideOut.Begin(CurrentMetaData);
                     break;
             }
         }
