@@ -786,11 +786,11 @@ namespace myCollections.Pages
 
                 if (Directory.Exists(objFullPath))
                 {
-                    var mdir = new DirectoryInfo(objFullPath);
-                    var fiArr = mdir.GetFiles("*.nfo", SearchOption.AllDirectories);
-                    if (fiArr.Any())
+                    var folder = new DirectoryInfo(objFullPath);
+                    var nfoFiles = folder.GetFiles("*.nfo", SearchOption.AllDirectories);
+                    if (nfoFiles.Any())
                     {
-                        var showNfo = new ShowNfo(fiArr[0].FullName);
+                        var showNfo = new ShowNfo(nfoFiles[0].FullName);
                         showNfo.Show();
                     }
                     else
