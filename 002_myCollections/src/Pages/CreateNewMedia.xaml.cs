@@ -46,9 +46,7 @@ public partial class CreateNewMedia
 
     private async void Ok_Click(object sender, System.Windows.RoutedEventArgs e)
     {
-        var bAllOk = Validate();
-
-        if (bAllOk)
+        if (Validate())
         {
             // Text is used for the media type because that combo box is editable and accepts a
             // typed name. The item type combo box is not editable, so non-empty text there means a
