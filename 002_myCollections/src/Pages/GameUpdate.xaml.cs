@@ -567,11 +567,11 @@ namespace myCollections.Pages
                     _platform = CurrentEntityInfo.CboPlatform.Text;
                 if (!string.IsNullOrWhiteSpace(CurrentEntityInfo.CboRating.Text))
                 {
-                    int objConverted;
+                    int rating;
                     // A non-numeric rating is ignored silently and keeps the entity's existing
                     // rating.
-                    if (int.TryParse(CurrentEntityInfo.CboRating.Text.Trim(), out objConverted))
-                        _objEntity.MyRating = objConverted;
+                    if (int.TryParse(CurrentEntityInfo.CboRating.Text.Trim(), out rating))
+                        _objEntity.MyRating = rating;
                 }
 
                 // Completeness is only ever raised here, never cleared. An entity already marked
@@ -751,23 +751,23 @@ namespace myCollections.Pages
             switch (_currentUc)
             {
                 case CurrentUc.Info:
-                    var storyBoard = (Storyboard)Application.Current.Resources["slideOutItems"];
-                    storyBoard.Begin(CurrentEntityInfo);
+                    var infoSlideOut = (Storyboard)Application.Current.Resources["slideOutItems"];
+                    infoSlideOut.Begin(CurrentEntityInfo);
                     break;
 
                 case CurrentUc.Types:
-                    var storyBoard2 = (Storyboard)Application.Current.Resources["slideOutItems"];
-                    storyBoard2.Begin(CurrentType);
+                    var typesSlideOut = (Storyboard)Application.Current.Resources["slideOutItems"];
+                    typesSlideOut.Begin(CurrentType);
                     break;
 
                 case CurrentUc.Technical:
-                    var storyBoard3 = (Storyboard)Application.Current.Resources["slideOutItems"];
-                    storyBoard3.Begin(CurrentTechnicalInfo);
+                    var technicalSlideOut = (Storyboard)Application.Current.Resources["slideOutItems"];
+                    technicalSlideOut.Begin(CurrentTechnicalInfo);
                     break;
 
                 case CurrentUc.MetaData:
-                    var storyBoard4 = (Storyboard)Application.Current.Resources["slideOutItems"];
-                    storyBoard4.Begin(CurrentMetaData);
+                    var metaDataSlideOut = (Storyboard)Application.Current.Resources["slideOutItems"];
+                    metaDataSlideOut.Begin(CurrentMetaData);
                     break;
             }
         }
@@ -786,11 +786,11 @@ namespace myCollections.Pages
 
                 if (Directory.Exists(objFullPath))
                 {
-                    var mdir = new DirectoryInfo(objFullPath);
-                    var fiArr = mdir.GetFiles("*.nfo", SearchOption.AllDirectories);
-                    if (fiArr.Any())
+                    var folder = new DirectoryInfo(objFullPath);
+                    var nfoFiles = folder.GetFiles("*.nfo", SearchOption.AllDirectories);
+                    if (nfoFiles.Any())
                     {
-                        var showNfo = new ShowNfo(fiArr[0].FullName);
+                        var showNfo = new ShowNfo(nfoFiles[0].FullName);
                         showNfo.Show();
                     }
                     else
@@ -1254,7 +1254,7 @@ namespace myCollections.Pages
                 // In per-folder mode, the output goes next to the game: the file path plus the
                 // file name when both are set, the file path alone otherwise, and the global
                 // output folder when there is no path.
-                if (Convert.ToBoolean(MySettings.TvixInFolder))
+                if (MySettings.TvixInFolder)
                     if (string.IsNullOrWhiteSpace(_objEntity.FilePath))
                         strTvixOutput = MySettings.TvixOutput;
                     else if (!string.IsNullOrWhiteSpace(_objEntity.FileName))
@@ -1312,8 +1312,8 @@ namespace myCollections.Pages
         {
             var theme = MySettings.TvixThemeGames;
             var xmlPath = ThemeServices.GetThemeXmlPath(theme);
-            var screenScrap = new TvixThemeManager(_objEntity, xmlPath);
-            screenScrap.ShowDialog();
+            var themeManager = new TvixThemeManager(_objEntity, xmlPath);
+            themeManager.ShowDialog();
         }
 
         /// <summary>
@@ -1527,14 +1527,14 @@ namespace myCollections.Pages
                     await DialogManager.ShowMessageAsync(this, Application.Current.Resources["Sorry"].ToString(), Application.Current.Resources["NoDeviceFound"].ToString());
                 }
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
                 if (_videoSource != null && !_videoSource.IsDisposed)
                 {
                     _videoSource.Dispose();
                     _videoSource = null;
                 }
-                Util.LogException(e1);
+                Util.LogException(ex);
             }
         }
 
@@ -1614,14 +1614,14 @@ namespace myCollections.Pages
                     Dispatcher.BeginInvoke(new ThreadStart(Bind));
                 }
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
                 if (_videoSource != null && !_videoSource.IsDisposed)
                 {
                     _videoSource.Dispose();
                     _videoSource = null;
                 }
-                Util.LogException(e1);
+                Util.LogException(ex);
             }
         }
 
@@ -1674,14 +1674,14 @@ namespace myCollections.Pages
                     Cv2.DestroyAllWindows();
                 }
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
                 if (_videoSource != null && !_videoSource.IsDisposed)
                 {
                     _videoSource.Dispose();
                     _videoSource = null;
                 }
-                Util.LogException(e1);
+                Util.LogException(ex);
             }
         }
 
@@ -1704,14 +1704,14 @@ namespace myCollections.Pages
                     await DialogManager.ShowMessageAsync(this, Application.Current.Resources["Sorry"].ToString(), Application.Current.Resources["NoDeviceFound"].ToString());
                 }
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
                 if (_videoSource != null && !_videoSource.IsDisposed)
                 {
                     _videoSource.Dispose();
                     _videoSource = null;
                 }
-                Util.LogException(e1);
+                Util.LogException(ex);
             }
         }
 
