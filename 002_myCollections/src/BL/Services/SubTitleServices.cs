@@ -19,10 +19,9 @@ class SubTitleServices
             string sub = item.Trim();
             if (!string.IsNullOrWhiteSpace(sub))
             {
-                Language c = await LanguageServices.GetLanguage(sub, true).ConfigureAwait(false);
-                var lang = c;
-                bool bFind = objEntity.Subtitles.Any(movieSub => movieSub.DisplayName == lang.DisplayName);
-                if (!bFind)
+                var lang = await LanguageServices.GetLanguage(sub, true).ConfigureAwait(false);
+                bool found = objEntity.Subtitles.Any(movieSub => movieSub.DisplayName == lang.DisplayName);
+                if (!found)
                 {
                     objEntity.Subtitles.Add(lang);
                 }
