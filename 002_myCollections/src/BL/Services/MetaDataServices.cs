@@ -50,9 +50,9 @@ namespace myCollections.BL.Services
             }
         }
 
-        public static async Task<MetaData> Get(string genreName, IMyCollectionsData entity)
+        public static async Task<MetaData> Get(string name, IMyCollectionsData entity)
         {
-            if (string.IsNullOrWhiteSpace(genreName) || entity == null) return null;
+            if (string.IsNullOrWhiteSpace(name) || entity == null) return null;
 
             await EnsureCacheLoaded().ConfigureAwait(false);
             await CacheLock.WaitAsync().ConfigureAwait(false);
@@ -60,7 +60,7 @@ namespace myCollections.BL.Services
             {
                 // Ordinal, case-sensitive match on the untrimmed name; tags stored under category
                 // All are visible for every entity type.
-                var item = _metadataCache.FirstOrDefault(item => IsVisibleForEntity(item, entity.ObjectType) && string.Equals(item.Name, genreName, StringComparison.Ordinal));
+                var item = _metadataCache.FirstOrDefault(item => IsVisibleForEntity(item, entity.ObjectType) && string.Equals(item.Name, name, StringComparison.Ordinal));
                 if (item != null) return Clone(item);
             }
             finally
@@ -70,7 +70,7 @@ namespace myCollections.BL.Services
 
             // When nothing matches, the new tag has no Id yet; Link uses the empty Id as the
             // signal to add it before linking.
-            return new MetaData(genreName, entity);
+            return new MetaData(name, entity);
         }
 
         public static async Task<IList<MetaData>> GetAll()
@@ -92,8 +92,7 @@ namespace myCollections.BL.Services
         public static async Task ApplyChanges(IList<MetaData> source, IList<MetaData> target)
         {
             // A null source means the current cache is the baseline for the diff.
-            var sourceItemsSource = source ?? await GetAll().ConfigureAwait(false);
-            var sourceItems = sourceItemsSource.Select(Clone).ToList();
+            var sourceItems = (source ?? await GetAll().ConfigureAwait(false)).Select(Clone).ToList();
             // Null and blank-named targets are dropped; the rest are cloned so identity fixes
             // don't touch the caller's objects.
             var targetItems = (target ?? new List<MetaData>()).Where(item => item != null && !string.IsNullOrWhiteSpace(item.Name)).Select(Clone).ToList();
@@ -122,11 +121,11 @@ namespace myCollections.BL.Services
             SaveChangesInBackground(itemsToDelete, itemsToSave);
         }
 
-        public static async Task Link(IMyCollectionsData entity, IEnumerable<string> metadas)
+        public static async Task Link(IMyCollectionsData entity, IEnumerable<string> names)
         {
-            if (entity == null || metadas == null) return;
+            if (entity == null || names == null) return;
 
-            var normalizedMetadatas = metadas.Where(item => !string.IsNullOrWhiteSpace(item)).Select(item => item.Trim()).Distinct();
+            var normalizedMetadatas = names.Where(item => !string.IsNullOrWhiteSpace(item)).Select(item => item.Trim()).Distinct();
             var linkedMetaDatas = new List<MetaData>();
             foreach (var metadata in normalizedMetadatas)
             {
