@@ -37,13 +37,13 @@ namespace myCollections.BL.Services
       return lstId.Count;
     }
 
-    public static async void Update(Loan objLoan, string strFriend, EntityType selectedItem)
+    public static async void Update(Loan objLoan, string strFriend, EntityType entityType)
     {
       objLoan.Friend = await DalFriends.GetInstance.GetFriendByName(strFriend);
       // The raised count is only persisted by the AddFriend call below, so it must stay before
       // that call.
       objLoan.Friend.NbrCurrentLoan++;
-      objLoan.ItemTypeId = await Dal.GetInstance.GetItemType(selectedItem.ToString());
+      objLoan.ItemTypeId = await Dal.GetInstance.GetItemType(entityType.ToString());
       DalFriends.GetInstance.AddFriend(objLoan.Friend);
       DalFriends.GetInstance.AddLoan(objLoan);
     }
