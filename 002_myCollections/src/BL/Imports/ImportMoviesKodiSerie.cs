@@ -128,12 +128,12 @@ namespace myCollections.BL.Imports
                         }
                     }
 
-                    SeriesSeason iSerie = new SeriesSeason();
-                    iSerie.Media = await MediaServices.Get("None", true);
+                    SeriesSeason season = new SeriesSeason();
+                    season.Media = await MediaServices.Get("None", true);
 
-                    await XbmcServices.ParseNfo(node, iSerie);
+                    await XbmcServices.ParseNfo(node, season);
 
-                    await CommonServices.Update(iSerie, true);
+                    await CommonServices.Update(season, true);
                     _intAddedItem++;
                     Current++;
                 }
