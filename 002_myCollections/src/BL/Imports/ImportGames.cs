@@ -190,12 +190,12 @@ namespace myCollections.BL.Imports
                                 if (games.Publisher != null && games.Publisher.IsNew)
                                     _ = await Dal.AddPublisher("App_Editor", games.Publisher).ConfigureAwait(false);
 
-                                if (attributes.Length > 3 && DateTime.TryParse(attributes[3], out DateTime rd))
-                                    games.ReleaseDate = rd;
+                                if (attributes.Length > 3 && DateTime.TryParse(attributes[3], out DateTime released))
+                                    games.ReleaseDate = released;
                                 if (attributes.Length > 4 && int.TryParse(attributes[4], out int myRating))
                                     games.MyRating = myRating;
-                                if (shift == 1 && attributes.Length > 5 && double.TryParse(attributes[5], out double pub))
-                                    games.PublicRating = pub;
+                                if (shift == 1 && attributes.Length > 5 && double.TryParse(attributes[5], out double publicRating))
+                                    games.PublicRating = publicRating;
                                 if (attributes.Length > 5 + shift)
                                     games.Description = attributes[5 + shift];
                                 if (attributes.Length > 7 + shift && DateTime.TryParse(attributes[7 + shift], out DateTime added))
@@ -218,8 +218,8 @@ namespace myCollections.BL.Imports
                                 string metaField = (last - 2 >= 0) ? attributes[last - 2] : string.Empty;
                                 if (last - 3 >= 0 && !string.IsNullOrWhiteSpace(attributes[last - 3]))
                                     games.Comments = attributes[last - 3];
-                                if (last - 4 >= 0 && int.TryParse(attributes[last - 4], out int rt))
-                                    games.Runtime = rt;
+                                if (last - 4 >= 0 && int.TryParse(attributes[last - 4], out int runtime))
+                                    games.Runtime = runtime;
 
                                 // The game must be saved before genres, metadata and links are
                                 // linked to it. The final Update then saves those associations.
@@ -341,10 +341,10 @@ namespace myCollections.BL.Imports
 
                     // Price and Rated only accept integers, so a decimal price fails to parse and
                     // is left unset.
-                    if (int.TryParse(Util.GetElementValue(node, "Price"), out int longValue))
-                        games.Price = longValue;
-                    if (int.TryParse(Util.GetElementValue(node, "Rated"), out longValue))
-                        games.Rated = longValue;
+                    if (int.TryParse(Util.GetElementValue(node, "Price"), out int numberValue))
+                        games.Price = numberValue;
+                    if (int.TryParse(Util.GetElementValue(node, "Rated"), out numberValue))
+                        games.Rated = numberValue;
 
                     if (int.TryParse(Util.GetElementValue(node, ExportKeys.Rating.ToString()), out int intValue))
                         games.MyRating = intValue;
@@ -421,9 +421,9 @@ namespace myCollections.BL.Imports
                     _ = await DalGames.AddAsync(games).ConfigureAwait(false);
 
                     query = from item in node.Descendants("Type") select item;
-                    XElement[] typekNode = query.ToArray();
+                    XElement[] typeNode = query.ToArray();
 
-                    foreach (XElement type in typekNode)
+                    foreach (XElement type in typeNode)
                         _ = await GenreServices.AddGenres([Util.GetElementValue(type, "RealName")], games).ConfigureAwait(false);
 
                     query = from item in node.Descendants("Link") select item;
