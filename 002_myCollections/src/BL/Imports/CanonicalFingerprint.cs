@@ -15,8 +15,7 @@ namespace myCollections.BL.Imports {
 
         public void Add(string key, string value) {
             // A null value hashes the same as an empty string.
-            string safeValue = value ?? string.Empty;
-            _tokens.Add(Encode(key) + Encode(safeValue));
+            _tokens.Add(Encode(key) + Encode(value ?? string.Empty));
         }
 
         public void AddBool(string key, bool value) {
@@ -37,8 +36,7 @@ namespace myCollections.BL.Imports {
         }
 
         public void AddBytes(string key, byte[] value) {
-            byte[] safeValue = value ?? Array.Empty<byte>();
-            Add(key, Convert.ToHexString(SHA256.HashData(safeValue)));
+            Add(key, Convert.ToHexString(SHA256.HashData(value ?? Array.Empty<byte>())));
         }
 
         /// <summary>
