@@ -204,7 +204,7 @@ public class ImportTests
             thumbs.Add(Thumb(title, game.Id));
         }
 
-        using var export = new CsvExportercs(db.Folder, thumbs);
+        using var export = new CsvExporter(db.Folder, thumbs);
         await RunAsync(export);
 
         var lines = File.ReadAllLines(Path.Combine(db.Folder, "myCollections.csv"));

@@ -47,7 +47,7 @@ public class EditorsStoreTests
         await CommonServices.UpdateAsync(read, null, "Shelf", "ABC Studios", ["Drama"], [], null, null, null, [], true);
         Assert.Equal("ABC Studios", (await Season(season.Id)).Publisher.Name);
 
-        using var export = new CsvExportercs(db.Folder, new List<myCollections.Data.ThumbItem> { Thumb("Lost", season.Id, EntityType.Series) });
+        using var export = new CsvExporter(db.Folder, new List<myCollections.Data.ThumbItem> { Thumb("Lost", season.Id, EntityType.Series) });
         await RunAsync(export);
         Assert.Equal("ABC Studios", File.ReadAllLines(Path.Combine(db.Folder, "myCollections.csv"))[1].Split(';')[2]);
     }

@@ -1469,7 +1469,7 @@ namespace myCollections.UserControls.Common
                     SelectedPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
                 };
                 if (folderBrowser2.ShowDialog() != true) return;
-                using var objExport = new CsvExportercs(folderBrowser2.SelectedPath, MainStack.SelectedItems);
+                using var objExport = new CsvExporter(folderBrowser2.SelectedPath, MainStack.SelectedItems);
 #pragma warning restore CA1416
                 var svs = new Pages.ProgressBar(objExport);
                 svs.ShowDialog();

@@ -17,7 +17,7 @@ namespace myCollections.BL.Export
     /// item in the layout ImportGames reads for its "Game" lines (the public rating included, so
     /// the platform and runtime columns stay apart).
     /// </summary>
-    public class CsvExportercs : ExportOperation
+    public class CsvExporter : ExportOperation
     {
         private readonly string _folder;
         private readonly List<string> _lines =
@@ -25,7 +25,7 @@ namespace myCollections.BL.Export
             "Family;Title;Publisher;ReleaseDate;MyRating;PublicRating;Description;Genres;AddedDate;Media;FilePath;FileName;Artists;Platform;Runtime;Comments;MetaData;Links;BarCode"
         ];
 
-        public CsvExportercs(string folder, IList selectedItems) : base(selectedItems)
+        public CsvExporter(string folder, IList selectedItems) : base(selectedItems)
         {
             _folder = folder;
         }
