@@ -1468,7 +1468,7 @@ namespace myCollections.UserControls.Common
                     SelectedPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
                 };
                 if (folderBrowser.ShowDialog() != true) return;
-                using var objExport = new CsvExportercs(folderBrowser.SelectedPath, MainStack.SelectedItems);
+                using var objExport = new CsvExporter(folderBrowser.SelectedPath, MainStack.SelectedItems);
 #pragma warning restore CA1416
                 var progressDialog = new Pages.ProgressBar(objExport);
                 progressDialog.ShowDialog();
