@@ -35,8 +35,8 @@ namespace myCollections.Data.Dals
         /// </summary>
         public const string ConstMovieThumbWithoutMetaDataAndGenre = "  Movie.Id, Movie.Title, Movie.AddedDate, Movie.Runtime, Movie.OriginalTitle, Movie.IsDeleted, Movie.Imdb, Movie.AlloCine, Movie.Rating, Movie.Description, Movie.TobeDeleted, Media.Name, \r\n                                                   Movie.IsWhish, Movie.IsComplete,Movie.Seen, Movie.ToWatch, Movie.FileName, Movie.FilePath, \r\n                                                   'None', Movie.PublicRating, Movie.NumID, Movie.OldFileName, Movie.OldFilePath,'None',BarCode";
         /// <summary>
-        /// Appended after a thumbnail list, so these three columns come after every index ToThumb
-        /// reads.
+        /// Appended after a thumbnail list, so the first and last name land at indexes 25 and 26,
+        /// where ToThumb reads them.
         /// </summary>
         public const string ConstMovieThumbArtistPart = ", Artist.FirstName, Artist.LastName, Job.Name ";
         /// <summary>
@@ -1188,38 +1188,38 @@ namespace myCollections.Data.Dals
         {
             if (reader.IsDBNull(1)) return null;
 
-            double? rati = null;
-            double? tmdbRating = null;
+            double? publicRating = null;
+            double? myRating = null;
             // -1 marks "no value". The text values at indexes 7 and 6 are parsed with US culture
             // so that "7.5" reads the same on any system locale.
+            double alloCineRating = -1;
             double imdbRating = -1;
-            double allocinerating = -1;
 
             System.Globalization.CultureInfo culture = Util.GetUsCulture();
-            if (!reader.IsDBNull(7) && !string.IsNullOrWhiteSpace(reader.GetString(7)) && !double.TryParse(reader.GetString(7), System.Globalization.NumberStyles.Float, culture, out imdbRating)) imdbRating = -1;
-            if (!reader.IsDBNull(6) && !string.IsNullOrWhiteSpace(reader.GetString(6)) && !double.TryParse(reader.GetString(6), System.Globalization.NumberStyles.Float, culture, out allocinerating)) allocinerating = -1;
+            if (!reader.IsDBNull(7) && !string.IsNullOrWhiteSpace(reader.GetString(7)) && !double.TryParse(reader.GetString(7), System.Globalization.NumberStyles.Float, culture, out alloCineRating)) alloCineRating = -1;
+            if (!reader.IsDBNull(6) && !string.IsNullOrWhiteSpace(reader.GetString(6)) && !double.TryParse(reader.GetString(6), System.Globalization.NumberStyles.Float, culture, out imdbRating)) imdbRating = -1;
             // The stored value at index 19 wins. Otherwise both parsed values are averaged, or
             // whichever one exists is used. For example, 7 and 8 give 7.5, and 6 with no second
             // value gives 6.
-            if (!reader.IsDBNull(19)) rati = reader.GetDouble(19);
-            else if (allocinerating >= 0 && imdbRating >= 0) rati = (allocinerating + imdbRating) / 2;
-            else if (allocinerating >= 0) rati = allocinerating;
-            else if (imdbRating >= 0) rati = imdbRating;
+            if (!reader.IsDBNull(19)) publicRating = reader.GetDouble(19);
+            else if (imdbRating >= 0 && alloCineRating >= 0) publicRating = (imdbRating + alloCineRating) / 2;
+            else if (imdbRating >= 0) publicRating = imdbRating;
+            else if (alloCineRating >= 0) publicRating = alloCineRating;
 
-            if (!reader.IsDBNull(8)) tmdbRating = reader.GetDouble(8);
+            if (!reader.IsDBNull(8)) myRating = reader.GetDouble(8);
 
             string strOriginalTitle = string.Empty;
             if (!reader.IsDBNull(4)) strOriginalTitle = reader.GetString(4);
 
-            string strState = string.Empty;
+            string fullPath = string.Empty;
 
-            // Path.Combine can throw on some path text. The error is logged and strState stays
+            // Path.Combine can throw on some path text. The error is logged and fullPath stays
             // empty, so one bad row does not stop the list from loading.
             try
             {
                 if (!reader.IsDBNull(17) && !reader.IsDBNull(16))
                     if (!string.IsNullOrWhiteSpace(reader.GetString(17)) && !string.IsNullOrWhiteSpace(reader.GetString(16)))
-                        strState = System.IO.Path.Combine(reader.GetString(17), reader.GetString(16));
+                        fullPath = System.IO.Path.Combine(reader.GetString(17), reader.GetString(16));
             }
             catch (ArgumentException argEx)
             {
@@ -1239,27 +1239,27 @@ namespace myCollections.Data.Dals
             }
             string strSynopsis = string.Empty;
             if (!reader.IsDBNull(9)) strSynopsis = reader.GetString(9);
-            int? myrating = null;
-            if (!reader.IsDBNull(3)) myrating = reader.GetInt32(3);
-            string strClasssification = string.Empty;
-            if (!reader.IsDBNull(18)) strClasssification = reader.GetString(18);
             int? runtime = null;
-            if (!reader.IsDBNull(20)) runtime = reader.GetInt32(20);
-            string imdb = string.Empty;
-            if (!reader.IsDBNull(23)) imdb = reader.GetString(23);
-            string alloCiné = string.Empty;
-            if (!reader.IsDBNull(24)) alloCiné = reader.GetString(24);
-            string format = string.Empty;
-            string audioFormat = string.Empty;
-            if (!reader.IsDBNull(25)) format = reader.GetString(25);
-            if (!reader.IsDBNull(26)) audioFormat = reader.GetString(26);
+            if (!reader.IsDBNull(3)) runtime = reader.GetInt32(3);
+            string genreName = string.Empty;
+            if (!reader.IsDBNull(18)) genreName = reader.GetString(18);
+            int? numId = null;
+            if (!reader.IsDBNull(20)) numId = reader.GetInt32(20);
+            string metaDataName = string.Empty;
+            if (!reader.IsDBNull(23)) metaDataName = reader.GetString(23);
+            string barCode = string.Empty;
+            if (!reader.IsDBNull(24)) barCode = reader.GetString(24);
+            string firstName = string.Empty;
+            string lastName = string.Empty;
+            if (!reader.IsDBNull(25)) firstName = reader.GetString(25);
+            if (!reader.IsDBNull(26)) lastName = reader.GetString(26);
             // With both parts empty this is a single space, which the Trim below turns into an
             // empty string.
-            string collFormat = format + " " + audioFormat;
+            string artistName = firstName + " " + lastName;
             // Indexes 2, 5, 10 and 12 to 15 are read with no null check, so NULL in those columns
             // throws here.
-            return new ThumbItem(reader.GetString(1), reader.GetString(0), reader.GetDateTime(2), myrating, strOriginalTitle, reader.GetBoolean(5), EntityType.Movie, tmdbRating, rati, strSynopsis, reader.GetBoolean(10), reader.GetString(11),
-                                 reader.GetBoolean(12), reader.GetBoolean(13), reader.GetBoolean(14), strClasssification, String.Empty, collFormat.Trim(), reader.GetBoolean(15), strState, runtime, string.Empty, string.Empty, null, imdb, string.Empty, string.Empty, alloCiné);
+            return new ThumbItem(reader.GetString(1), reader.GetString(0), reader.GetDateTime(2), runtime, strOriginalTitle, reader.GetBoolean(5), EntityType.Movie, myRating, publicRating, strSynopsis, reader.GetBoolean(10), reader.GetString(11),
+                                 reader.GetBoolean(12), reader.GetBoolean(13), reader.GetBoolean(14), genreName, String.Empty, artistName.Trim(), reader.GetBoolean(15), fullPath, numId, string.Empty, string.Empty, null, metaDataName, string.Empty, string.Empty, barCode);
         }
 
         #endregion Methodes
