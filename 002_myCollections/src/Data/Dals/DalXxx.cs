@@ -1072,9 +1072,9 @@ internal class DalXxx : IDisposable
         if (reader.IsDBNull(0))
             return null;
 
-        int? runtime = default;
+        int? myRating = default;
 
-        if (!reader.IsDBNull(5)) runtime = reader.GetInt32(5);
+        if (!reader.IsDBNull(5)) myRating = reader.GetInt32(5);
 
         string path = string.Empty;
         // The path is built only when both path and file name are non-blank. For example,
@@ -1086,8 +1086,8 @@ internal class DalXxx : IDisposable
         string description = string.Empty;
         if (!reader.IsDBNull(6)) description = reader.GetString(6);
 
-        int? rating = default;
-        if (!reader.IsDBNull(3)) rating = reader.GetInt32(3);
+        int? runtime = default;
+        if (!reader.IsDBNull(3)) runtime = reader.GetInt32(3);
 
         string genreName = string.Empty;
         if (!reader.IsDBNull(15)) genreName = reader.GetString(15);
@@ -1119,15 +1119,15 @@ internal class DalXxx : IDisposable
 
         // Arguments are positional and must follow the ThumbItem constructor order. The empty
         // strings and null fill slots this collection does not use.
-        ThumbItem item = new ThumbItem(
+        return new ThumbItem(
          reader.GetString(1), //Title
          reader.GetString(0), //Id
        reader.GetDateTime(2), //addeddate
-        rating, //ratings
-        string.Empty,//rating display
+        runtime, //runtime
+        string.Empty,//originalTitle
          reader.GetBoolean(4), //IsDeleted
          EntityType.XXX, //collectionType
-             (double?)runtime, //runtime
+             myRating, //myRating
           publicrating, //publicRating
            description, //description
          reader.GetBoolean(7), // ToBeDeleted
@@ -1149,8 +1149,6 @@ internal class DalXxx : IDisposable
            string.Empty,
                job// ArtistJob
         );
-
-        return item;
     }
 
     #endregion
