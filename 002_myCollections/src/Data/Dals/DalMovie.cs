@@ -1082,7 +1082,7 @@ namespace myCollections.Data.Dals
         /// <summary>
         /// Writes the second argument to ToWatch. An unknown Id updates no rows.
         /// </summary>
-        public async Task SetToWatch(string id, bool toBeDeleted)
+        public async Task SetToWatch(string id, bool toWatch)
         {
             try
             {
@@ -1095,7 +1095,7 @@ namespace myCollections.Data.Dals
                     using (var command = new SQLiteCommand(commandString, connection))
                     {
                         command.Parameters.AddWithValue("@param1", id);
-                        command.Parameters.AddWithValue("@param2", toBeDeleted);
+                        command.Parameters.AddWithValue("@param2", toWatch);
                         await command.ExecuteNonQueryAsync().ConfigureAwait(false);
                     }
                 }

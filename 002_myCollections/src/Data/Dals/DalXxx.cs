@@ -919,9 +919,9 @@ internal class DalXxx : IDisposable
 
 
     /// <summary>
-    /// The toBeDeleted argument is the value written to ToWatch.
+    /// The toWatch argument is the value written to ToWatch.
     /// </summary>
-    public async Task SetToWatch(string id, bool toBeDeleted)
+    public async Task SetToWatch(string id, bool toWatch)
     {
         try
         {
@@ -935,7 +935,7 @@ internal class DalXxx : IDisposable
                 await using (var command = new SQLiteCommand(commandString, connection))
                 {
                     command.Parameters.AddWithValue("@param1", id);
-                    command.Parameters.AddWithValue("@param2", toBeDeleted);
+                    command.Parameters.AddWithValue("@param2", toWatch);
                     await command.ExecuteNonQueryAsync().ConfigureAwait(false);
                 }
             }
