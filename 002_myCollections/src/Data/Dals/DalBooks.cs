@@ -854,9 +854,9 @@ namespace myCollections.Data.Dals
             if (!reader.IsDBNull(5))
                 description = reader.GetString(5);
 
-            var isComplete = false;
+            var isRead = false;
             if (!reader.IsDBNull(10))
-                isComplete = reader.GetBoolean(10);
+                isRead = reader.GetBoolean(10);
 
             // A full path is built only when both FilePath (13) and FileName (12) are non-blank;
             // otherwise the path stays empty.
@@ -910,17 +910,16 @@ namespace myCollections.Data.Dals
             var title = reader.GetString(1);
             var id = reader.GetString(0);
             var addedDate = reader.GetDateTime(2);
-            int? nbrItem = null;
-            var image = string.Empty;
+            int? runtime = null;
+            var originalTitle = string.Empty;
             var isDeleted = reader.GetBoolean(3);
-            var entityType = (int)EntityType.Books;
 
             // The integer rating is widened to a nullable double, so a NULL rating stays null
             // rather than becoming 0.
             double? note = rating != null ? (double)rating : (double?)null;
 
-            return new ThumbItem(title, id, addedDate, nbrItem, image, isDeleted, (EntityType)entityType, note, publicRating, description,
-                reader.GetBoolean(6), reader.GetString(7), reader.GetBoolean(8), reader.GetBoolean(9), isComplete, genreName,
+            return new ThumbItem(title, id, addedDate, runtime, originalTitle, isDeleted, EntityType.Books, note, publicRating, description,
+                reader.GetBoolean(6), reader.GetString(7), reader.GetBoolean(8), reader.GetBoolean(9), isRead, genreName,
                 string.Empty, artistName, reader.GetBoolean(11), path, numId, string.Empty,
                 serieTitle, serieNumber, metaDataName, string.Empty, publisherName, barCode);
 
