@@ -1058,15 +1058,15 @@ namespace myCollections.Data.Dals
                                         WHERE BookFormat.Name=@param1;";
             using var command = new SQLiteCommand(commandString, connection);
             _ = command.Parameters.AddWithValue("@param1", name);
-            System.Data.Common.DbDataReader objResults = await command.ExecuteReaderAsync().ConfigureAwait(false);
-            if (objResults.HasRows)
+            System.Data.Common.DbDataReader reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
+            if (reader.HasRows)
             {
-                _ = await objResults.ReadAsync().ConfigureAwait(false);
-                item = Dal.ResultsToFileFormat(objResults);
+                _ = await reader.ReadAsync().ConfigureAwait(false);
+                item = Dal.ResultsToFileFormat(reader);
             }
 
-            objResults.Close();
-            objResults.Dispose();
+            reader.Close();
+            reader.Dispose();
             return item;
         }
 
