@@ -530,8 +530,7 @@ namespace myCollections.Data.Dals
                 // parts.
                 var path = reader.IsDBNull(0) ? string.Empty : reader.GetString(0);
                 var name = reader.IsDBNull(1) ? string.Empty : reader.GetString(1);
-                var key = path + "|" + name;
-                _ = keys.Add(key);
+                _ = keys.Add(path + "|" + name);
             }
 
             return keys;
