@@ -684,7 +684,7 @@ namespace myCollections.Data.Dals
         /// genre, so a book with three genres appears three times, each with a single genre name.
         /// The second pass adds books with no genre at all, with 'None' as their genre name.
         /// </summary>
-        public async Task<IList> GetThumByTypes()
+        public async Task<IList> GetThumbByTypes()
         {
             var items = new ThumbItems();
             using var connection = new SQLiteConnection(_connectionString);
