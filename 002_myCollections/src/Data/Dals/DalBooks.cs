@@ -146,8 +146,8 @@ namespace myCollections.Data.Dals
                     _ = await command.ExecuteNonQueryAsync().ConfigureAwait(false);
                 }
 
-                using var connection2 = new SQLiteConnection(_connectionString);
-                await connection2.OpenAsync().ConfigureAwait(false);
+                using var bookConnection = new SQLiteConnection(_connectionString);
+                await bookConnection.OpenAsync().ConfigureAwait(false);
 
                 // A blank Id is treated as a new book and gets a GUID. A non-blank Id is not
                 // trusted to exist: the lookup below decides between INSERT and UPDATE, so an
@@ -159,7 +159,7 @@ namespace myCollections.Data.Dals
                 }
                 else
                 {
-                    using var existsCommand = new SQLiteCommand("SELECT 1 FROM Books WHERE Id=@param1 LIMIT 1", connection2);
+                    using var existsCommand = new SQLiteCommand("SELECT 1 FROM Books WHERE Id=@param1 LIMIT 1", bookConnection);
                     _ = existsCommand.Parameters.AddWithValue("@param1", entity.Id);
                     var result = await existsCommand.ExecuteScalarAsync().ConfigureAwait(false);
                     // ExecuteScalar returns null when no row matches, so either null or DBNull
@@ -190,58 +190,58 @@ namespace myCollections.Data.Dals
                                               WHERE Id=@param1";
                 }
 
-                using var command2 = new SQLiteCommand(commandString, connection2);
-                _ = command2.Parameters.AddWithValue("@param1", entity.Id);
-                _ = command2.Parameters.AddWithValue("@param2", entity.Title);
-                _ = command2.Parameters.AddWithValue("@param3", entity.BarCode);
+                using var bookCommand = new SQLiteCommand(commandString, bookConnection);
+                _ = bookCommand.Parameters.AddWithValue("@param1", entity.Id);
+                _ = bookCommand.Parameters.AddWithValue("@param2", entity.Title);
+                _ = bookCommand.Parameters.AddWithValue("@param3", entity.BarCode);
 
                 // Optional references (publisher, format, language) are written as DBNull when
                 // absent, so the foreign key column holds NULL rather than an empty string.
                 if (entity.Publisher != null)
-                    _ = command2.Parameters.AddWithValue("@param4", entity.Publisher.Id);
+                    _ = bookCommand.Parameters.AddWithValue("@param4", entity.Publisher.Id);
                 else
-                    _ = command2.Parameters.AddWithValue("@param4", DBNull.Value);
+                    _ = bookCommand.Parameters.AddWithValue("@param4", DBNull.Value);
 
                 if (entity.FileFormat != null)
-                    _ = command2.Parameters.AddWithValue("@param5", entity.FileFormat.Id);
+                    _ = bookCommand.Parameters.AddWithValue("@param5", entity.FileFormat.Id);
                 else
-                    _ = command2.Parameters.AddWithValue("@param5", DBNull.Value);
+                    _ = bookCommand.Parameters.AddWithValue("@param5", DBNull.Value);
 
                 // Media is required here: a null Media throws, and the exception is logged and
                 // rethrown.
-                _ = command2.Parameters.AddWithValue("@param6", entity.Media.Id);
+                _ = bookCommand.Parameters.AddWithValue("@param6", entity.Media.Id);
 
                 if (entity.Language != null)
-                    _ = command2.Parameters.AddWithValue("@param7", entity.Language.Id);
+                    _ = bookCommand.Parameters.AddWithValue("@param7", entity.Language.Id);
                 else
-                    _ = command2.Parameters.AddWithValue("@param7", DBNull.Value);
+                    _ = bookCommand.Parameters.AddWithValue("@param7", DBNull.Value);
 
-                _ = command2.Parameters.AddWithValue("@param8", entity.Isbn);
-                _ = command2.Parameters.AddWithValue("@param9", entity.NbrPages);
+                _ = bookCommand.Parameters.AddWithValue("@param8", entity.Isbn);
+                _ = bookCommand.Parameters.AddWithValue("@param9", entity.NbrPages);
                 // The Watched and ToWatch properties are stored in the IsRead and ToRead columns.
-                _ = command2.Parameters.AddWithValue("@param10", entity.Watched);
-                _ = command2.Parameters.AddWithValue("@param11", entity.IsDeleted);
-                _ = command2.Parameters.AddWithValue("@param12", entity.IsWhish);
-                _ = command2.Parameters.AddWithValue("@param13", entity.IsComplete);
-                _ = command2.Parameters.AddWithValue("@param14", entity.Description);
-                _ = command2.Parameters.AddWithValue("@param15", entity.FileName);
-                _ = command2.Parameters.AddWithValue("@param16", entity.FilePath);
-                _ = command2.Parameters.AddWithValue("@param17", entity.AddedDate);
-                _ = command2.Parameters.AddWithValue("@param18", entity.ReleaseDate);
-                _ = command2.Parameters.AddWithValue("@param19", entity.ToBeDeleted);
-                _ = command2.Parameters.AddWithValue("@param20", entity.MyRating);
-                _ = command2.Parameters.AddWithValue("@param21", entity.Comments);
-                _ = command2.Parameters.AddWithValue("@param22", entity.Rated);
-                _ = command2.Parameters.AddWithValue("@param23", entity.Cover);
-                _ = command2.Parameters.AddWithValue("@param24", entity.ToWatch);
+                _ = bookCommand.Parameters.AddWithValue("@param10", entity.Watched);
+                _ = bookCommand.Parameters.AddWithValue("@param11", entity.IsDeleted);
+                _ = bookCommand.Parameters.AddWithValue("@param12", entity.IsWhish);
+                _ = bookCommand.Parameters.AddWithValue("@param13", entity.IsComplete);
+                _ = bookCommand.Parameters.AddWithValue("@param14", entity.Description);
+                _ = bookCommand.Parameters.AddWithValue("@param15", entity.FileName);
+                _ = bookCommand.Parameters.AddWithValue("@param16", entity.FilePath);
+                _ = bookCommand.Parameters.AddWithValue("@param17", entity.AddedDate);
+                _ = bookCommand.Parameters.AddWithValue("@param18", entity.ReleaseDate);
+                _ = bookCommand.Parameters.AddWithValue("@param19", entity.ToBeDeleted);
+                _ = bookCommand.Parameters.AddWithValue("@param20", entity.MyRating);
+                _ = bookCommand.Parameters.AddWithValue("@param21", entity.Comments);
+                _ = bookCommand.Parameters.AddWithValue("@param22", entity.Rated);
+                _ = bookCommand.Parameters.AddWithValue("@param23", entity.Cover);
+                _ = bookCommand.Parameters.AddWithValue("@param24", entity.ToWatch);
 
 
 
-                _ = command2.Parameters.AddWithValue("@param25", entity.PublicRating);
-                _ = command2.Parameters.AddWithValue("@param26", entity.NumId);
-                _ = command2.Parameters.AddWithValue("@param27", entity.SerieTitle);
-                _ = command2.Parameters.AddWithValue("@param28", entity.SerieNumber);
-                _ = await command2.ExecuteNonQueryAsync().ConfigureAwait(false);
+                _ = bookCommand.Parameters.AddWithValue("@param25", entity.PublicRating);
+                _ = bookCommand.Parameters.AddWithValue("@param26", entity.NumId);
+                _ = bookCommand.Parameters.AddWithValue("@param27", entity.SerieTitle);
+                _ = bookCommand.Parameters.AddWithValue("@param28", entity.SerieNumber);
+                _ = await bookCommand.ExecuteNonQueryAsync().ConfigureAwait(false);
             }
             catch (Exception ex)
             {
