@@ -127,9 +127,9 @@ public sealed class FullSyncBuilder
     /// </summary>
     private static async Task HydrateCatalogRelationsAsync(EntityType entityType, IMyCollectionsData data)
     {
-        // Only books get their full artist list here, with isBeginner and onlyFirst both false.
+        // Only books get their full artist list here, with getArtistCredits and onlyFirst both false.
         if (entityType == EntityType.Books)
-            data.Artists = await DalArtist.GetArtists(data.Id, EntityType.Books, isBeginner: false, onlyFirst: false).ConfigureAwait(false);
+            data.Artists = await DalArtist.GetArtists(data.Id, EntityType.Books, getArtistCredits: false, onlyFirst: false).ConfigureAwait(false);
 
         var relation = GetGenreRelation(entityType, data);
         if (relation is not null)

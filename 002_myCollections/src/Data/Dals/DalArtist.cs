@@ -11,11 +11,10 @@ namespace myCollections.Data.Dals
     internal static class DalArtist
     {
         /// <summary>
-        /// The artists credited on an item, each with its job. isBeginner also loads each artist's
-        /// credits (the Dals pass their getArtistCredits flag there); onlyFirst keeps the first
-        /// artist only. Types without an artist table give an empty list.
+        /// The artists credited on an item, each with its job. getArtistCredits also loads each
+        /// artist's credits; onlyFirst keeps the first artist only. Types without an artist table give an empty list.
         /// </summary>
-        public static async Task<List<Artist>> GetArtists(string itemId, EntityType entityType, bool isBeginner, bool onlyFirst)
+        public static async Task<List<Artist>> GetArtists(string itemId, EntityType entityType, bool getArtistCredits, bool onlyFirst)
         {
             var items = new List<Artist>();
             var (table, column) = GetTable(entityType);
@@ -42,7 +41,7 @@ namespace myCollections.Data.Dals
                 }
             }
 
-            if (isBeginner)
+            if (getArtistCredits)
                 foreach (var item in items)
                     item.ArtistCredits = await GetArtistCreditbyId(item.Id).ConfigureAwait(false);
 
