@@ -146,8 +146,8 @@ namespace myCollections.Data.Dals
                     _ = await command.ExecuteNonQueryAsync().ConfigureAwait(false);
                 }
 
-                using var connection2 = new SQLiteConnection(_connectionString);
-                await connection2.OpenAsync().ConfigureAwait(false);
+                using var bookConnection = new SQLiteConnection(_connectionString);
+                await bookConnection.OpenAsync().ConfigureAwait(false);
 
                 // A blank Id is treated as a new book and gets a GUID. A non-blank Id is not
                 // trusted to exist: the lookup below decides between INSERT and UPDATE, so an
@@ -159,7 +159,7 @@ namespace myCollections.Data.Dals
                 }
                 else
                 {
-                    using var existsCommand = new SQLiteCommand("SELECT 1 FROM Books WHERE Id=@param1 LIMIT 1", connection2);
+                    using var existsCommand = new SQLiteCommand("SELECT 1 FROM Books WHERE Id=@param1 LIMIT 1", bookConnection);
                     _ = existsCommand.Parameters.AddWithValue("@param1", entity.Id);
                     var result = await existsCommand.ExecuteScalarAsync().ConfigureAwait(false);
                     // ExecuteScalar returns null when no row matches, so either null or DBNull
@@ -190,58 +190,58 @@ namespace myCollections.Data.Dals
                                               WHERE Id=@param1";
                 }
 
-                using var command2 = new SQLiteCommand(commandString, connection2);
-                _ = command2.Parameters.AddWithValue("@param1", entity.Id);
-                _ = command2.Parameters.AddWithValue("@param2", entity.Title);
-                _ = command2.Parameters.AddWithValue("@param3", entity.BarCode);
+                using var bookCommand = new SQLiteCommand(commandString, bookConnection);
+                _ = bookCommand.Parameters.AddWithValue("@param1", entity.Id);
+                _ = bookCommand.Parameters.AddWithValue("@param2", entity.Title);
+                _ = bookCommand.Parameters.AddWithValue("@param3", entity.BarCode);
 
                 // Optional references (publisher, format, language) are written as DBNull when
                 // absent, so the foreign key column holds NULL rather than an empty string.
                 if (entity.Publisher != null)
-                    _ = command2.Parameters.AddWithValue("@param4", entity.Publisher.Id);
+                    _ = bookCommand.Parameters.AddWithValue("@param4", entity.Publisher.Id);
                 else
-                    _ = command2.Parameters.AddWithValue("@param4", DBNull.Value);
+                    _ = bookCommand.Parameters.AddWithValue("@param4", DBNull.Value);
 
                 if (entity.FileFormat != null)
-                    _ = command2.Parameters.AddWithValue("@param5", entity.FileFormat.Id);
+                    _ = bookCommand.Parameters.AddWithValue("@param5", entity.FileFormat.Id);
                 else
-                    _ = command2.Parameters.AddWithValue("@param5", DBNull.Value);
+                    _ = bookCommand.Parameters.AddWithValue("@param5", DBNull.Value);
 
                 // Media is required here: a null Media throws, and the exception is logged and
                 // rethrown.
-                _ = command2.Parameters.AddWithValue("@param6", entity.Media.Id);
+                _ = bookCommand.Parameters.AddWithValue("@param6", entity.Media.Id);
 
                 if (entity.Language != null)
-                    _ = command2.Parameters.AddWithValue("@param7", entity.Language.Id);
+                    _ = bookCommand.Parameters.AddWithValue("@param7", entity.Language.Id);
                 else
-                    _ = command2.Parameters.AddWithValue("@param7", DBNull.Value);
+                    _ = bookCommand.Parameters.AddWithValue("@param7", DBNull.Value);
 
-                _ = command2.Parameters.AddWithValue("@param8", entity.Isbn);
-                _ = command2.Parameters.AddWithValue("@param9", entity.NbrPages);
+                _ = bookCommand.Parameters.AddWithValue("@param8", entity.Isbn);
+                _ = bookCommand.Parameters.AddWithValue("@param9", entity.NbrPages);
                 // The Watched and ToWatch properties are stored in the IsRead and ToRead columns.
-                _ = command2.Parameters.AddWithValue("@param10", entity.Watched);
-                _ = command2.Parameters.AddWithValue("@param11", entity.IsDeleted);
-                _ = command2.Parameters.AddWithValue("@param12", entity.IsWhish);
-                _ = command2.Parameters.AddWithValue("@param13", entity.IsComplete);
-                _ = command2.Parameters.AddWithValue("@param14", entity.Description);
-                _ = command2.Parameters.AddWithValue("@param15", entity.FileName);
-                _ = command2.Parameters.AddWithValue("@param16", entity.FilePath);
-                _ = command2.Parameters.AddWithValue("@param17", entity.AddedDate);
-                _ = command2.Parameters.AddWithValue("@param18", entity.ReleaseDate);
-                _ = command2.Parameters.AddWithValue("@param19", entity.ToBeDeleted);
-                _ = command2.Parameters.AddWithValue("@param20", entity.MyRating);
-                _ = command2.Parameters.AddWithValue("@param21", entity.Comments);
-                _ = command2.Parameters.AddWithValue("@param22", entity.Rated);
-                _ = command2.Parameters.AddWithValue("@param23", entity.Cover);
-                _ = command2.Parameters.AddWithValue("@param24", entity.ToWatch);
+                _ = bookCommand.Parameters.AddWithValue("@param10", entity.Watched);
+                _ = bookCommand.Parameters.AddWithValue("@param11", entity.IsDeleted);
+                _ = bookCommand.Parameters.AddWithValue("@param12", entity.IsWhish);
+                _ = bookCommand.Parameters.AddWithValue("@param13", entity.IsComplete);
+                _ = bookCommand.Parameters.AddWithValue("@param14", entity.Description);
+                _ = bookCommand.Parameters.AddWithValue("@param15", entity.FileName);
+                _ = bookCommand.Parameters.AddWithValue("@param16", entity.FilePath);
+                _ = bookCommand.Parameters.AddWithValue("@param17", entity.AddedDate);
+                _ = bookCommand.Parameters.AddWithValue("@param18", entity.ReleaseDate);
+                _ = bookCommand.Parameters.AddWithValue("@param19", entity.ToBeDeleted);
+                _ = bookCommand.Parameters.AddWithValue("@param20", entity.MyRating);
+                _ = bookCommand.Parameters.AddWithValue("@param21", entity.Comments);
+                _ = bookCommand.Parameters.AddWithValue("@param22", entity.Rated);
+                _ = bookCommand.Parameters.AddWithValue("@param23", entity.Cover);
+                _ = bookCommand.Parameters.AddWithValue("@param24", entity.ToWatch);
 
 
 
-                _ = command2.Parameters.AddWithValue("@param25", entity.PublicRating);
-                _ = command2.Parameters.AddWithValue("@param26", entity.NumId);
-                _ = command2.Parameters.AddWithValue("@param27", entity.SerieTitle);
-                _ = command2.Parameters.AddWithValue("@param28", entity.SerieNumber);
-                _ = await command2.ExecuteNonQueryAsync().ConfigureAwait(false);
+                _ = bookCommand.Parameters.AddWithValue("@param25", entity.PublicRating);
+                _ = bookCommand.Parameters.AddWithValue("@param26", entity.NumId);
+                _ = bookCommand.Parameters.AddWithValue("@param27", entity.SerieTitle);
+                _ = bookCommand.Parameters.AddWithValue("@param28", entity.SerieNumber);
+                _ = await bookCommand.ExecuteNonQueryAsync().ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -530,8 +530,7 @@ namespace myCollections.Data.Dals
                 // parts.
                 var path = reader.IsDBNull(0) ? string.Empty : reader.GetString(0);
                 var name = reader.IsDBNull(1) ? string.Empty : reader.GetString(1);
-                var key = path + "|" + name;
-                _ = keys.Add(key);
+                _ = keys.Add(path + "|" + name);
             }
 
             return keys;
@@ -685,7 +684,7 @@ namespace myCollections.Data.Dals
         /// genre, so a book with three genres appears three times, each with a single genre name.
         /// The second pass adds books with no genre at all, with 'None' as their genre name.
         /// </summary>
-        public async Task<IList> GetThumByTypes()
+        public async Task<IList> GetThumbByTypes()
         {
             var items = new ThumbItems();
             using var connection = new SQLiteConnection(_connectionString);
@@ -854,9 +853,9 @@ namespace myCollections.Data.Dals
             if (!reader.IsDBNull(5))
                 description = reader.GetString(5);
 
-            var isComplete = false;
+            var isRead = false;
             if (!reader.IsDBNull(10))
-                isComplete = reader.GetBoolean(10);
+                isRead = reader.GetBoolean(10);
 
             // A full path is built only when both FilePath (13) and FileName (12) are non-blank;
             // otherwise the path stays empty.
@@ -910,17 +909,16 @@ namespace myCollections.Data.Dals
             var title = reader.GetString(1);
             var id = reader.GetString(0);
             var addedDate = reader.GetDateTime(2);
-            int? nbrItem = null;
-            var image = string.Empty;
+            int? runtime = null;
+            var originalTitle = string.Empty;
             var isDeleted = reader.GetBoolean(3);
-            var entityType = (int)EntityType.Books;
 
             // The integer rating is widened to a nullable double, so a NULL rating stays null
             // rather than becoming 0.
             double? note = rating != null ? (double)rating : (double?)null;
 
-            return new ThumbItem(title, id, addedDate, nbrItem, image, isDeleted, (EntityType)entityType, note, publicRating, description,
-                reader.GetBoolean(6), reader.GetString(7), reader.GetBoolean(8), reader.GetBoolean(9), isComplete, genreName,
+            return new ThumbItem(title, id, addedDate, runtime, originalTitle, isDeleted, EntityType.Books, note, publicRating, description,
+                reader.GetBoolean(6), reader.GetString(7), reader.GetBoolean(8), reader.GetBoolean(9), isRead, genreName,
                 string.Empty, artistName, reader.GetBoolean(11), path, numId, string.Empty,
                 serieTitle, serieNumber, metaDataName, string.Empty, publisherName, barCode);
 
@@ -1059,15 +1057,15 @@ namespace myCollections.Data.Dals
                                         WHERE BookFormat.Name=@param1;";
             using var command = new SQLiteCommand(commandString, connection);
             _ = command.Parameters.AddWithValue("@param1", name);
-            System.Data.Common.DbDataReader objResults = await command.ExecuteReaderAsync().ConfigureAwait(false);
-            if (objResults.HasRows)
+            System.Data.Common.DbDataReader reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
+            if (reader.HasRows)
             {
-                _ = await objResults.ReadAsync().ConfigureAwait(false);
-                item = Dal.ResultsToFileFormat(objResults);
+                _ = await reader.ReadAsync().ConfigureAwait(false);
+                item = Dal.ResultsToFileFormat(reader);
             }
 
-            objResults.Close();
-            objResults.Dispose();
+            reader.Close();
+            reader.Dispose();
             return item;
         }
 
