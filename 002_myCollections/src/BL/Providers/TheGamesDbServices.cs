@@ -36,11 +36,11 @@ namespace myCollections.BL.Providers
         /// Log prefix for unknown console numbers. The number is passed separately as the second
         /// argument.
         /// </summary>
-        private const string Message = @"Plateform non trouve : ";
+        private const string PlatformNotFoundMessage = @"Plateform non trouve : ";
         /// <summary>
         /// Log prefix for unknown genre numbers, used the same way.
         /// </summary>
-        private const string Message1 = @"Genre non trouve : ";
+        private const string GenreNotFoundMessage = @"Genre non trouve : ";
 
         public static Collection<PartialMatche> Search(string strSearch, GamesPlateform plateform)
         {
@@ -534,7 +534,7 @@ namespace myCollections.BL.Providers
                     // The log call is not awaited. The name returns at once, and a failure inside
                     // the logging task goes unobserved. This runs once per unknown number, per
                     // search result or detail lookup.
-                    _ = azur.LogInfoAsync(Message, id.ToString());
+                    _ = azur.LogInfoAsync(PlatformNotFoundMessage, id.ToString());
                     return string.Empty;
             }
         }
@@ -608,7 +608,7 @@ namespace myCollections.BL.Providers
                     // As with consoles, unknown genre numbers are logged without waiting and map
                     // to an empty name. Gaps such as 21 land here.
                     AzurDal azur = new();
-                    _ = azur.LogInfoAsync(Message1, id.ToString());
+                    _ = azur.LogInfoAsync(GenreNotFoundMessage, id.ToString());
                     return string.Empty;
             }
         }
