@@ -67,12 +67,12 @@ namespace myCollections.BL.Providers
                         value = Util.GetElementValue(file, "year");
                         if (!string.IsNullOrWhiteSpace(value) && value != "0")
                         {
-                            DateTime addeDateTime;
+                            DateTime releaseDate;
                             // A year of "0" (unknown) is skipped, as for series. A full date is
                             // tried first. If that fails, a bare year becomes January 1 of that
                             // year: "1999" gives 1999-01-01.
-                            if (DateTime.TryParse(value, out addeDateTime))
-                                myCollectionsData.ReleaseDate = addeDateTime;
+                            if (DateTime.TryParse(value, out releaseDate))
+                                myCollectionsData.ReleaseDate = releaseDate;
                             else
                             {
                                 int intValue;
@@ -358,8 +358,8 @@ namespace myCollections.BL.Providers
                         // apply: a full date first, then a bare year as January 1.
                         if (!string.IsNullOrWhiteSpace(valueSerie) && valueSerie != "0")
                         {
-                            if (DateTime.TryParse(valueSerie, out DateTime addeDateTime))
-                                seriesSeason.ReleaseDate = addeDateTime;
+                            if (DateTime.TryParse(valueSerie, out DateTime releaseDate))
+                                seriesSeason.ReleaseDate = releaseDate;
                             else if (int.TryParse(valueSerie, out var parseValue))
                                 seriesSeason.ReleaseDate = new DateTime(parseValue, 1, 1);
                         }
