@@ -59,7 +59,7 @@ namespace myCollections.BL.Providers
             //Iterate the results and transfer the results to partialMatches
             foreach (UpcDbItemItem item in searchResponse.Items)
             {
-                PartialMatche date = new PartialMatche();
+                PartialMatche match = new PartialMatche();
 
                 // Null items and items without a UPC are dropped, so the result may be empty.
                 if (item != null)
@@ -67,10 +67,10 @@ namespace myCollections.BL.Providers
                     if (!string.IsNullOrWhiteSpace(item.Upc))
                     {
                         // With several hits, Link holds only the UPC of each one.
-                        date.Link = item.Upc;
-                        date.Title = item.Title;
-                        date.ImageUrl = GetImageUrl(item);
-                        partialMatches.Add(date);
+                        match.Link = item.Upc;
+                        match.Title = item.Title;
+                        match.ImageUrl = GetImageUrl(item);
+                        partialMatches.Add(match);
                     }
                 }
             }
