@@ -40,7 +40,7 @@ namespace myCollections.BL.Providers
         {
             if (audioDbSearchResponse.Album != null)
             {
-                var tmp = new System.Collections.ObjectModel.Collection<PartialMatche>();
+                var matches = new System.Collections.ObjectModel.Collection<PartialMatche>();
 
                 List<AudioDbAlbum> currentAlbums = null;
                 // Artist names are compared case-insensitively via ToUpper; an entry with no
@@ -53,30 +53,30 @@ namespace myCollections.BL.Providers
                 if (currentAlbums == null || !currentAlbums.Any())
                     currentAlbums = audioDbSearchResponse.Album;
 
-                foreach (AudioDbAlbum a in currentAlbums)
+                foreach (AudioDbAlbum album in currentAlbums)
                 {
-                    var m = new PartialMatche();
+                    var match = new PartialMatche();
                     // Null entries in the response are skipped, so the result can be shorter than
                     // the album list.
-                    if (a != null)
+                    if (album != null)
                     {
                         // IdAlbum is stored as the link; it is the id Parse later expects.
-                        m.Link = a.IdAlbum;
-                        if (!string.IsNullOrWhiteSpace(a.StrArtist))
-                            m.Title = a.StrAlbum + " - " + a.StrArtist;
+                        match.Link = album.IdAlbum;
+                        if (!string.IsNullOrWhiteSpace(album.StrArtist))
+                            match.Title = album.StrAlbum + " - " + album.StrArtist;
                         else
-                            m.Title = a.StrAlbum;
+                            match.Title = album.StrAlbum;
 
-                        if (!string.IsNullOrWhiteSpace(a.StrAlbumThumb))
-                            m.ImageUrl = a.StrAlbumThumb;
+                        if (!string.IsNullOrWhiteSpace(album.StrAlbumThumb))
+                            match.ImageUrl = album.StrAlbumThumb;
 
-                        tmp.Add(m);
+                        matches.Add(match);
                     }
                 }
 
                 // May be empty when every entry was null; null is returned only when the response
                 // has no Album list.
-                return tmp;
+                return matches;
             }
 
             return null;
@@ -114,10 +114,10 @@ namespace myCollections.BL.Providers
                     results = GetRest(url.ToString());
                     if (!string.IsNullOrWhiteSpace(results))
                     {
-                        var audioDbGetAlbumResponse2 = results.Deserialize<AudioDbGetArtistResponse>();
-                        var tmp = await AudioDbServices.ParseArtist(audioDbGetAlbumResponse2).ConfigureAwait(false);
-                        if (tmp != null)
-                            objResuls.Add("Artist", new List<myCollections.Data.SqlLite.Artist> { tmp });
+                        var audioDbGetArtistResponse = results.Deserialize<AudioDbGetArtistResponse>();
+                        var artist = await AudioDbServices.ParseArtist(audioDbGetArtistResponse).ConfigureAwait(false);
+                        if (artist != null)
+                            objResuls.Add("Artist", new List<myCollections.Data.SqlLite.Artist> { artist });
                     }
 
                     if (!string.IsNullOrWhiteSpace(album.strAlbumBack))
