@@ -11,8 +11,8 @@ using System.Collections;
 namespace myCollections.BL.Sync;
 
 /// <summary>
-/// Lit les tables locales et produit le snapshot complet à pousser (A-Li).
-/// Quand un <see cref="IImageCache"/> est fourni (A-Lii), les visuels sont passés en octets optimisés
+/// Lit les tables locales et produit le snapshot complet à pousser.
+/// Quand un <see cref="IImageCache"/> est fourni, les visuels sont passés en octets optimisés
 /// et mis en cache persistant, hors du thread UI — la synchro s’exécute sur un thread de pool sans
 /// contexte de synchronisation, donc aucun re-marshalling UI n’est possible ici.
 /// </summary>
