@@ -477,7 +477,7 @@ namespace myCollections.BL.Sync
             // stored snapshot read as incomplete.
             command.Parameters.AddWithValue(
                 "@snapshotFormatVersion",
-                "v4:");
+                CatalogSnapshotHashing.CurrentVersionPrefix);
             var result = await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);
             return Convert.ToInt32(result) == 1;
         }
@@ -507,7 +507,7 @@ namespace myCollections.BL.Sync
             command.Parameters.AddWithValue("@completedAt", completedAt.ToUniversalTime().ToString("O"));
             command.Parameters.AddWithValue(
                 "@snapshotFormatVersion",
-                "v4:");
+                CatalogSnapshotHashing.CurrentVersionPrefix);
             await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
         }
 
