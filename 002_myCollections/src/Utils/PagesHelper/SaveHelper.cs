@@ -46,7 +46,7 @@ namespace myCollections.Utils.PagesHelper
             await Task.Run(updateFunc).ConfigureAwait(false);
 
             // Notify event (fire-and-forget)
-            var eventTask = Task.Run(() => notifyEvent("Save " + title));
+            _ = Task.Run(() => notifyEvent("Save " + title));
 
             // Close dialog on UI thread
             await window.Dispatcher.InvokeAsync(() =>
