@@ -213,7 +213,7 @@ public partial class ArtistDetail
                 break;
 
             case SitesProvider.Iafd:
-                _itemResults = IafdServices.ParsePortait(_searchInfo.Id).ConfigureAwait(false).GetAwaiter().GetResult();
+                _itemResults = IafdServices.ParsePortrait(_searchInfo.Id).ConfigureAwait(false).GetAwaiter().GetResult();
                 break;
         }
     }

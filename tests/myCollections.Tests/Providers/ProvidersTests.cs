@@ -124,7 +124,7 @@ public class ProvidersTests
         var found = new Dictionary<SitesProvider, Hashtable>
         {
             [SitesProvider.Tmdb] = await TheMovieDbServices.ParsePortrait(Assert.Single(TheMovieDbServices.SearchPortrait(name)).Link),
-            [SitesProvider.Iafd] = await IafdServices.ParsePortait(Assert.Single(IafdServices.SearchPortrait(name)).Link),
+            [SitesProvider.Iafd] = await IafdServices.ParsePortrait(Assert.Single(IafdServices.SearchPortrait(name)).Link),
             [SitesProvider.AduldtDvdEmpire] = await AdultdvdempireServices.ParsePortrait(Assert.Single(AdultdvdempireServices.SearchPortrait(name, true)).Link)
         };
         var artists = new Dictionary<SitesProvider, Artist>();

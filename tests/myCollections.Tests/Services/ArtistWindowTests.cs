@@ -86,7 +86,7 @@ public class ArtistWindowTests
         Hashtable values = provider switch
         {
             SitesProvider.Tmdb => await TheMovieDbServices.ParsePortrait(Assert.Single(TheMovieDbServices.SearchPortrait(search)).Link),
-            SitesProvider.Iafd => await IafdServices.ParsePortait(Assert.Single(IafdServices.SearchPortrait(search)).Link),
+            SitesProvider.Iafd => await IafdServices.ParsePortrait(Assert.Single(IafdServices.SearchPortrait(search)).Link),
             _ => await AdultdvdempireServices.ParsePortrait(Assert.Single(AdultdvdempireServices.SearchPortrait(search, true)).Link)
         };
         artist = await ArtistServices.Fill(values, artist, artist.FulleName);

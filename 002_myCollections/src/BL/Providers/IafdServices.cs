@@ -75,7 +75,7 @@ namespace myCollections.BL.Providers
         /// Image (URL), Aka, Birthday (DateTime), Birthplace, Ethnicity and Breast (the bust of the
         /// measurements), each only when the page has it. Returns null on failure.
         /// </summary>
-        public static async Task<Hashtable> ParsePortait(string id)
+        public static async Task<Hashtable> ParsePortrait(string id)
         {
             var objResults = new Hashtable();
 

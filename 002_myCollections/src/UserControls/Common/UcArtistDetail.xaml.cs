@@ -153,7 +153,7 @@ namespace myCollections.UserControls.Common
                     _itemResults = TheMovieDbServices.ParsePortrait(_searchInfo.Id).ConfigureAwait(false).GetAwaiter().GetResult();
                     break;
                 case SitesProvider.Iafd:
-                    _itemResults = IafdServices.ParsePortait(_searchInfo.Id).ConfigureAwait(false).GetAwaiter().GetResult();
+                    _itemResults = IafdServices.ParsePortrait(_searchInfo.Id).ConfigureAwait(false).GetAwaiter().GetResult();
                     break;
             }
         }
